@@ -19,7 +19,7 @@ namespace ProEnergyWizardPlugin {
     /// <summary>
     /// Logica di interazione per Step2.xaml
     /// </summary>
-    public partial class Step2 : WizardSteps.StepBase, IWizardElement {
+    public partial class Step2 : StepBase, IWizardElement {
         public const string BackupFolder = @"EnergyResources\Backup";
         public const string ToolsFolder = "Tools";
         public const string BackupName = "NEXT_NRG.bak";
@@ -817,9 +817,8 @@ namespace ProEnergyWizardPlugin {
                     }
                 }
                 else {
-                    // databaseName is already bracketed here, so the probed name is "[name]_Copy",
-                    // not the unbracketed name used elsewhere.
-                    if ((databaseExists(Step1.databaseName + "_Copy") && Step1.wizShowYesNo(Properties.Resources.The_Database + Step1.databaseName + "_Copy " + Properties.Resources.exists_Do_you_want_to_overwrite_it) == UIMsgBoxAlertService.ComponentService.CustomDialogResults.Yes) || !databaseExists(Step1.databaseName + "_Copy")) {
+                    // The copy is probed by its plain name, as sys.databases stores it.
+                    if ((databaseExists(Step1.unBracketDatabaseName + "_Copy") && Step1.wizShowYesNo(Properties.Resources.The_Database + Step1.databaseName + "_Copy " + Properties.Resources.exists_Do_you_want_to_overwrite_it) == UIMsgBoxAlertService.ComponentService.CustomDialogResults.Yes) || !databaseExists(Step1.unBracketDatabaseName + "_Copy")) {
 
                         DataTable dtActSess = null;
                         try {

@@ -67,7 +67,7 @@ namespace ProEnergyWizardPlugin
         {
             if (HasDirtyData)
             {
-                if (ProEnergyWizardPluginComponent.ShowYesNo(Resources.You_have_unsaved_changes_in_meters_management__Do_you_want_save_modifications_, CustomDialogIcons.Question) == CustomDialogResults.Yes)
+                if (ProEnergyWizardPluginComponent.ShowYesNo(Properties.Resources.You_have_unsaved_changes_in_meters_management__Do_you_want_save_modifications_, CustomDialogIcons.Question) == CustomDialogResults.Yes)
                     return CanExecuteNext = Save();
                 return false;
             }
@@ -191,7 +191,7 @@ namespace ProEnergyWizardPlugin
                 if (sqlRdr.HasRows)
                 {
                     sqlRdr.Read();
-                    Num = sqlRdr.GetInt32(0);
+                    Num = sqlRdr.GetInt16(0);
                 }
                 else Num = 0;
             }
@@ -778,7 +778,7 @@ namespace ProEnergyWizardPlugin
                 string aa = e.Column.Header.ToString();
                 // The column is identified by its header text, so this must match the header
                 // resource used in the XAML.
-                if (e.Column.Header.ToString() == Resources.Physical_Measure)
+                if (e.Column.Header.ToString() == Properties.Resources.Physical_Measure)
                 {
                     (e.Row as Meter).MetMeasureMU = Step5.UnitMeasConv.GetUnitMeasName(GetMUIdFromPhysMeasName(e.Value.ToString(), 1), 1);
                     (e.Row as Meter).InstMeasureMU = Step5.UnitMeasConv.GetUnitMeasName(GetMUIdFromPhysMeasName(e.Value.ToString(), 2), 2);

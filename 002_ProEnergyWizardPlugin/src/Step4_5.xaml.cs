@@ -753,14 +753,4 @@ namespace ProEnergyWizardPlugin
         }
     }
 
-    /// <summary>
-    /// Item type for the meter combo box. MeterName holds the name and description together, as
-    /// built in FillMeters.
-    /// </summary>
-    public class MeterItem
-    {
-        public int MeterID { get; set; }
-        public string MeterName { get; set; }
-    }
-
 }

@@ -1,0 +1,483 @@
+// Part of the SQL Server stand-in's engine: writes SQLite SQL for a T-SQL statement's ScriptDom
+// tree. Nodes that differ between the dialects are written here; every other node is copied
+// token by token, with its children translated in place.
+using System.Collections.Concurrent;
+using System.Reflection;
+using System.Text;
+using Microsoft.SqlServer.TransactSql.ScriptDom;
+
+namespace SqlServerStandIn
+{
+    sealed class Translator
+    {
+        static readonly ConcurrentDictionary<Type, PropertyInfo[]> childProps = new ConcurrentDictionary<Type, PropertyInfo[]>();
+        static readonly StringComparer Ci = StringComparer.OrdinalIgnoreCase;
+        static readonly HashSet<string> textTypes = new HashSet<string>(Ci) { "char", "varchar", "nchar", "nvarchar", "text", "ntext", "sysname", "uniqueidentifier" };
+        static readonly HashSet<string> floatTypes = new HashSet<string>(Ci) { "float", "real", "decimal", "numeric", "money" };
+        static readonly string[] precedence = { "datetime", "datetime2", "smalldatetime", "date", "float", "real", "decimal", "numeric", "money", "bigint", "int", "smallint", "tinyint", "bit" };
+        readonly Runner run;
+        readonly List<QuerySpecification> scopes = new List<QuerySpecification>();
+        readonly Dictionary<string, string> columnTypes = new Dictionary<string, string>(Ci);
+        IList<TSqlParserToken> tokens;
+
+        public Translator(Runner runner) => run = runner;
+
+        /// <summary>Variables the SQL reads as SQLite parameters.</summary>
+        public HashSet<string> Vars { get; } = new HashSet<string>(Ci);
+
+        /// <summary>Variables a SELECT @v = ... assigns; they are read and written row by row.</summary>
+        public HashSet<string> Live { get; set; }
+
+        public static string Q(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
+
+        public string Sql(TSqlFragment f)
+        {
+            tokens = f.ScriptTokenStream;
+            return E(f);
+        }
+
+        /// <summary>Result column names of a top-level SELECT as SQL Server gives them (null: SQLite's).</summary>
+        public static List<string> ColumnNames(SelectStatement s)
+        {
+            var q = s.QueryExpression;
+            while (q is BinaryQueryExpression || q is QueryParenthesisExpression)
+                q = q is BinaryQueryExpression b ? b.FirstQueryExpression : ((QueryParenthesisExpression)q).QueryExpression;
+            if (q is not QuerySpecification qs || qs.SelectElements.Any(e => e is not SelectScalarExpression))
+                return null;
+            return qs.SelectElements.Cast<SelectScalarExpression>().Select(e => e.ColumnName?.Value
+                ?? (e.Expression is ColumnReferenceExpression c && c.MultiPartIdentifier != null ? c.MultiPartIdentifier.Identifiers.Last().Value : "")).ToList();
+        }
+
+        string E(TSqlFragment f)
+        {
+            switch (f)
+            {
+                case null:
+                    return "";
+                case SchemaObjectName n:
+                    return Name(n);
+                case NamedTableReference t:
+                    var alias = t.Alias?.Value ?? (t.SchemaObject.SchemaIdentifier != null ? t.SchemaObject.BaseIdentifier.Value : null);
+                    return Name(t.SchemaObject) + (alias != null ? " AS " + Q(alias) : "");
+                case ColumnReferenceExpression c:
+                    var ids = c.MultiPartIdentifier?.Identifiers.Select(i => Q(i.Value)).TakeLast(2).ToList() ?? new List<string>();
+                    if (c.ColumnType == ColumnType.Wildcard)
+                        ids.Add("*");
+                    return string.Join(".", ids);
+                case Identifier i:
+                    return Q(i.Value);
+                case VariableReference v:
+                    if (Live != null && Live.Contains(v.Name))
+                        return $"tsql_get('{v.Name}')";
+                    run.Variable(v.Name);
+                    Vars.Add(v.Name);
+                    return v.Name;
+                case GlobalVariableExpression g:
+                    return g.Name.ToUpperInvariant() switch
+                    {
+                        "@@ROWCOUNT" => run.RowCount.ToString(),
+                        "@@IDENTITY" => "last_insert_rowid()",
+                        "@@SPID" => run.SessionId.ToString(),
+                        "@@SERVERNAME" => "'localhost'",
+                        "@@DATEFIRST" => "7",
+                        _ => "0",
+                    };
+                case SelectScalarExpression s:
+                    var x = E(s.Expression);
+                    if (s.Expression is not ColumnReferenceExpression && floatTypes.Contains(T(s.Expression, scopes) ?? ""))
+                        x = $"tsql_float({x})";
+                    return x + (s.ColumnName != null ? " AS " + Q(s.ColumnName.Value) : "");
+                case SelectSetVariable sv:
+                    var value = E(sv.Expression);
+                    if (sv.AssignmentKind == AssignmentKind.AddEquals)
+                        value = $"tsql_add(tsql_get('{sv.Variable.Name}'), {value})";
+                    return $"tsql_set('{sv.Variable.Name}', {value})";
+                case BinaryExpression b when b.BinaryExpressionType == BinaryExpressionType.Add:
+                    return $"tsql_add({E(b.FirstExpression)}, {E(b.SecondExpression)})";
+                case FunctionCall fc:
+                    return Function(fc);
+                case LeftFunctionCall l:
+                    return $"tsql_left({string.Join(", ", l.Parameters.Select(E))})";
+                case RightFunctionCall r:
+                    return $"tsql_right({string.Join(", ", r.Parameters.Select(E))})";
+                case CastCall cc:
+                    return Cast(E(cc.Parameter), cc.DataType, null);
+                case ConvertCall cv:
+                    return Cast(E(cv.Parameter), cv.DataType, cv.Style);
+                case TryCastCall tc:
+                    return Cast(E(tc.Parameter), tc.DataType, null);
+                case TryConvertCall tv:
+                    return Cast(E(tv.Parameter), tv.DataType, tv.Style);
+                case IIfCall iif:
+                    return $"(CASE WHEN {E(iif.Predicate)} THEN {E(iif.ThenExpression)} ELSE {E(iif.ElseExpression)} END)";
+                case ParameterlessCall p:
+                    return p.ParameterlessCallType == ParameterlessCallType.CurrentTimestamp ? "getdate()" : "'dbo'";
+                case WithCtesAndXmlNamespaces w:
+                    return "WITH RECURSIVE " + string.Join(", ", w.CommonTableExpressions.Select(E));
+                case QuerySpecification q:
+                    scopes.Insert(0, q);
+                    try
+                    {
+                        return q.TopRowFilter == null ? Generic(q, null) : Generic(q, q.TopRowFilter) + " LIMIT " + E(q.TopRowFilter.Expression);
+                    }
+                    finally
+                    {
+                        scopes.RemoveAt(0);
+                    }
+                case BinaryLiteral bl:
+                    return "X'" + bl.Value[2..] + "'";
+                case InsertSpecification ins:
+                    return Insert(ins);
+                case UpdateSpecification u:
+                    return "UPDATE " + E(u.Target) + " SET " + string.Join(", ", u.SetClauses.Select(E))
+                        + (u.FromClause != null ? " " + E(u.FromClause) : "") + (u.WhereClause != null ? " " + E(u.WhereClause) : "");
+                case AssignmentSetClause a when a.Column != null:
+                    return Q(a.Column.MultiPartIdentifier.Identifiers.Last().Value) + " = " + E(a.NewValue);
+                case DeleteSpecification d:
+                    return "DELETE FROM " + E(d.Target) + (d.WhereClause != null ? " " + E(d.WhereClause) : "");
+                case CreateTableStatement ct:
+                    return CreateTable(ct);
+                case ViewStatementBody vs:
+                    return $"CREATE VIEW {E(vs.SchemaObjectName)}{(vs.Columns.Count > 0 ? " (" + string.Join(", ", vs.Columns.Select(E)) + ")" : "")} AS {E(vs.SelectStatement)}";
+                case CreateIndexStatement ci:
+                    return $"CREATE {(ci.Unique ? "UNIQUE " : "")}INDEX IF NOT EXISTS {Q(ci.OnName.BaseIdentifier.Value + "_" + ci.Name.Value)} ON {E(ci.OnName)} ({string.Join(", ", ci.Columns.Select(c => E(c.Column)))})";
+                case AlterTableAddTableElementStatement at:
+                    return string.Join("; ", at.Definition.ColumnDefinitions.Select(c => $"ALTER TABLE {E(at.SchemaObjectName)} ADD COLUMN {Column(c, null)}"));
+                case AlterTableConstraintModificationStatement:
+                case AlterTableTriggerModificationStatement:
+                    return null;
+            }
+            return Generic(f, null);
+        }
+
+        string Generic(TSqlFragment f, TSqlFragment skip)
+        {
+            var sb = new StringBuilder();
+            var at = f.FirstTokenIndex;
+            foreach (var k in Children(f))
+            {
+                if (k.FirstTokenIndex < at)
+                    continue;
+                Tokens(sb, at, k.FirstTokenIndex - 1);
+                if (k != skip)
+                    sb.Append(' ').Append(E(k)).Append(' ');
+                at = k.LastTokenIndex + 1;
+            }
+            Tokens(sb, at, f.LastTokenIndex);
+            return sb.ToString();
+        }
+
+        static IEnumerable<TSqlFragment> Children(TSqlFragment f)
+        {
+            var props = childProps.GetOrAdd(f.GetType(), t => t.GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                .Where(p => p.GetIndexParameters().Length == 0 && p.Name != "ScriptTokenStream"
+                    && (typeof(TSqlFragment).IsAssignableFrom(p.PropertyType) || typeof(System.Collections.IEnumerable).IsAssignableFrom(p.PropertyType) && p.PropertyType != typeof(string)))
+                .ToArray());
+            var kids = new List<TSqlFragment>();
+            foreach (var p in props)
+            {
+                var v = p.GetValue(f);
+                if (v is TSqlFragment one)
+                    kids.Add(one);
+                else if (v is System.Collections.IEnumerable many)
+                    kids.AddRange(many.OfType<TSqlFragment>());
+            }
+            return kids.Where(k => k.FirstTokenIndex >= 0).OrderBy(k => k.FirstTokenIndex).ThenByDescending(k => k.LastTokenIndex);
+        }
+
+        void Tokens(StringBuilder sb, int from, int to)
+        {
+            for (var i = from; i <= to; i++)
+            {
+                var t = tokens[i];
+                switch (t.TokenType)
+                {
+                    case TSqlTokenType.QuotedIdentifier:
+                        sb.Append(Q(t.Text[0] == '[' ? t.Text[1..^1].Replace("]]", "]") : t.Text[1..^1].Replace("\"\"", "\"")));
+                        break;
+                    case TSqlTokenType.UnicodeStringLiteral:
+                        sb.Append(t.Text[1..]);
+                        break;
+                    case TSqlTokenType.SingleLineComment:
+                    case TSqlTokenType.MultilineComment:
+                        sb.Append(' ');
+                        break;
+                    case TSqlTokenType.Semicolon:
+                        break;
+                    default:
+                        sb.Append(t.Text);
+                        break;
+                }
+            }
+        }
+
+        /// <summary>A table or view name: the dbo schema dropped, other databases attached, catalog views filled.</summary>
+        string Name(SchemaObjectName n)
+        {
+            var schema = n.SchemaIdentifier?.Value;
+            if (Ci.Equals(schema, "sys") || Ci.Equals(schema, "INFORMATION_SCHEMA"))
+                return run.Catalog(schema, n.BaseIdentifier.Value);
+            var db = n.DatabaseIdentifier?.Value;
+            var attached = db == null ? null : run.Attach(db);
+            return (attached != null ? Q(attached) + "." : "") + Q(n.BaseIdentifier.Value);
+        }
+
+        string Function(FunctionCall f)
+        {
+            var name = f.FunctionName.Value.ToLowerInvariant();
+            var args = f.Parameters.Select(E).ToList();
+            switch (name)
+            {
+                case "dateadd":
+                case "datediff":
+                case "datepart":
+                case "datename":
+                    var part = f.Parameters[0] switch
+                    {
+                        ColumnReferenceExpression c => c.MultiPartIdentifier.Identifiers.Last().Value,
+                        Literal l => l.Value,
+                        _ => args[0],
+                    };
+                    args[0] = "'" + part.ToLowerInvariant() + "'";
+                    break;
+                case "scope_identity":
+                    name = "last_insert_rowid";
+                    break;
+                case "substring":
+                    name = "substr";
+                    break;
+                case "len":
+                case "isnull":
+                case "ceiling":
+                case "floor":
+                case "round":
+                    name = "tsql_" + name;
+                    break;
+            }
+            return name + "(" + (f.UniqueRowFilter == UniqueRowFilter.Distinct ? "DISTINCT " : "") + string.Join(", ", args) + ")"
+                + (f.OverClause != null ? " " + E(f.OverClause) : "");
+        }
+
+        static string TypeOf(DataTypeReference t) => Values.TypeName(t);
+
+        static int? Length(DataTypeReference t) =>
+            t is SqlDataTypeReference s && s.Parameters.Count > 0 && int.TryParse(s.Parameters[0].Value, out var n) ? n : null;
+
+        string Cast(string x, DataTypeReference t, ScalarExpression style)
+        {
+            switch (TypeOf(t))
+            {
+                case "int":
+                case "smallint":
+                case "tinyint":
+                case "bigint":
+                    return $"tsql_int({x})";
+                case "bit":
+                    return $"tsql_bit({x})";
+                case "float":
+                case "real":
+                case "money":
+                    return $"tsql_float({x})";
+                case "decimal":
+                case "numeric":
+                    var scale = t is SqlDataTypeReference s && s.Parameters.Count > 1 ? s.Parameters[1].Value : "0";
+                    return $"round(tsql_float({x}), {scale})";
+                case "date":
+                    return $"tsql_date({x})";
+                case "datetime":
+                case "datetime2":
+                case "smalldatetime":
+                    return $"tsql_datetime({x})";
+                case var text when textTypes.Contains(text):
+                    return $"tsql_str({x}, {(style != null ? E(style) : "NULL")}, {Length(t)?.ToString() ?? "NULL"})";
+            }
+            return x;
+        }
+
+        string Insert(InsertSpecification ins)
+        {
+            var cols = ins.Columns.Select(c => Q(c.MultiPartIdentifier.Identifiers.Last().Value)).ToList();
+            var target = E(ins.Target);
+            if (cols.Count == 0 && ins.Target is NamedTableReference t && ins.InsertSource is not ValuesInsertSource { IsDefaultValues: true })
+            {
+                var db = t.SchemaObject.DatabaseIdentifier != null ? run.Attach(t.SchemaObject.DatabaseIdentifier.Value) : null;
+                var schema = db != null ? Q(db) + "." : "";
+                var table = t.SchemaObject.BaseIdentifier.Value;
+                var sql = run.Scalar($"SELECT sql FROM {schema}sqlite_master WHERE type = 'table' AND name = @n COLLATE NOCASE", null, ("@n", table)) as string;
+                if (sql != null && sql.Contains("AUTOINCREMENT"))
+                {
+                    using var c = run.Command($"SELECT name, pk FROM {schema}pragma_table_info(@n)", null, ("@n", table));
+                    using var r = c.ExecuteReader();
+                    while (r.Read())
+                        if (r.GetInt64(1) == 0)
+                            cols.Add(Q(r.GetString(0)));
+                }
+            }
+            return "INSERT INTO " + target + (cols.Count > 0 ? " (" + string.Join(", ", cols) + ")" : "") + " " + E(ins.InsertSource);
+        }
+
+        /// <summary>The T-SQL type of an expression where the query shows it (so that a float stays a float).</summary>
+        string T(ScalarExpression e, List<QuerySpecification> sc)
+        {
+            string Max(IEnumerable<string> ts) => ts.Where(t => t != null)
+                .OrderBy(t => Array.IndexOf(precedence, t) is var i && i >= 0 ? i : precedence.Length).FirstOrDefault();
+            switch (e)
+            {
+                case ColumnReferenceExpression c when c.MultiPartIdentifier != null:
+                    var ids = c.MultiPartIdentifier.Identifiers;
+                    var qualifier = ids.Count > 1 ? ids[^2].Value : null;
+                    for (var i = 0; i < sc.Count; i++)
+                        foreach (var src in Sources(sc[i].FromClause?.TableReferences))
+                            if ((qualifier == null || Ci.Equals(qualifier, src.Alias)) && Column(src.Table, ids[^1].Value, sc.Skip(i).ToList()) is string t)
+                                return t;
+                    return null;
+                case IntegerLiteral:
+                    return "int";
+                case NumericLiteral:
+                case RealLiteral:
+                    return "float";
+                case StringLiteral:
+                    return "nvarchar";
+                case ParenthesisExpression p:
+                    return T(p.Expression, sc);
+                case UnaryExpression u:
+                    return T(u.Expression, sc);
+                case BinaryExpression b:
+                    return Max(new[] { T(b.FirstExpression, sc), T(b.SecondExpression, sc) });
+                case CastCall cc:
+                    return TypeOf(cc.DataType);
+                case ConvertCall cv:
+                    return TypeOf(cv.DataType);
+                case CoalesceExpression co:
+                    return Max(co.Expressions.Select(x => T(x, sc)));
+                case SearchedCaseExpression sce:
+                    return Max(sce.WhenClauses.Select(w => T(w.ThenExpression, sc)).Append(T(sce.ElseExpression, sc)));
+                case SimpleCaseExpression sie:
+                    return Max(sie.WhenClauses.Select(w => T(w.ThenExpression, sc)).Append(T(sie.ElseExpression, sc)));
+                case ScalarSubquery sq when sq.QueryExpression is QuerySpecification q && q.SelectElements.FirstOrDefault() is SelectScalarExpression se:
+                    return T(se.Expression, sc.Prepend(q).ToList());
+                case FunctionCall f:
+                    switch (f.FunctionName.Value.ToLowerInvariant())
+                    {
+                        case "sum":
+                        case "min":
+                        case "max":
+                        case "avg":
+                        case "abs":
+                        case "round":
+                        case "ceiling":
+                        case "floor":
+                            return T(f.Parameters[0], sc);
+                        case "isnull":
+                            return T(f.Parameters[0], sc) ?? T(f.Parameters[1], sc);
+                        case "count":
+                        case "datediff":
+                        case "datepart":
+                        case "year":
+                        case "month":
+                        case "day":
+                        case "len":
+                        case "charindex":
+                            return "int";
+                        case "getdate":
+                        case "dateadd":
+                            return "datetime";
+                    }
+                    return null;
+            }
+            return null;
+        }
+
+        static IEnumerable<(string Alias, TableReference Table)> Sources(IEnumerable<TableReference> refs)
+        {
+            foreach (var r in refs ?? Enumerable.Empty<TableReference>())
+            {
+                switch (r)
+                {
+                    case JoinTableReference j:
+                        foreach (var x in Sources(new[] { j.FirstTableReference, j.SecondTableReference }))
+                            yield return x;
+                        break;
+                    case NamedTableReference n:
+                        yield return (n.Alias?.Value ?? n.SchemaObject.BaseIdentifier.Value, n);
+                        break;
+                    case QueryDerivedTable d:
+                        yield return (d.Alias?.Value, d);
+                        break;
+                }
+            }
+        }
+
+        string Column(TableReference table, string column, List<QuerySpecification> outer)
+        {
+            if (table is QueryDerivedTable d && d.QueryExpression is QuerySpecification q)
+            {
+                var se = q.SelectElements.OfType<SelectScalarExpression>().FirstOrDefault(x => Ci.Equals(x.ColumnName?.Value
+                    ?? (x.Expression as ColumnReferenceExpression)?.MultiPartIdentifier?.Identifiers.Last().Value, column));
+                return se == null ? null : T(se.Expression, outer.Prepend(q).ToList());
+            }
+            if (table is not NamedTableReference n || n.SchemaObject.SchemaIdentifier is { } s && !Ci.Equals(s.Value, "dbo"))
+                return null;
+            var db = n.SchemaObject.DatabaseIdentifier != null ? run.Attach(n.SchemaObject.DatabaseIdentifier.Value) : null;
+            var key = db + "." + n.SchemaObject.BaseIdentifier.Value + "." + column;
+            if (!columnTypes.TryGetValue(key, out var type))
+                columnTypes[key] = type = (run.Scalar("SELECT type FROM pragma_table_info(@t, @s) WHERE name = @c COLLATE NOCASE", null,
+                    ("@t", n.SchemaObject.BaseIdentifier.Value), ("@s", db ?? "main"), ("@c", column)) as string)?.ToLowerInvariant();
+            return string.IsNullOrEmpty(type) ? null : type;
+        }
+
+        string CreateTable(CreateTableStatement c)
+        {
+            var def = c.Definition;
+            var identity = def.ColumnDefinitions.FirstOrDefault(d => d.IdentityOptions != null)?.ColumnIdentifier.Value;
+            var parts = def.ColumnDefinitions.Select(d => Column(d, identity)).ToList();
+            foreach (var tc in def.TableConstraints)
+            {
+                switch (tc)
+                {
+                    case UniqueConstraintDefinition u:
+                        var cols = u.Columns.Select(x => x.Column.MultiPartIdentifier.Identifiers.Last().Value).ToList();
+                        if (u.IsPrimaryKey && identity != null && cols.Count == 1 && Ci.Equals(cols[0], identity))
+                            break;
+                        parts.Add((u.IsPrimaryKey && identity == null ? "PRIMARY KEY" : "UNIQUE") + " (" + string.Join(", ", cols.Select(Q)) + ")");
+                        break;
+                    case CheckConstraintDefinition ch:
+                        parts.Add("CHECK (" + E(ch.CheckCondition) + ")");
+                        break;
+                }
+            }
+            var temp = c.SchemaObjectName.BaseIdentifier.Value.StartsWith("#");
+            return $"CREATE {(temp ? "TEMP " : "")}TABLE {E(c.SchemaObjectName)} ({string.Join(", ", parts)})";
+        }
+
+        string Column(ColumnDefinition d, string identity)
+        {
+            var name = d.ColumnIdentifier.Value;
+            if (d.ComputedColumnExpression != null)
+                return $"{Q(name)} GENERATED ALWAYS AS ({E(d.ComputedColumnExpression)}) VIRTUAL";
+            var isIdentity = identity != null && Ci.Equals(name, identity);
+            var type = TypeOf(d.DataType);
+            var sb = new StringBuilder(Q(name)).Append(' ').Append(isIdentity ? "integer PRIMARY KEY AUTOINCREMENT" : type);
+            foreach (var k in d.Constraints)
+            {
+                switch (k)
+                {
+                    case NullableConstraintDefinition n when !n.Nullable:
+                        sb.Append(" NOT NULL");
+                        break;
+                    case UniqueConstraintDefinition u when !isIdentity:
+                        sb.Append(u.IsPrimaryKey && identity == null ? " PRIMARY KEY" : " UNIQUE");
+                        break;
+                    case CheckConstraintDefinition ch:
+                        sb.Append(" CHECK (").Append(E(ch.CheckCondition)).Append(')');
+                        break;
+                }
+            }
+            if (d.DefaultConstraint != null)
+                sb.Append(" DEFAULT (").Append(E(d.DefaultConstraint.Expression)).Append(')');
+            if (textTypes.Contains(type))
+                sb.Append(" COLLATE NOCASE");
+            return sb.ToString();
+        }
+    }
+}

@@ -215,8 +215,7 @@ namespace ProEnergyWizardPlugin.ComponentService
                                 return null;
                             }
 
-                            // The wizard pages are expected to have set ProjectUri by this point;
-                            // it is returned as it stands.
+                            // EndPage.Execute has set ProjectUri to the project chosen in Step1.
                             return ProjectUri;
                         }
                     }

@@ -82,6 +82,11 @@ namespace SqlServerStandIn
             c.CreateFunction("db_id", (object[] a) => (object)run.Engine.IdOf(a.Length == 0 ? run.Database : Values.Str(N(a[0]))));
             c.CreateFunction("object_id", (object[] a) => F(() => run.ObjectId(Values.Str(N(a[0])), a.Length > 1 ? Values.Str(N(a[1])) : null)));
             c.CreateFunction("hashbytes", (string alg, object v) => N(v) == null ? null : Hash(alg, N(v)));
+            c.CreateFunction("error_message", () => run.Caught?.Messages[^1].Text);
+            c.CreateFunction("error_number", () => (object)run.Caught?.Messages[^1].Number);
+            c.CreateFunction("error_severity", () => (object)run.Caught?.Messages[^1].Class);
+            c.CreateFunction("error_state", () => (object)run.Caught?.Messages[^1].State);
+            c.CreateFunction("xact_state", () => 0L);
             c.CreateFunction("newid", () => Guid.NewGuid().ToString().ToUpperInvariant());
         }
 

@@ -67,6 +67,9 @@ namespace SqlServerStandIn
         internal string Database => ses.Database;
         internal SqlError Pending { get; set; }
         internal long RowCount { get; private set; }
+        internal int TranCount { get; private set; }
+        /// <summary>The error a CATCH block is handling (ERROR_MESSAGE() and the like).</summary>
+        internal SqlError Caught { get; private set; }
         internal Engine Engine => eng;
         internal int SessionId => ses.Id;
 
@@ -256,7 +259,48 @@ namespace SqlServerStandIn
                         state.NoCount = ps.IsOn;
                     break;
                 case SetIdentityInsertStatement:
-                case TransactionStatement:
+                    break;
+                case BeginTransactionStatement:
+                    TranCount++;
+                    break;
+                case CommitTransactionStatement:
+                    TranCount = Math.Max(0, TranCount - 1);
+                    break;
+                case RollbackTransactionStatement:
+                    TranCount = 0;
+                    break;
+                case TryCatchStatement tc:
+                    try
+                    {
+                        Statements(tc.TryStatements);
+                    }
+                    catch (SqlError e)
+                    {
+                        var outer = Caught;
+                        Caught = e;
+                        try
+                        {
+                            Statements(tc.CatchStatements);
+                        }
+                        finally
+                        {
+                            Caught = outer;
+                        }
+                    }
+                    break;
+                case ThrowStatement th:
+                    if (th.ErrorNumber == null)
+                        throw Caught ?? new SqlError(10704, 1, 15, "To rethrow an error, a THROW statement must be used inside a CATCH block.");
+                    throw new SqlError(Convert.ToInt32(Eval(th.ErrorNumber)), Convert.ToInt32(Eval(th.State)), 16, Values.Str(Eval(th.Message)));
+                case RaiseErrorStatement re:
+                    var format = Values.Str(Eval(re.FirstParameter)) ?? "";
+                    var args = new Queue<object>(re.OptionalParameters.Select(Eval));
+                    var text = Regex.Replace(format, "%[-+ 0#]*\\d*(?:\\.\\d+)?[hl]?[sdiuxXo]", _ => Values.Str(args.Count > 0 ? args.Dequeue() : null) ?? "(null)");
+                    var severity = Convert.ToInt32(Eval(re.SecondParameter));
+                    if (severity <= 10)
+                        output.Add(new Message(50000, Convert.ToInt32(Eval(re.ThirdParameter)), severity, text));
+                    else
+                        throw new SqlError(50000, Convert.ToInt32(Eval(re.ThirdParameter)), severity, text);
                     break;
                 case SelectStatement sel:
                     Select(sel);
@@ -351,7 +395,7 @@ namespace SqlServerStandIn
                 return new SqlError(195, 10, 15, $"'{Arg("no such function: ")}' is not a recognized built-in function name.");
             var exists = Regex.Match(text, "^(?:table|view|index) (.*) already exists$");
             if (exists.Success)
-                return new SqlError(2714, 6, 16, $"There is already an object named '{exists.Groups[1].Value.Trim('"')}' in the database.");
+                return new SqlError(2714, 6, 16, $"There is already an object named '{exists.Groups[1].Value.Trim('"', '`')}' in the database.");
             if (text.StartsWith("UNIQUE constraint failed: "))
                 return new SqlError(2627, 1, 14, $"Violation of PRIMARY KEY constraint. Cannot insert duplicate key in object 'dbo.{Arg("UNIQUE constraint failed: ").Split('.')[0]}'.");
             if (text.StartsWith("NOT NULL constraint failed: "))

@@ -28,7 +28,7 @@ namespace SqlServerStandIn
         /// <summary>Variables a SELECT @v = ... assigns; they are read and written row by row.</summary>
         public HashSet<string> Live { get; set; }
 
-        public static string Q(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
+        public static string Q(string name) => "`" + name.Replace("`", "``") + "`";
 
         public string Sql(TSqlFragment f)
         {
@@ -80,6 +80,7 @@ namespace SqlServerStandIn
                         "@@SPID" => run.SessionId.ToString(),
                         "@@SERVERNAME" => "'localhost'",
                         "@@DATEFIRST" => "7",
+                        "@@TRANCOUNT" => run.TranCount.ToString(),
                         _ => "0",
                     };
                 case SelectScalarExpression s:

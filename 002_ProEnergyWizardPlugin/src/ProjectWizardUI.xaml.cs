@@ -57,6 +57,22 @@ namespace ProEnergyWizardPlugin
         /// well.
         /// </summary>
         public bool CanCancel { get => ((StepBase)wizardControl.ActiveGroup.Content).CanCancel; }
+
+        /// <summary>
+        /// Called by CreateNewProject once the dialog has closed and the pages have run: the pages
+        /// leave their groups, the connection Step2 shares is closed, and the idle pooled
+        /// connections to the wizard's database are dropped.
+        /// </summary>
+        public void Dispose()
+        {
+            foreach (NavBarGroup group in wizardControl.Groups)
+                group.Content = null;
+            Step2.sqlConn?.Dispose();
+            if (!string.IsNullOrEmpty(Step2.connectionString))
+                using (var pooled = new System.Data.SqlClient.SqlConnection(Step2.connectionString))
+                    System.Data.SqlClient.SqlConnection.ClearPool(pooled);
+        }
+
         /// <summary>
         /// Header order differs from the resource names (Step6 comes fourth), so titles map by
         /// position, not by name.

@@ -388,6 +388,62 @@ namespace ProEnergyWizardPlugin
             return UMList;
         }
 
+        /// <summary>
+        /// Loads the meters (MeterID above 0) from tbMeters into the grid, turning the ids Save
+        /// writes back into the names the grid shows; a NULL instant tag or unit becomes the "NULL"
+        /// marker. The list columns offer the contracts, tags and physical measures.
+        /// </summary>
+        private void FillGrid()
+        {
+            isLoading = true;
+            try
+            {
+                if (sqlConnGlobal.State == System.Data.ConnectionState.Closed) sqlConnGlobal.Open();
+                var cmd = new SqlCommand("select MeterID, MeterName, MeterDescr, UmID, TagName, ContractID, ValueLimit, ThresholdChange, IntervalChange, IsActive, PhysMeasID, InstantTagName, InstantUmID " +
+                                         "from " + Step1.databaseName + ".dbo.tbMeters where MeterID > 0 order by MeterID", sqlConnGlobal);
+                if (sqlRdr != null) sqlRdr.Close();
+                sqlRdr = cmd.ExecuteReader();
+                meterList.Clear();
+                while (sqlRdr.Read())
+                {
+                    int physMeasID = sqlRdr.GetInt32(10);
+                    // isDirty comes last, as every other setter sets it.
+                    meterList.Add(new Meter
+                    {
+                        MeterID = sqlRdr.GetInt32(0),
+                        MeterName = sqlRdr.GetString(1),
+                        MeterNameOld = sqlRdr.GetString(1),
+                        MeterDescription = sqlRdr.GetString(2),
+                        MetMeasureMU = Step5.UnitMeasConv.GetUnitMeasName(sqlRdr.GetInt32(3), 1),
+                        MeterTag = sqlRdr.GetString(4),
+                        MeterContract = ContractConv.GetContractName(sqlRdr.GetInt16(5)),
+                        MeterRollOver = Convert.ToSingle(sqlRdr.GetValue(6)),
+                        MeterThresholdChange = Convert.ToSingle(sqlRdr.GetValue(7)),
+                        MeterIntervalChange = sqlRdr.GetInt32(8),
+                        MeterActive = sqlRdr.GetBoolean(9),
+                        MetMeasurePhysical = Step5.PhysMeasConv.GetPhysMeasName(physMeasID),
+                        MeterInstantTag = sqlRdr.IsDBNull(11) ? "NULL" : sqlRdr.GetString(11),
+                        InstMeasureMU = sqlRdr.IsDBNull(12) ? "NULL" : Step5.UnitMeasConv.GetUnitMeasName(sqlRdr.GetInt32(12), 2),
+                        muList = FillUMis(physMeasID),
+                        instMuList = FillInstUMis(physMeasID),
+                        isDirty = false
+                    });
+                }
+                sqlRdr.Close();
+                cbContract.EditSettings = new DevExpress.Xpf.Editors.Settings.ComboBoxEditSettings { ItemsSource = contractList };
+                cbTag.EditSettings = new DevExpress.Xpf.Editors.Settings.ComboBoxEditSettings { ItemsSource = tagList };
+                cbPhysMeas.EditSettings = new DevExpress.Xpf.Editors.Settings.ComboBoxEditSettings { ItemsSource = physMeasureList };
+                cbInstantTag.EditSettings = new DevExpress.Xpf.Editors.Settings.ComboBoxEditSettings { ItemsSource = instTagList };
+                dgMeters.ItemsSource = null;
+                dgMeters.ItemsSource = meterList;
+                CanExecuteNext = (meterList.Count > 0);
+            }
+            finally
+            {
+                isLoading = false;
+            }
+        }
+
 
         /// <summary>
         /// Input filter for Rollover textbox

@@ -317,6 +317,68 @@ namespace ProEnergyWizardPlugin
             }
             return localList;
         }
+
+        /// <summary>
+        /// Lists the physical measures environmental measures may use, types 2 and 3.
+        /// </summary>
+        private void FillPhisicMeas()
+        {
+            if (this.sqlConnGlobal.State == ConnectionState.Closed)
+                this.sqlConnGlobal.Open();
+
+            SqlCommand cmd = new SqlCommand("select PhysMeasName from " + Step1.databaseName + ".dbo.tbPhysicalMeas where PhysMeasType=2 or PhysMeasType=3", this.sqlConnGlobal);
+            if (this.sqlRdr != null) this.sqlRdr.Close();
+            this.sqlRdr = cmd.ExecuteReader();
+            this.physMeasureList.Clear();
+            while (this.sqlRdr.Read())
+                this.physMeasureList.Add(this.sqlRdr.GetString(0));
+            this.sqlRdr.Close();
+        }
+
+        /// <summary>
+        /// Loads tbMeasures into the grid, turning the ids Save writes back into the names the grid
+        /// shows (units of type 0, as TableView_CellValueChanged sets them), and shows the save
+        /// buttons. The tag and physical measure columns offer the project's tags and physical
+        /// measures.
+        /// </summary>
+        private void FillGrid()
+        {
+            this.isLoading = true;
+            try
+            {
+                if (this.sqlConnGlobal.State == ConnectionState.Closed)
+                    this.sqlConnGlobal.Open();
+
+                SqlCommand cmd = new SqlCommand("select MeasureID, MeasureName, MeasureDescr, UmID, TagName, PhysMeasID from " + Step1.databaseName + ".dbo.tbMeasures order by MeasureID", this.sqlConnGlobal);
+                if (this.sqlRdr != null) this.sqlRdr.Close();
+                this.sqlRdr = cmd.ExecuteReader();
+                measureList.Clear();
+                while (this.sqlRdr.Read())
+                {
+                    int physMeasID = this.sqlRdr.GetInt32(5);
+                    measureList.Add(new Measure
+                    {
+                        MeasureID = this.sqlRdr.GetInt32(0),
+                        MeasureName = this.sqlRdr.GetString(1),
+                        MeasureDescription = this.sqlRdr.GetString(2),
+                        MeasureMU = UnitMeasConv.GetUnitMeasName(this.sqlRdr.GetInt32(3), 0),
+                        MeasureTag = this.sqlRdr.GetString(4),
+                        MeasurePhysical = PhysMeasConv.GetPhysMeasName(physMeasID),
+                        muList = FillUMis(physMeasID)
+                    });
+                }
+                this.sqlRdr.Close();
+                this.cbTag.EditSettings = new DevExpress.Xpf.Editors.Settings.ComboBoxEditSettings { ItemsSource = this.tagList };
+                this.cbPhysMeas.EditSettings = new DevExpress.Xpf.Editors.Settings.ComboBoxEditSettings { ItemsSource = this.physMeasureList };
+                this.dgMeasures.ItemsSource = null;
+                this.dgMeasures.ItemsSource = measureList;
+                this.spButtonSave.Visibility = System.Windows.Visibility.Visible;
+            }
+            finally
+            {
+                this.isLoading = false;
+            }
+        }
         private void btSaveChanges_Click(object sender, RoutedEventArgs e)
         {
             Save();

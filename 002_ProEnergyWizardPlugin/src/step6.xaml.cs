@@ -186,6 +186,47 @@ namespace ProEnergyWizardPlugin
             this.sqlRdr.Close();
         }
 
+        /// <summary>
+        /// Loads the selected contract's week from tbTimeslotsCalendar into TSList, one row per day
+        /// (1..7 Monday..Sunday, 8 holidays) with each hour's slot name; an hour whose slot is not
+        /// found is left empty. Each hour's cell offers the contract's slot names.
+        /// </summary>
+        private void FillCalendar()
+        {
+            if (this.sqlRdr != null)
+                this.sqlRdr.Close();
+
+            SqlCommand dataComm = new SqlCommand("select c.TimeslotWeekday, c.TimeslotHour, ts.TimeSlotName from " + Step1.databaseName + ".dbo.tbTimeslotsCalendar c " +
+                                                 "left join " + Step1.databaseName + ".dbo.tbTimeSlots ts on ts.TimeSlotID = c.TimeSlotID and ts.ContractID = c.ContractID " +
+                                                 "where c.ContractID = @ContractID", this.sqlConnGlobal);
+            dataComm.Parameters.AddWithValue("@ContractID", this.contractIDSelected);
+
+            string[,] week = new string[8, 24];
+            this.sqlRdr = dataComm.ExecuteReader();
+            while (this.sqlRdr.Read())
+            {
+                int day = Convert.ToInt32(this.sqlRdr.GetValue(0));
+                int hour = Convert.ToInt32(this.sqlRdr.GetValue(1));
+                if (day >= 1 && day <= 8 && hour >= 0 && hour <= 23 && !this.sqlRdr.IsDBNull(2))
+                    week[day - 1, hour] = this.sqlRdr.GetString(2);
+            }
+            this.sqlRdr.Close();
+
+            Step6.TSList.Clear();
+            for (int day = 1; day <= 8; day++)
+            {
+                for (int hour = 0; hour <= 23; hour++)
+                    this.ts[hour] = week[day - 1, hour] ?? "";
+                Step6.TSList.Add(new Calendar(this.getDayName(day), this.ts));
+            }
+
+            foreach (GridColumn column in this.dgCalendar.Columns)
+                if (column != this.txDay)
+                    column.EditSettings = new DevExpress.Xpf.Editors.Settings.ComboBoxEditSettings { ItemsSource = this.TimeSlotsList };
+            this.dgCalendar.ItemsSource = null;
+            this.dgCalendar.ItemsSource = Step6.TSList;
+        }
+
 
         /// <summary>
         /// Saves the whole calendar of the selected contract as one unit. Either all 192 cells (8

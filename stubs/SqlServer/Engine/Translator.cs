@@ -129,11 +129,20 @@ namespace SqlServerStandIn
                     return "X'" + bl.Value[2..] + "'";
                 case InsertSpecification ins:
                     return Insert(ins);
+                case UpdateSpecification u when u.FromClause != null && u.Target is NamedTableReference ut
+                    && Sources(u.FromClause.TableReferences).Any(x => Ci.Equals(x.Alias, ut.SchemaObject.BaseIdentifier.Value)):
+                    var (table, rows) = Joined(u.Target, u.FromClause, u.WhereClause);
+                    var sets = u.SetClauses.Cast<AssignmentSetClause>().ToList();
+                    return $"UPDATE {table} SET {string.Join(", ", sets.Select((a, i) => Q(a.Column.MultiPartIdentifier.Identifiers.Last().Value) + " = __s.v" + i))}"
+                        + $" FROM (SELECT {rows} AS __rid{string.Concat(sets.Select((a, i) => $", {E(a.NewValue)} AS v{i}"))} {E(u.FromClause)} {E(u.WhereClause)}) AS __s WHERE {table}.rowid = __s.__rid";
                 case UpdateSpecification u:
                     return "UPDATE " + E(u.Target) + " SET " + string.Join(", ", u.SetClauses.Select(E))
                         + (u.FromClause != null ? " " + E(u.FromClause) : "") + (u.WhereClause != null ? " " + E(u.WhereClause) : "");
                 case AssignmentSetClause a when a.Column != null:
                     return Q(a.Column.MultiPartIdentifier.Identifiers.Last().Value) + " = " + E(a.NewValue);
+                case DeleteSpecification d when d.FromClause != null:
+                    var (from, rowIds) = Joined(d.Target, d.FromClause, d.WhereClause);
+                    return $"DELETE FROM {from} WHERE rowid IN (SELECT {rowIds} {E(d.FromClause)} {E(d.WhereClause)})";
                 case DeleteSpecification d:
                     return "DELETE FROM " + E(d.Target) + (d.WhereClause != null ? " " + E(d.WhereClause) : "");
                 case CreateTableStatement ct:
@@ -293,6 +302,18 @@ namespace SqlServerStandIn
                     return $"tsql_str({x}, {(style != null ? E(style) : "NULL")}, {Length(t)?.ToString() ?? "NULL"})";
             }
             return x;
+        }
+
+        /// <summary>
+        /// For UPDATE/DELETE with a FROM clause: the table to change, and the expression giving its
+        /// rowid inside that FROM (the target names a table or an alias in it).
+        /// </summary>
+        (string Table, string RowId) Joined(TableReference target, FromClause from, WhereClause where)
+        {
+            var name = target is NamedTableReference t ? t.SchemaObject.BaseIdentifier.Value : null;
+            var src = Sources(from.TableReferences).FirstOrDefault(x => Ci.Equals(x.Alias, name));
+            var table = src.Table is NamedTableReference n ? n.SchemaObject : ((NamedTableReference)target).SchemaObject;
+            return (Name(table), Q(src.Alias ?? name) + ".rowid");
         }
 
         string Insert(InsertSpecification ins)

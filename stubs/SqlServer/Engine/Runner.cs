@@ -494,13 +494,20 @@ namespace SqlServerStandIn
             switch (key)
             {
                 case "sys_databases":
-                    var dbs = eng.Databases.Select(d => new object[] { d.Name, d.Id, "ONLINE" })
-                        .Concat(new[] { new object[] { "tempdb", 2, "ONLINE" }, new object[] { "model", 3, "ONLINE" }, new object[] { "msdb", 4, "ONLINE" } });
+                    var dbs = eng.Databases.Concat(new[] { ("tempdb", 2), ("model", 3), ("msdb", 4) }).OrderBy(d => d.Id)
+                        .Select(d => new object[] { d.Name, d.Id, "ONLINE" });
                     return Temp(key, "name nvarchar COLLATE NOCASE, database_id int, state_desc nvarchar COLLATE NOCASE", dbs);
                 case "sys_dm_exec_sessions":
                     var others = eng.Sessions.Where(x => x.Id != ses.Id)
                         .Select(x => new object[] { x.Id, eng.IdOf(x.Database), x.HostName, x.ProgramName, x.LoginName, 1 });
                     return Temp(key, "session_id int, database_id int, host_name nvarchar COLLATE NOCASE, program_name nvarchar COLLATE NOCASE, login_name nvarchar COLLATE NOCASE, is_user_process bit", others);
+                case "sys_master_files":
+                    var files = eng.Databases.SelectMany(d => new[]
+                    {
+                        new object[] { d.Id, 1, 0, "ROWS", d.Name, eng.FileOf(d.Name) },
+                        new object[] { d.Id, 2, 1, "LOG", d.Name + "_log", Path.ChangeExtension(eng.FileOf(d.Name), null) + "_log.ldf" },
+                    });
+                    return Temp(key, "database_id int, file_id int, type tinyint, type_desc nvarchar, name nvarchar COLLATE NOCASE, physical_name nvarchar COLLATE NOCASE", files);
             }
             throw new SqlError(208, 1, 16, $"Invalid object name '{schema}.{name}'.");
         }

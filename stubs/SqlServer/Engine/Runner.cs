@@ -494,7 +494,7 @@ namespace SqlServerStandIn
             switch (key)
             {
                 case "sys_databases":
-                    var dbs = eng.Databases.Concat(new[] { ("tempdb", 2), ("model", 3), ("msdb", 4) }).OrderBy(d => d.Id)
+                    var dbs = eng.Databases.Concat(new (string Name, int Id)[] { ("tempdb", 2), ("model", 3), ("msdb", 4) }).OrderBy(d => d.Id)
                         .Select(d => new object[] { d.Name, d.Id, "ONLINE" });
                     return Temp(key, "name nvarchar COLLATE NOCASE, database_id int, state_desc nvarchar COLLATE NOCASE", dbs);
                 case "sys_dm_exec_sessions":

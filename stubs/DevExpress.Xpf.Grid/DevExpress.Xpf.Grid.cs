@@ -1,4 +1,4 @@
-// Stand-in for the DevExpress WPF data grid (DevExpress.Xpf.Grid) and the combo box editor
+// Stand-in for the third-party WPF data grid (DevExpress.Xpf.Grid) and the combo box editor
 // settings of its columns, with the members the wizard plug-in uses. It shows its rows in a WPF
 // DataGrid whose columns it builds from its GridColumns.
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for the DevExpress WPF navigation bar (DevExpress.Xpf.NavBar) as the wizard plug-in uses
+// Stand-in for the third-party WPF navigation bar (DevExpress.Xpf.NavBar) as the wizard plug-in uses
 // it: a set of groups of which the selected one's content is shown.
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;

@@ -1,6 +1,6 @@
-// Stand-in for the XPO object-relational library (DevExpress.Xpo, DevExpress.Xpo.DB) for the one
-// use the wizard plug-in makes of it: reading the objects of a class from an in-memory data store
-// kept in an XML file (one table per class, one column per property).
+// Stand-in for the third-party object-relational library (DevExpress.Xpo, DevExpress.Xpo.DB),
+// for the one use the wizard plug-in makes of it: reading the objects of a class from an
+// in-memory data store kept in an XML file (one table per class, one column per property).
 using System;
 using System.Collections;
 using System.Collections.Generic;

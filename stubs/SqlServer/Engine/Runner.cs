@@ -157,10 +157,8 @@ namespace SqlServerStandIn
             var f = new TSql160Parser(true).Parse(new StringReader(sql), out var errors);
             if (errors.Count > 0)
             {
-                var e = errors[0];
-                var near = errors[0].Message;
-                var m = Regex.Match(near, "near (.*?)\\.?$");
-                var text = m.Success ? $"Incorrect syntax near '{m.Groups[1].Value.Trim('\'')}'." : near;
+                var m = Regex.Match(errors[0].Message, "near (.*?)\\.?$");
+                var text = m.Success ? $"Incorrect syntax near '{m.Groups[1].Value.Trim('\'')}'." : errors[0].Message;
                 throw new SqlError(102, 1, 15, text);
             }
             return f;
@@ -449,7 +447,9 @@ namespace SqlServerStandIn
             var tr = new Translator(this);
             if (sel.QueryExpression is QuerySpecification q && q.SelectElements.Any(e => e is SelectSetVariable))
             {
-                tr.Live = new HashSet<string>(q.SelectElements.OfType<SelectSetVariable>().Select(v => Variable(v.Variable.Name) != null ? v.Variable.Name : null), Ci);
+                tr.Live = new HashSet<string>(q.SelectElements.OfType<SelectSetVariable>().Select(v => v.Variable.Name), Ci);
+                foreach (var name in tr.Live)
+                    Variable(name);
                 var sql = tr.Sql(sel);
                 RowCount = Sqlite(() =>
                 {

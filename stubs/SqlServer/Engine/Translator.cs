@@ -268,14 +268,12 @@ namespace SqlServerStandIn
                 + (f.OverClause != null ? " " + E(f.OverClause) : "");
         }
 
-        static string TypeOf(DataTypeReference t) => Values.TypeName(t);
-
         static int? Length(DataTypeReference t) =>
             t is SqlDataTypeReference s && s.Parameters.Count > 0 && int.TryParse(s.Parameters[0].Value, out var n) ? n : null;
 
         string Cast(string x, DataTypeReference t, ScalarExpression style)
         {
-            switch (TypeOf(t))
+            switch (Values.TypeName(t))
             {
                 case "int":
                 case "smallint":
@@ -367,9 +365,9 @@ namespace SqlServerStandIn
                 case BinaryExpression b:
                     return Max(new[] { T(b.FirstExpression, sc), T(b.SecondExpression, sc) });
                 case CastCall cc:
-                    return TypeOf(cc.DataType);
+                    return Values.TypeName(cc.DataType);
                 case ConvertCall cv:
-                    return TypeOf(cv.DataType);
+                    return Values.TypeName(cv.DataType);
                 case CoalesceExpression co:
                     return Max(co.Expressions.Select(x => T(x, sc)));
                 case SearchedCaseExpression sce:
@@ -478,7 +476,7 @@ namespace SqlServerStandIn
             if (d.ComputedColumnExpression != null)
                 return $"{Q(name)} GENERATED ALWAYS AS ({E(d.ComputedColumnExpression)}) VIRTUAL";
             var isIdentity = identity != null && Ci.Equals(name, identity);
-            var type = TypeOf(d.DataType);
+            var type = Values.TypeName(d.DataType);
             var sb = new StringBuilder(Q(name)).Append(' ').Append(isIdentity ? "integer PRIMARY KEY AUTOINCREMENT" : type);
             foreach (var k in d.Constraints)
             {

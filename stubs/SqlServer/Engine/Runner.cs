@@ -48,7 +48,8 @@ namespace SqlServerStandIn
     {
         internal const string Procs = "__procedures";
         static readonly StringComparer Ci = StringComparer.OrdinalIgnoreCase;
-        static readonly Dictionary<string, ProcedureStatementBody> procCache = new Dictionary<string, ProcedureStatementBody>();
+        static readonly System.Collections.Concurrent.ConcurrentDictionary<string, ProcedureStatementBody> procCache =
+            new System.Collections.Concurrent.ConcurrentDictionary<string, ProcedureStatementBody>();
         readonly Engine eng;
         readonly SessionInfo ses;
         readonly SessionState state;
@@ -109,7 +110,7 @@ namespace SqlServerStandIn
             {
                 output.AddRange(e.Messages);
             }
-            catch (Exception e) when (e is not LoopSignal)
+            catch (Exception e)
             {
                 output.Add(new Message(0, 1, 16, e.Message));
             }
@@ -639,8 +640,7 @@ namespace SqlServerStandIn
                     : Scalar($"SELECT body FROM {Procs} WHERE name = @n", null, ("@n", name)) as string;
                 if (text == null)
                     throw new SqlError(2812, 62, 16, $"Could not find stored procedure '{name}'.");
-                if (!procCache.TryGetValue(text, out var proc))
-                    procCache[text] = proc = ((TSqlScript)Parse(text)).Batches[0].Statements.OfType<ProcedureStatementBody>().First();
+                var proc = procCache.GetOrAdd(text, t => ((TSqlScript)Parse(t)).Batches[0].Statements.OfType<ProcedureStatementBody>().First());
                 var positional = args.Where(a => a.Name == null).ToList();
                 var vars = new Dictionary<string, Var>(Ci);
                 for (var i = 0; i < proc.Parameters.Count; i++)

@@ -96,9 +96,8 @@ namespace ProNextDbUpgrade
 			initialBuilder.ConnectTimeout = 5;
 			initialBuilder.ApplicationName = "NExT Database Upgrade";
 
-			// UpgradeEngine connects through its own builder; only the instance name is handed to
-			// it here.
-			UpgradeEngine.SQLServerInstance = args[0];
+			// UpgradeEngine connects with this builder's server and credentials.
+			UpgradeEngine.builder = initialBuilder;
 			string upgradingDatabasePath = args[1];
 
 			if (Console.IsOutputRedirected == false)
@@ -208,10 +207,10 @@ namespace ProNextDbUpgrade
 	public static class UpgradeEngine
 	{
 		/// <summary>
-		/// Shared by every engine call. It always uses Windows authentication, with a 5-second
-		/// connect timeout.
+		/// Shared by every engine call; Main replaces it with its builder, which carries the
+		/// command line's credentials (or Windows authentication) and a 5-second connect timeout.
 		/// </summary>
-		private static SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder()
+		internal static SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder()
 		{
 			IntegratedSecurity = true,
 			ConnectTimeout = 5,

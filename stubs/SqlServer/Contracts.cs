@@ -160,3 +160,20 @@ namespace SqlServerStandIn
         List<ResultItem> ExecuteProcedure(SessionInfo session, string name, IReadOnlyList<Parameter> parameters);
     }
 }
+
+namespace SqlServerStandIn
+{
+    /// <summary>The stand-in's settings (command line: --port, --data, --user, --password, --run).</summary>
+    public sealed class ServerOptions
+    {
+        /// <summary>TCP port on loopback; 0 picks a free one.</summary>
+        public int Port { get; set; }
+        /// <summary>Folder of the SQLite database files; backups go to its Backup subfolder.</summary>
+        public string DataFolder { get; set; }
+        /// <summary>The SQL login's user and password.</summary>
+        public string User { get; set; }
+        public string Password { get; set; }
+        /// <summary>T-SQL script files run at start, batches split on GO lines.</summary>
+        public List<string> RunScripts { get; } = new List<string>();
+    }
+}

@@ -17,6 +17,7 @@ namespace SqlServerStandIn
         static readonly string[] precedence = { "datetime", "datetime2", "smalldatetime", "date", "float", "real", "decimal", "numeric", "money", "bigint", "int", "smallint", "tinyint", "bit" };
         readonly Runner run;
         readonly List<QuerySpecification> scopes = new List<QuerySpecification>();
+        readonly HashSet<string> ctes = new HashSet<string>(Ci);
         readonly Dictionary<string, string> columnTypes = new Dictionary<string, string>(Ci);
         IList<TSqlParserToken> tokens;
 
@@ -57,6 +58,12 @@ namespace SqlServerStandIn
                 case SchemaObjectName n:
                     return Name(n);
                 case NamedTableReference t:
+                    // SQLite would look a name missing from the current database up in the attached ones.
+                    var so = t.SchemaObject;
+                    if (so.DatabaseIdentifier == null && !Ci.Equals(so.SchemaIdentifier?.Value, "sys") && !Ci.Equals(so.SchemaIdentifier?.Value, "INFORMATION_SCHEMA")
+                        && !so.BaseIdentifier.Value.StartsWith("#") && !ctes.Contains(so.BaseIdentifier.Value)
+                        && run.Scalar("SELECT 1 FROM sqlite_master WHERE type IN ('table', 'view') AND name = @n COLLATE NOCASE", null, ("@n", so.BaseIdentifier.Value)) == null)
+                        throw new SqlError(208, 1, 16, $"Invalid object name '{string.Join(".", so.Identifiers.Select(i => i.Value))}'.");
                     var alias = t.Alias?.Value ?? (t.SchemaObject.SchemaIdentifier != null ? t.SchemaObject.BaseIdentifier.Value : null);
                     return Name(t.SchemaObject) + (alias != null ? " AS " + Q(alias) : "");
                 case ColumnReferenceExpression c:
@@ -114,6 +121,7 @@ namespace SqlServerStandIn
                 case ParameterlessCall p:
                     return p.ParameterlessCallType == ParameterlessCallType.CurrentTimestamp ? "getdate()" : "'dbo'";
                 case WithCtesAndXmlNamespaces w:
+                    ctes.UnionWith(w.CommonTableExpressions.Select(c => c.ExpressionName.Value));
                     return "WITH RECURSIVE " + string.Join(", ", w.CommonTableExpressions.Select(E));
                 case QuerySpecification q:
                     scopes.Insert(0, q);

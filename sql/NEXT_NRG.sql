@@ -257,7 +257,7 @@ CREATE TABLE dbo.UFUAAuditDataLog (
     UserName nvarchar(100) NOT NULL,
     Action nvarchar(50) NOT NULL,
     CryptedData nvarchar(max) NULL,
-    IsProtected bit NOT NULL)
+    IsProtected bit NOT NULL DEFAULT (0))
 GO
 CREATE TABLE dbo.UFUAAuditDataItem (
     AuditDataItemID bigint IDENTITY(1,1) NOT NULL PRIMARY KEY,

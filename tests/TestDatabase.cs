@@ -1,7 +1,6 @@
 #pragma warning disable CS0618 // System.Data.SqlClient, as the engine uses
 using System.Data.SqlClient;
 using System.Runtime.CompilerServices;
-using System.Text.RegularExpressions;
 using SqlServerStandIn;
 
 /// <summary>
@@ -43,9 +42,8 @@ public static class TestDatabase
         Exec(ConnectionString(host, "master"), $"CREATE DATABASE [{name}]");
         var connString = ConnectionString(host, name);
         var script = File.ReadAllText(Path.Combine(RepoRoot(), "sql", "NEXT_NRG.sql"));
-        foreach (var batch in Regex.Split(script, @"^[ \t]*GO[ \t]*\r?$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
-            if (!string.IsNullOrWhiteSpace(batch))
-                Exec(connString, batch);
+        foreach (var batch in Engine.SplitBatches(script))
+            Exec(connString, batch);
         if (version != 180)
             Exec(connString, "UPDATE tbInfo SET IntValue = @p0 WHERE InfoID = 1", version);
     }

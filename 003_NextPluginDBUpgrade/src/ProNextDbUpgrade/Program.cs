@@ -217,14 +217,6 @@ namespace ProNextDbUpgrade
 			ApplicationName = "Next Plugin Database Upgrade"
 		};
 
-		public static string SQLServerInstance
-		{
-			set
-			{
-				builder.DataSource = value;
-			}
-		}
-
 		/// <summary>
 		/// Brackets a name and doubles any closing bracket. For example, a]b becomes [a]]b], and
 		/// null becomes [].

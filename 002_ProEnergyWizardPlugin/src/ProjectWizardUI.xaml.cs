@@ -85,7 +85,6 @@ namespace ProEnergyWizardPlugin
                                                                 , Properties.Resources.Step4_5
                                                                 , Properties.Resources.Step5
                                                                 , Properties.Resources.Step6_5
-                                                                , Properties.Resources.Step7
                                                                 , Properties.Resources.End};
         #region Events of the main control (Header, Footer)
         private void footerControl_Next(object sender, System.EventArgs e)

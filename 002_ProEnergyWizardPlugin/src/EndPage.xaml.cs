@@ -1,102 +1,170 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Windows;
+using OPCUAViewModel;
 using ProEnergyWizardPlugin.ComponentService;
-using static ProEnergyWizardPlugin.WizardPreferences;
+using UFUAModel;
 
 namespace ProEnergyWizardPlugin
 {
     /// <summary>
     /// Last page: chooses what happens to the energy resource files the project already holds, and
-    /// on Execute installs the resource files into the project.
+    /// on Execute installs the resource files into the project and stores the database chosen in
+    /// Step2 in the project's server.
     /// </summary>
     public partial class EndPage : StepBase, IWizardElement
     {
         public EndPage()
         {
             InitializeComponent();
-            colAction.ItemsSource = new Dictionary<FileUpgradeActionChoice, string> {
-                { FileUpgradeActionChoice.Upgrade, Properties.Resources.EndPage_Upgrade },
-                { FileUpgradeActionChoice.Keep, Properties.Resources.EndPage_Keep },
-                { FileUpgradeActionChoice.Delete, Properties.Resources.EndPage_Delete },
-            };
-            DataContext = Current;
+            Dictionary<WizardPreferences.FileUpgradeActionChoice, string> actionList = new Dictionary<WizardPreferences.FileUpgradeActionChoice, string>();
+            actionList.Add(WizardPreferences.FileUpgradeActionChoice.Upgrade, Properties.Resources.EndPage_Upgrade);
+            actionList.Add(WizardPreferences.FileUpgradeActionChoice.Keep, Properties.Resources.EndPage_Keep);
+            actionList.Add(WizardPreferences.FileUpgradeActionChoice.Delete, Properties.Resources.EndPage_Delete);
+            cbAction.EditSettings = new DevExpress.Xpf.Editors.Settings.ComboBoxEditSettings { ItemsSource = actionList, ValueMember = "Key", DisplayMember = "Value" };
+            dgFiles.ItemsSource = WizardPreferences.Current.FilesToUpgrade;
             CanExecuteNext = true;
         }
 
         /// <summary>
         /// The resource files beside the IDE, e.g. "...\EnergyResources".
         /// </summary>
-        private static string ResourceRoot => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Properties.Settings.Default.ResourceFilesRootFolder);
+        private static string GetResourceRoot()
+        {
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Properties.Settings.Default.ResourceFilesRootFolder);
+        }
 
         /// <summary>
-        /// Paths relative to ResourceRoot (and to the project folder), e.g. "Screen\Energy.xaml".
+        /// Paths relative to the resource root (and to the project folder), e.g.
+        /// "Screen\Energy.xaml".
         /// </summary>
-        private static IEnumerable<string> ResourceFiles()
+        private static List<string> GetResourceFiles()
         {
+            List<string> files = new List<string>();
             foreach (string pattern in ProEnergyWizardPluginComponent.ResourceFilesSearchStrings)
             {
                 string folder = Path.GetDirectoryName(pattern);
-                string source = Path.Combine(ResourceRoot, folder);
+                string source = Path.Combine(GetResourceRoot(), folder);
                 if (Directory.Exists(source))
+                {
                     foreach (string file in Directory.GetFiles(source, Path.GetFileName(pattern)))
-                        yield return Path.Combine(folder, Path.GetFileName(file));
+                        files.Add(Path.Combine(folder, Path.GetFileName(file)));
+                }
             }
+            return files;
+        }
+
+        /// <summary>
+        /// The action chosen for a file the project already holds: the upgrade mode's, or in
+        /// Custom mode the one picked in the grid (Keep for a file not listed).
+        /// </summary>
+        private static WizardPreferences.FileUpgradeActionChoice GetAction(string file)
+        {
+            if (WizardPreferences.Current.UpgradeMode == WizardPreferences.UpgradeModeValue.UpgradeAll)
+                return WizardPreferences.FileUpgradeActionChoice.Upgrade;
+            if (WizardPreferences.Current.UpgradeMode == WizardPreferences.UpgradeModeValue.KeepAll)
+                return WizardPreferences.FileUpgradeActionChoice.Keep;
+            foreach (WizardPreferences.SingleFileUpgradePreference preference in WizardPreferences.Current.FilesToUpgrade)
+            {
+                if (preference.FileRelativePath == file)
+                    return preference.Action;
+            }
+            return WizardPreferences.FileUpgradeActionChoice.Keep;
         }
 
         private void StepBase_Loaded(object sender, RoutedEventArgs e)
         {
-            // Step1 clears the list when another project is chosen, so an empty list is filled again.
-            if (Current.FilesToUpgrade.Count == 0 && !string.IsNullOrEmpty(Step1.ProjectFilesRootFolder))
+            try
             {
-                foreach (string file in ResourceFiles().Where(f => File.Exists(Path.Combine(Step1.ProjectFilesRootFolder, f))))
-                    Current.FilesToUpgrade.Add(new SingleFileUpgradePreference {
-                        HumanReadableName = Path.GetFileNameWithoutExtension(file),
-                        FileRelativePath = file,
-                        Action = FileUpgradeActionChoice.Upgrade,
-                        Notes = Path.GetDirectoryName(file),
-                    });
+                // Step1 clears the list when another project is chosen, so an empty list is filled
+                // again with the resource files the project already holds.
+                if (WizardPreferences.Current.FilesToUpgrade.Count == 0 && !string.IsNullOrEmpty(Step1.ProjectFilesRootFolder))
+                {
+                    foreach (string file in GetResourceFiles())
+                    {
+                        if (File.Exists(Path.Combine(Step1.ProjectFilesRootFolder, file)))
+                        {
+                            WizardPreferences.SingleFileUpgradePreference preference = new WizardPreferences.SingleFileUpgradePreference();
+                            preference.HumanReadableName = Path.GetFileNameWithoutExtension(file);
+                            preference.FileRelativePath = file;
+                            preference.Action = WizardPreferences.FileUpgradeActionChoice.Upgrade;
+                            preference.Notes = Path.GetDirectoryName(file);
+                            WizardPreferences.Current.FilesToUpgrade.Add(preference);
+                        }
+                    }
+                }
+                rbUpgradeAll.IsChecked = WizardPreferences.Current.UpgradeMode == WizardPreferences.UpgradeModeValue.UpgradeAll;
+                rbKeepAll.IsChecked = WizardPreferences.Current.UpgradeMode == WizardPreferences.UpgradeModeValue.KeepAll;
+                rbCustom.IsChecked = WizardPreferences.Current.UpgradeMode == WizardPreferences.UpgradeModeValue.Custom;
             }
-            rbUpgradeAll.IsChecked = Current.UpgradeMode == UpgradeModeValue.UpgradeAll;
-            rbKeepAll.IsChecked = Current.UpgradeMode == UpgradeModeValue.KeepAll;
-            rbCustom.IsChecked = Current.UpgradeMode == UpgradeModeValue.Custom;
+            catch (Exception ex)
+            {
+                Step1.wizShowErr(ex.Message);
+            }
         }
 
         private void UpgradeMode_Checked(object sender, RoutedEventArgs e)
         {
-            Current.UpgradeMode = sender == rbKeepAll ? UpgradeModeValue.KeepAll : sender == rbCustom ? UpgradeModeValue.Custom : UpgradeModeValue.UpgradeAll;
+            if (sender == rbKeepAll)
+                WizardPreferences.Current.UpgradeMode = WizardPreferences.UpgradeModeValue.KeepAll;
+            else if (sender == rbCustom)
+                WizardPreferences.Current.UpgradeMode = WizardPreferences.UpgradeModeValue.Custom;
+            else
+                WizardPreferences.Current.UpgradeMode = WizardPreferences.UpgradeModeValue.UpgradeAll;
         }
 
         /// <summary>
         /// Copies new resource files into the project and upgrades, keeps or deletes the ones it
-        /// already holds; a replaced or deleted file loses its compiled leftovers too. Returns true
-        /// on failure.
+        /// already holds; a replaced or deleted file loses its compiled leftovers too. Then writes
+        /// Step2's connection string into the NRG_CnnString_NRG tag of the NRG folder, which Step1
+        /// and the engine read, and saves the server. Returns true on failure.
         /// </summary>
         public bool Execute()
         {
             try
             {
-                foreach (string file in ResourceFiles())
+                foreach (string file in GetResourceFiles())
                 {
                     string target = Path.Combine(Step1.ProjectFilesRootFolder, file);
-                    FileUpgradeActionChoice action = !File.Exists(target) || Current.UpgradeMode == UpgradeModeValue.UpgradeAll ? FileUpgradeActionChoice.Upgrade
-                        : Current.UpgradeMode == UpgradeModeValue.KeepAll ? FileUpgradeActionChoice.Keep
-                        : Current.FilesToUpgrade.FirstOrDefault(f => f.FileRelativePath == file)?.Action ?? FileUpgradeActionChoice.Keep;
-                    if (action == FileUpgradeActionChoice.Keep)
+                    WizardPreferences.FileUpgradeActionChoice action = WizardPreferences.FileUpgradeActionChoice.Upgrade;
+                    if (File.Exists(target))
+                        action = GetAction(file);
+                    if (action == WizardPreferences.FileUpgradeActionChoice.Keep)
                         continue;
                     if (File.Exists(target))
-                        foreach (string extension in Properties.Settings.Default.ExtensionsToDelete.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                    {
+                        foreach (string extension in Properties.Settings.Default.ExtensionsToDelete.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                             File.Delete(target + extension);
-                    if (action == FileUpgradeActionChoice.Delete)
+                    }
+                    if (action == WizardPreferences.FileUpgradeActionChoice.Delete)
                         File.Delete(target);
                     else
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(target));
-                        File.Copy(Path.Combine(ResourceRoot, file), target, true);
+                        File.Copy(Path.Combine(GetResourceRoot(), file), target, true);
                     }
                 }
+
+                // Step1 and the engine read the database from the NRG_CnnString_NRG tag of the NRG
+                // folder; folder and tag are made as Step4 makes NRG_InstMeasuresEnable.
+                IODataServer server = Step1.Builder.IODataServer;
+                UFUAFolder folder = server.GetFolder("NRG");
+                if (folder == null)
+                    folder = server.AddFolder("NRG");
+                UFUATag tag = server.GetTag("NRG_CnnString_NRG", folder);
+                if (tag == null)
+                {
+                    tag = server.AddTag("NRG_CnnString_NRG", folder, DataType.Folder, false);
+                    tag.DataType = DataType.String;
+                    tag.ModelType = ModelType.Tag;
+                    tag.Description = "NRG_RESERVED";
+                }
+                // The value keeps its "XpoProvider=MSSqlServer;" prefix: Step1 reads the tag only
+                // when it starts with it, and the engine strips it.
+                tag.InitialValue = Step2.energyConnString;
+                server.Save();
+
                 ProEnergyWizardPluginComponent.ProjectUri = new Uri(Step1.sProjectFullName);
                 return false;
             }

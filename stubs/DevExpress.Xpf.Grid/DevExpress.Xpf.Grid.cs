@@ -21,6 +21,16 @@ namespace DevExpress.Xpf.Editors.Settings
     public class ComboBoxEditSettings
     {
         public IEnumerable ItemsSource { get; set; }
+
+        /// <summary>
+        /// The item property a cell shows; empty for the item itself.
+        /// </summary>
+        public string DisplayMember { get; set; }
+
+        /// <summary>
+        /// The item property a cell stores in its row; empty for the item itself.
+        /// </summary>
+        public string ValueMember { get; set; }
     }
 }
 
@@ -161,12 +171,27 @@ namespace DevExpress.Xpf.Grid
         {
             bool isReadOnly = readOnly || !allowEditing;
             var binding = new Binding(FieldName) { Mode = isReadOnly ? BindingMode.OneWay : BindingMode.TwoWay };
-            DataGridColumn column = editSettings != null
-                ? new DataGridComboBoxColumn { ItemsSource = editSettings.ItemsSource, SelectedItemBinding = binding }
-                : (DataGridColumn)new DataGridTextColumn { Binding = binding };
+            DataGridColumn column = editSettings != null ? ComboColumn(binding) : (DataGridColumn)new DataGridTextColumn { Binding = binding };
             column.Header = header;
             column.IsReadOnly = isReadOnly;
             column.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
+            return column;
+        }
+
+        /// <summary>
+        /// A combo box column over the edit settings' items, binding the row to the chosen item's
+        /// ValueMember, or to the item itself when none is set.
+        /// </summary>
+        private DataGridComboBoxColumn ComboColumn(Binding binding)
+        {
+            var column = new DataGridComboBoxColumn { ItemsSource = editSettings.ItemsSource, DisplayMemberPath = editSettings.DisplayMember ?? "" };
+            if (string.IsNullOrEmpty(editSettings.ValueMember))
+                column.SelectedItemBinding = binding;
+            else
+            {
+                column.SelectedValuePath = editSettings.ValueMember;
+                column.SelectedValueBinding = binding;
+            }
             return column;
         }
     }

@@ -8,6 +8,7 @@ namespace UFUAModel
     public enum DataType
     {
         Bool,
+        String,
         Folder
     }
 

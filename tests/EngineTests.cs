@@ -12,7 +12,7 @@ using static TestDatabase;
 /// </summary>
 public sealed class EngineFixture : IDisposable
 {
-    const string Meters = "INSERT INTO tbMeters (MeterID, MeterName, MeterDescr, UmID, TagName, ContractID, ValueLimit, " +
+    public const string Meters = "INSERT INTO tbMeters (MeterID, MeterName, MeterDescr, UmID, TagName, ContractID, ValueLimit, " +
         "ThresholdChange, IntervalChange, IsActive, TagDetail, PhysMeasID, InstantTagName, InstantUmID) VALUES ";
 
     public readonly SqlServerStandIn.SqlServerHost Host = StartServer();
@@ -239,6 +239,32 @@ public sealed class EngineRuleTests(EngineFixture f)
         Assert.Null(srv.GetTag(@"NRG\NRG_Meter_001\MeterId").Value);
         Assert.Equal("2", srv.GetTag(@"NRG\NRG_Meter_002\MeterId").Value);
         Assert.Equal("NULL", srv.GetTag(@"NRG\NRG_Group_001_001\InstantTag").Value);
+    }
+
+    [Fact]
+    public void GroupWithoutInstantTag_KeepsZero_LaterGroupsStillGetValues()
+    {
+        CreateNrgDatabase(f.Host, "NRG_Groups");
+        var db = ConnectionString(f.Host, "NRG_Groups");
+        Exec(db, EngineFixture.Meters +
+            "(1, N'Gas', N'', 5, N'Tags.Field.G1', 1, 1000, 50, 60, 1, N'Counter', 4, NULL, NULL), " +
+            "(2, N'M2', N'', 1, N'Tags.Field.M2', 1, 1000, 50, 60, 1, N'Counter', 1, N'Field\\P1', 2) " +
+            "INSERT INTO tbGroups (GroupName, GroupDescr, ParentGroupID) VALUES (N'Site', N'', NULL), (N'Hall', N'', NULL) " +
+            "EXEC USP_InsertOrDeleteMeterGroup 1, 1, 0 EXEC USP_InsertOrDeleteMeterGroup 2, 2, 0 " +
+            "INSERT INTO tbValues15Min (MeterId, RecordDateTime, ConsumValue, ConsumCost) VALUES (2, @p0, 7, 1)", DateTime.Today);
+        var srv = f.Tags(db);
+        var engine = new Engine(srv);
+        Assert.True(engine.GetMeterConfig());
+        Assert.True(engine.GetGroupConfig());
+        Assert.Equal("NULL", srv.GetTag(@"NRG\NRG_Group_001_004\InstantTag").Value);
+
+        Assert.True(engine.DbExec());
+        Assert.Equal(0, srv.GetTag(@"NRG\NRG_Group_001_004\InstantValue").Value);
+        Assert.Equal([7.0, 40.0], new[] { "DailyTotal", "InstantValue" }.Select(n => srv.GetTag(@"NRG\NRG_Group_002_001\" + n).Value));
+        srv.GetTag(@"Field\P1").Value = 12.5;
+        Assert.True(engine.InstExec());
+        Assert.Equal(0, srv.GetTag(@"NRG\NRG_Group_001_004\InstantValue").Value);
+        Assert.Equal(12.5, srv.GetTag(@"NRG\NRG_Group_002_001\InstantValue").Value);
     }
 
     [Fact]

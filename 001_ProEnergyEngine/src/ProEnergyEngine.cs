@@ -409,10 +409,8 @@ namespace ProEnergyEngine
                         string[] strCalcArray = srv.GetTag(@"NRG\NRG_Group_" + strGroupID + @"\InstantTag").Value.ToString().Split(';');
                         foreach (var strInstantTag in strCalcArray)
                         {
-                            // Split never yields null entries, so this test only checks
-                            // bInstantEnable. A group whose InstantTag holds "NULL" is looked up
-                            // as a tag named NULL.
-                            if ((bInstantEnable) && (strInstantTag != null))
+                            // A group whose InstantTag holds "NULL" has no instant tag: its value stays 0.
+                            if ((bInstantEnable) && (strInstantTag != "NULL"))
                             {
                                 // Every value is parsed with double.Parse in the current culture.
                                 // A non-numeric value throws and ends the whole pass.
@@ -512,9 +510,7 @@ namespace ProEnergyEngine
                     //-------------------------------------------------
                     foreach (var groupId in groupIdList)
                     {
-                        // Unlike DbExec, a group with no instant tags ("NULL" or an empty list)
-                        // looks up a tag of that name, and the parse failure aborts the rest of
-                        // the pass.
+                        // As in DbExec, a group whose InstantTag holds "NULL" keeps the value 0.
                         string strGroupId = groupId.Item1.ToString("000") + "_" + groupId.Item2.ToString("000");
                         srv.GetTag(@"NRG\NRG_Group_" + strGroupId + @"\InstantValue").Value = 0;
                         string[] strCalcArray = srv.GetTag(@"NRG\NRG_Group_" + strGroupId + @"\InstantTag").Value.ToString().Split(';');
@@ -522,10 +518,13 @@ namespace ProEnergyEngine
                         {
                             // The sum is built by reading back the tag's own value each step. This
                             // relies on the tag holding the value just written.
-                            srv.GetTag(@"NRG\NRG_Group_" + strGroupId + @"\InstantValue").Value =
-                                (double.Parse(srv.GetTag(@"NRG\NRG_Group_" + strGroupId + @"\InstantValue").Value.ToString()) +
-                                double.Parse(srv.GetTag(strInstantTag).Value.ToString()));
-                            srv.GetTag(@"NRG\NRG_Group_" + strGroupId + @"\InstantValue").Timestamp = DateTime.UtcNow;
+                            if (strInstantTag != "NULL")
+                            {
+                                srv.GetTag(@"NRG\NRG_Group_" + strGroupId + @"\InstantValue").Value =
+                                    (double.Parse(srv.GetTag(@"NRG\NRG_Group_" + strGroupId + @"\InstantValue").Value.ToString()) +
+                                    double.Parse(srv.GetTag(strInstantTag).Value.ToString()));
+                                srv.GetTag(@"NRG\NRG_Group_" + strGroupId + @"\InstantValue").Timestamp = DateTime.UtcNow;
+                            }
                         }
                     }
                 }

@@ -49,6 +49,7 @@ srv.GetTag(@"Field\Meter1").Value = 15234.5;
 srv.GetTag(@"Field\Meter2").Value = 8120.0;
 srv.GetTag(@"Field\Meter2").StatusCode = StatusCode.BadCommunicationError;
 srv.GetTag(@"Field\Meter3").Value = 402.7;
+srv.GetTag(@"Field\Meter4").Value = 1520.0;
 srv.GetTag(@"Field\Meter1_Power").Value = 48.2;
 srv.GetTag(@"Field\Meter3_Flow").Value = 3.1;
 

@@ -96,9 +96,9 @@ namespace SqlServerStandIn
                     }
                     finally
                     {
-                        client.Dispose();
                         lock (connections)
                             connections.Remove(client);
+                        client.Dispose();
                     }
                 }) { IsBackground = true, Name = "TDS connection" };
                 lock (connections)
@@ -109,8 +109,8 @@ namespace SqlServerStandIn
                         return;
                     }
                     connections.Add(client, thread);
+                    thread.Start();
                 }
-                thread.Start();
             }
         }
 

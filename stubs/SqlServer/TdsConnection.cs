@@ -16,14 +16,15 @@ namespace SqlServerStandIn
         private const int SelectCommand = 0xC1;
 
         private readonly SqlServerHost host;
-        private readonly NetworkStream stream;
+        private readonly TcpClient client;
+        private NetworkStream stream;
         private int packetSize = 4096;
         private SessionInfo session;
 
         public TdsConnection(SqlServerHost host, TcpClient client)
         {
             this.host = host;
-            stream = client.GetStream();
+            this.client = client;
         }
 
         private int Spid => session?.Id ?? 0;
@@ -32,6 +33,7 @@ namespace SqlServerStandIn
         {
             try
             {
+                stream = client.GetStream();
                 if (Login())
                     Serve();
             }
@@ -39,6 +41,9 @@ namespace SqlServerStandIn
             {
             }
             catch (ObjectDisposedException)
+            {
+            }
+            catch (InvalidOperationException) when (!client.Connected)
             {
             }
             finally

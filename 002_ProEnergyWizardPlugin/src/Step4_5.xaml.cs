@@ -111,7 +111,7 @@ namespace ProEnergyWizardPlugin
         }
 
         /// <summary>
-        /// Loads the direct children of itemLevel and their meters, then recurses into each child.
+        /// Loads the direct children of itemLevel and their meters, then recurses into each child group.
         /// It uses the same row layout and grouping rules as FillGroupsTree, but looks groups up
         /// only among itemLevel's direct children.
         /// </summary>
@@ -157,7 +157,7 @@ namespace ProEnergyWizardPlugin
 
                 foreach (MenuItem item in itemLevel.Items)
                 {
-                    if (item.GroupId != 0)
+                    if (item.isGroup)
                         FillGroupsLevel(item);
                 }
 
@@ -515,7 +515,7 @@ namespace ProEnergyWizardPlugin
 
                     if (!mItem.Items.Any(n => n.MeterId == MeterID))
                     {
-                        MenuItem newItem = new MenuItem { Title = MeterName, Description = "", GroupId = 0, Parent = mItem, MeterId = MeterID, ItemBackGround = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.LightGray), ItemForeGround = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Black) };
+                        MenuItem newItem = new MenuItem { Title = MeterName, Description = "", GroupId = mItem.GroupId, Parent = mItem, MeterId = MeterID, ItemBackGround = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.LightGray), ItemForeGround = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Black) };
                         mItem.Items.Add(newItem);
                     }
                     mItem.IsExpanded = true;

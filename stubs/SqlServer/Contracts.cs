@@ -8,14 +8,10 @@ namespace SqlServerStandIn
     {
         Int,
         SmallInt,
-        TinyInt,
-        BigInt,
         Bit,
         Float,
-        Real,
         DateTime,
         NVarChar,
-        VarBinary,
     }
 
     /// <summary>One column of a result set: its name and wire type.</summary>
@@ -34,14 +30,13 @@ namespace SqlServerStandIn
     /// <summary>
     /// A parameter of an RPC (a stored procedure's argument, or an sp_executesql parameter).
     /// Name is with its '@', or null for a positional argument. Value is null for SQL NULL, else
-    /// int, short, byte, long, bool, double, float, decimal, DateTime, string or byte[].
+    /// short, int, DateTime or string.
     /// </summary>
     public sealed class Parameter
     {
         public string Name { get; set; }
         public SqlType Type { get; set; }
         public object Value { get; set; }
-        public bool IsOutput { get; set; }
     }
 
     /// <summary>What one request produced, in order.</summary>
@@ -154,8 +149,8 @@ namespace SqlServerStandIn
         List<ResultItem> ExecuteBatch(SessionInfo session, string sql, IReadOnlyList<Parameter> parameters);
 
         /// <summary>
-        /// Runs a stored procedure (a name such as dbo.X or [db].dbo.X) with its arguments; the
-        /// list ends with its ReturnStatus unless an error ended it.
+        /// Runs a stored procedure of the current database (a name such as X or dbo.X) with its
+        /// arguments; the list ends with its ReturnStatus unless an error ended it.
         /// </summary>
         List<ResultItem> ExecuteProcedure(SessionInfo session, string name, IReadOnlyList<Parameter> parameters);
     }

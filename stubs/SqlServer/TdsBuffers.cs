@@ -30,14 +30,10 @@ namespace SqlServerStandIn
         public short Int16() => BinaryPrimitives.ReadInt16LittleEndian(Take(2));
         public int Int32() => BinaryPrimitives.ReadInt32LittleEndian(Take(4));
         public uint UInt32() => BinaryPrimitives.ReadUInt32LittleEndian(Take(4));
-        public long Int64() => BinaryPrimitives.ReadInt64LittleEndian(Take(8));
         public ulong UInt64() => BinaryPrimitives.ReadUInt64LittleEndian(Take(8));
-        public float Single() => BinaryPrimitives.ReadSingleLittleEndian(Take(4));
-        public double Double() => BinaryPrimitives.ReadDoubleLittleEndian(Take(8));
         public byte[] Bytes(int count) => Take(count).ToArray();
         public string Unicode(int chars) => Encoding.Unicode.GetString(Take(chars * 2));
         public string BVarChar() => Unicode(Byte());
-        public string UsVarChar() => Unicode(UInt16());
 
         /// <summary>A partially length-prefixed value; null for NULL.</summary>
         public byte[] Plp()
@@ -50,7 +46,7 @@ namespace SqlServerStandIn
             return value.ToArray();
         }
 
-        /// <summary>Skips the ALL_HEADERS in front of a SQL batch, RPC or transaction manager request.</summary>
+        /// <summary>Skips the ALL_HEADERS in front of a SQL batch or RPC.</summary>
         public void SkipAllHeaders()
         {
             Position += BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(Position, 4));
@@ -92,7 +88,6 @@ namespace SqlServerStandIn
         }
 
         public void Double(double value) => Int64(BitConverter.DoubleToInt64Bits(value));
-        public void Single(float value) => Int32(BitConverter.SingleToInt32Bits(value));
         public void Unicode(string value) => Bytes(Encoding.Unicode.GetBytes(value));
 
         public void BVarChar(string value)

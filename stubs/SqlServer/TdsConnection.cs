@@ -1,5 +1,5 @@
 // Stand-in for SQL Server: one client connection speaking TDS 7.4 (MS-TDS): PRELOGIN, LOGIN7 with
-// a SQL login or integrated (SSPI) authentication, SQL batches, RPCs and attention, each request
+// a SQL login or integrated (SSPI) authentication, SQL batches and RPCs, each request
 // handed to the T-SQL engine and its results sent back as tokens.
 using System.Net.Security;
 using System.Net.Sockets;
@@ -9,10 +9,10 @@ namespace SqlServerStandIn
 {
     internal sealed class TdsConnection
     {
-        private const byte SqlBatch = 1, Rpc = 3, Reply = 4, Attention = 6, TransactionManager = 14;
+        private const byte SqlBatch = 1, Rpc = 3, Reply = 4;
         private const byte Login7 = 16, Sspi = 17, PreLogin = 18;
         private const byte DoneToken = 0xFD, DoneProcToken = 0xFE, DoneInProcToken = 0xFF;
-        private const int DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10, DoneAttention = 0x20;
+        private const int DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10;
         private const int SelectCommand = 0xC1;
 
         private readonly SqlServerHost host;
@@ -240,13 +240,7 @@ namespace SqlServerStandIn
             while (ReadMessage() is var (type, status, data))
             {
                 var w = new TdsWriter();
-                if (type == Attention)
-                {
-                    Done(w, DoneToken, DoneAttention, 0);
-                    w.Send(stream, Reply, packetSize, Spid);
-                    continue;
-                }
-                if (type != SqlBatch && type != Rpc && type != TransactionManager)
+                if (type != SqlBatch && type != Rpc)
                     return;
                 if ((status & 0x18) != 0)
                     host.Call(() => { host.Engine.ResetSession(session); return null; });
@@ -254,10 +248,8 @@ namespace SqlServerStandIn
                 {
                     if (type == SqlBatch)
                         Batch(w, data);
-                    else if (type == Rpc)
-                        RemoteProcedureCalls(w, data);
                     else
-                        throw new NotSupportedException("Transaction manager requests are not supported; use BEGIN TRANSACTION in T-SQL.");
+                        RemoteProcedureCalls(w, data);
                 }
                 catch (Exception e) when (e is not IOException)
                 {

@@ -10,25 +10,13 @@ namespace SqlServerStandIn
     {
         const string Stored = "yyyy-MM-dd HH:mm:ss.fff";
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-        static readonly string[] dateFormats =
-        {
-            Stored, "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd", "yyyy-MM-ddTHH:mm:ss.FFFFFFF", "yyyy-MM-ddTHH:mm:ss",
-            "yyyyMMdd", "yyyyMMdd HH:mm:ss", "yyyy-MM-dd HH:mm:ss.FFFFFFF",
-        };
 
         public static string TypeName(DataTypeReference t) => t?.Name?.BaseIdentifier?.Value?.ToLowerInvariant() ?? "sql_variant";
 
         public static string TypeName(SqlType t) => t switch
         {
             SqlType.Int => "int",
-            SqlType.SmallInt => "smallint",
-            SqlType.TinyInt => "tinyint",
-            SqlType.BigInt => "bigint",
-            SqlType.Bit => "bit",
-            SqlType.Float => "float",
-            SqlType.Real => "real",
             SqlType.DateTime => "datetime",
-            SqlType.VarBinary => "varbinary",
             _ => "nvarchar",
         };
 
@@ -36,42 +24,19 @@ namespace SqlServerStandIn
         public static object Norm(object v) => v switch
         {
             null or DBNull => null,
-            bool b => b ? 1L : 0L,
-            int or short or byte or long or sbyte or ushort or uint => Convert.ToInt64(v),
-            float or double or decimal => Convert.ToDouble(v),
+            int i => (long)i,
             DateTime d => Date(d),
-            string or byte[] => v,
-            _ => Convert.ToString(v, Inv),
+            _ => v,
         };
 
         public static object Db(object v) => Norm(v) ?? DBNull.Value;
 
         public static string Date(DateTime d) => d.ToString(Stored, Inv);
 
-        public static DateTime? ParseDate(object v)
-        {
-            switch (v)
-            {
-                case string s:
-                    s = s.Trim();
-                    if (DateTime.TryParseExact(s, dateFormats, Inv, DateTimeStyles.None, out var d) || DateTime.TryParse(s, Inv, DateTimeStyles.None, out d))
-                        return d;
-                    return null;
-                case long or double:
-                    return new DateTime(1900, 1, 1).AddDays(Convert.ToDouble(v));
-                case DateTime dt:
-                    return dt;
-            }
-            return null;
-        }
+        public static DateTime? ParseDate(object v) =>
+            v is string s && DateTime.TryParseExact(s, Stored, Inv, DateTimeStyles.None, out var d) ? d : null;
 
-        public static string Str(object v) => v switch
-        {
-            null => null,
-            double d => d.ToString("0.##############", Inv),
-            byte[] b => Convert.ToHexString(b),
-            _ => Convert.ToString(v, Inv),
-        };
+        public static string Str(object v) => v == null ? null : Convert.ToString(v, Inv);
 
         static object Number(object v, bool integral)
         {
@@ -95,39 +60,22 @@ namespace SqlServerStandIn
             switch (type)
             {
                 case "int":
-                case "smallint":
-                case "tinyint":
-                case "bigint":
                     return Convert.ToInt64(Number(v, true) is double d ? Math.Truncate(d) : Number(v, true));
-                case "bit":
-                    return v is string s ? (Ci(s, "true") ? 1L : Ci(s, "false") ? 0L : Convert.ToInt64(Number(s, true)) != 0 ? 1L : 0L) : Convert.ToDouble(v) != 0 ? 1L : 0L;
                 case "float":
-                case "real":
-                case "decimal":
-                case "numeric":
-                case "money":
                     return Convert.ToDouble(Number(v, false));
                 case "datetime":
-                case "datetime2":
-                case "smalldatetime":
                 case "date":
                     var dt = ParseDate(v) ?? throw new SqlError(241, 1, 16, "Conversion failed when converting date and/or time from character string.");
                     return Date(type == "date" ? dt.Date : dt);
-                case "char":
                 case "varchar":
-                case "nchar":
                 case "nvarchar":
-                case "text":
-                case "ntext":
                 case "sysname":
                     return Str(v);
             }
             return v;
         }
 
-        static bool Ci(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
-
-        /// <summary>T-SQL +: joins two strings, adds numbers (a datetime plus days), NULL if either is NULL.</summary>
+        /// <summary>T-SQL +: joins two strings, adds numbers, NULL if either is NULL.</summary>
         public static object Add(object a, object b)
         {
             a = Norm(a);
@@ -136,8 +84,6 @@ namespace SqlServerStandIn
                 return null;
             if (a is string sa && b is string sb)
                 return sa + sb;
-            if (a is string da && ParseDate(da) is DateTime d && !double.TryParse(da, NumberStyles.Float, Inv, out _))
-                return Date(d.AddDays(Convert.ToDouble(Number(b, false))));
             a = Number(a, false);
             b = Number(b, false);
             if (a is long la && b is long lb)
@@ -151,13 +97,9 @@ namespace SqlServerStandIn
             _ when decl is "INTEGER" or "REAL" or "TEXT" or "BLOB" or "NULL" => null,
             "int" => SqlType.Int,
             "smallint" => SqlType.SmallInt,
-            "tinyint" => SqlType.TinyInt,
-            "bigint" => SqlType.BigInt,
             "bit" => SqlType.Bit,
-            "float" or "decimal" or "numeric" or "money" => SqlType.Float,
-            "real" => SqlType.Real,
-            "datetime" or "date" or "smalldatetime" or "datetime2" => SqlType.DateTime,
-            "varbinary" or "binary" or "image" => SqlType.VarBinary,
+            "float" => SqlType.Float,
+            "datetime" => SqlType.DateTime,
             "integer" => null,
             _ => SqlType.NVarChar,
         };
@@ -169,12 +111,10 @@ namespace SqlServerStandIn
             if (vals.Count == 0)
                 return SqlType.NVarChar;
             if (vals.All(v => v is long))
-                return vals.All(v => (long)v >= int.MinValue && (long)v <= int.MaxValue) ? SqlType.Int : SqlType.BigInt;
+                return SqlType.Int;
             if (vals.All(v => v is long || v is double))
                 return SqlType.Float;
-            if (vals.All(v => v is byte[]))
-                return SqlType.VarBinary;
-            if (vals.All(v => v is string s && s.Length >= 19 && DateTime.TryParseExact(s, new[] { Stored, "yyyy-MM-dd HH:mm:ss" }, Inv, DateTimeStyles.None, out _)))
+            if (vals.All(v => ParseDate(v) != null))
                 return SqlType.DateTime;
             return SqlType.NVarChar;
         }
@@ -183,13 +123,9 @@ namespace SqlServerStandIn
         {
             SqlType.Int => Convert.ToInt32(Number(v, true)),
             SqlType.SmallInt => Convert.ToInt16(Number(v, true)),
-            SqlType.TinyInt => Convert.ToByte(Number(v, true)),
-            SqlType.BigInt => Convert.ToInt64(Number(v, true)),
             SqlType.Bit => Convert.ToDouble(Number(v, false)) != 0,
             SqlType.Float => Convert.ToDouble(Number(v, false)),
-            SqlType.Real => Convert.ToSingle(Number(v, false)),
             SqlType.DateTime => ParseDate(v) ?? throw new FormatException(),
-            SqlType.VarBinary => v as byte[] ?? throw new FormatException(),
             _ => Str(v),
         };
 

@@ -36,9 +36,6 @@ namespace SqlServerStandIn
 
         internal int? IdOf(string db) => db != null && dbs.TryGetValue(db, out var d) ? d.Id : (int?)null;
 
-        internal string NameOf(long id) => dbs.Values.Where(d => d.Id == id).Select(d => d.Name).FirstOrDefault()
-            ?? (id == 2 ? "tempdb" : id == 3 ? "model" : id == 4 ? "msdb" : null);
-
         internal IEnumerable<(string Name, int Id)> Databases => dbs.Values.OrderBy(d => d.Id);
 
         internal IEnumerable<SessionInfo> Sessions => sessions.Values;

@@ -27,11 +27,6 @@ namespace SqlServerStandIn
         public int? Value;
     }
 
-    sealed class LoopSignal : Exception
-    {
-        public bool Break;
-    }
-
     sealed class Var
     {
         public Var(string type, object value)
@@ -67,12 +62,7 @@ namespace SqlServerStandIn
         internal Dictionary<string, Var> Vars { get; private set; } = new Dictionary<string, Var>(Ci);
         internal string Database => ses.Database;
         internal SqlError Pending { get; set; }
-        internal long RowCount { get; private set; }
-        internal int TranCount { get; private set; }
-        /// <summary>The error a CATCH block is handling (ERROR_MESSAGE() and the like).</summary>
-        internal SqlError Caught { get; private set; }
         internal Engine Engine => eng;
-        internal int SessionId => ses.Id;
 
         public List<ResultItem> Batch(string sql, IReadOnlyList<Parameter> parameters)
         {
@@ -102,9 +92,6 @@ namespace SqlServerStandIn
             {
                 Open();
                 action();
-            }
-            catch (ReturnSignal)
-            {
             }
             catch (SqlError e)
             {
@@ -216,10 +203,10 @@ namespace SqlServerStandIn
                     foreach (var v in d.Declarations)
                         Vars[v.VariableName.Value] = new Var(Values.TypeName(v.DataType), v.Value == null ? null : Eval(v.Value));
                     break;
-                case SetVariableStatement sv:
+                case SetVariableStatement sv when sv.AssignmentKind == AssignmentKind.Equals:
                     var value = Eval(sv.Expression);
                     var target = Variable(sv.Variable.Name);
-                    target.Value = Values.Coerce(sv.AssignmentKind == AssignmentKind.AddEquals ? Values.Add(target.Value, value) : value, target.Type);
+                    target.Value = Values.Coerce(value, target.Type);
                     break;
                 case IfStatement i:
                     if (Cond(i.Predicate))
@@ -229,25 +216,11 @@ namespace SqlServerStandIn
                     break;
                 case WhileStatement w:
                     while (Cond(w.Predicate))
-                    {
-                        try
-                        {
-                            Exec(w.Statement);
-                        }
-                        catch (LoopSignal l)
-                        {
-                            if (l.Break)
-                                break;
-                        }
-                    }
+                        Exec(w.Statement);
                     break;
                 case BeginEndBlockStatement b:
                     Statements(b.StatementList);
                     break;
-                case BreakStatement:
-                    throw new LoopSignal { Break = true };
-                case ContinueStatement:
-                    throw new LoopSignal();
                 case ReturnStatement r:
                     throw new ReturnSignal { Value = r.Expression == null ? null : Convert.ToInt32(Eval(r.Expression)) };
                 case PrintStatement p:
@@ -259,48 +232,6 @@ namespace SqlServerStandIn
                     break;
                 case SetIdentityInsertStatement:
                     break;
-                case BeginTransactionStatement:
-                    TranCount++;
-                    break;
-                case CommitTransactionStatement:
-                    TranCount = Math.Max(0, TranCount - 1);
-                    break;
-                case RollbackTransactionStatement:
-                    TranCount = 0;
-                    break;
-                case TryCatchStatement tc:
-                    try
-                    {
-                        Statements(tc.TryStatements);
-                    }
-                    catch (SqlError e)
-                    {
-                        var outer = Caught;
-                        Caught = e;
-                        try
-                        {
-                            Statements(tc.CatchStatements);
-                        }
-                        finally
-                        {
-                            Caught = outer;
-                        }
-                    }
-                    break;
-                case ThrowStatement th:
-                    if (th.ErrorNumber == null)
-                        throw Caught ?? new SqlError(10704, 1, 15, "To rethrow an error, a THROW statement must be used inside a CATCH block.");
-                    throw new SqlError(Convert.ToInt32(Eval(th.ErrorNumber)), Convert.ToInt32(Eval(th.State)), 16, Values.Str(Eval(th.Message)));
-                case RaiseErrorStatement re:
-                    var format = Values.Str(Eval(re.FirstParameter)) ?? "";
-                    var args = new Queue<object>(re.OptionalParameters.Select(Eval));
-                    var text = Regex.Replace(format, "%[-+ 0#]*\\d*(?:\\.\\d+)?[hl]?[sdiuxXo]", _ => Values.Str(args.Count > 0 ? args.Dequeue() : null) ?? "(null)");
-                    var severity = Convert.ToInt32(Eval(re.SecondParameter));
-                    if (severity <= 10)
-                        output.Add(new Message(50000, Convert.ToInt32(Eval(re.ThirdParameter)), severity, text));
-                    else
-                        throw new SqlError(50000, Convert.ToInt32(Eval(re.ThirdParameter)), severity, text);
-                    break;
                 case SelectStatement sel:
                     Select(sel);
                     break;
@@ -309,35 +240,22 @@ namespace SqlServerStandIn
                 case DeleteStatement:
                     var tr = new Translator(this);
                     var sql = tr.Sql(s);
-                    Count(RowCount = NonQuery(sql, tr.Vars));
+                    Count(NonQuery(sql, tr.Vars));
                     break;
-                case TruncateTableStatement t:
-                    var tt = new Translator(this);
-                    NonQuery("DELETE FROM " + tt.Sql(t.TableName), tt.Vars);
-                    if (Scalar("SELECT 1 FROM sqlite_master WHERE name = 'sqlite_sequence'") != null)
-                        NonQuery("DELETE FROM sqlite_sequence WHERE name = @n COLLATE NOCASE", null, ("@n", t.TableName.BaseIdentifier.Value));
-                    break;
-                case DropTableStatement:
-                case DropViewStatement:
-                    var kind = s is DropTableStatement ? "table" : "view";
-                    var drop = (DropObjectsStatement)s;
+                case DropTableStatement drop:
                     foreach (var o in drop.Objects)
                     {
                         var td = new Translator(this);
                         try
                         {
-                            NonQuery($"DROP {kind} {(drop.IsIfExists ? "IF EXISTS " : "")}{td.Sql(o)}", td.Vars);
+                            NonQuery($"DROP TABLE {(drop.IsIfExists ? "IF EXISTS " : "")}{td.Sql(o)}", td.Vars);
                         }
                         catch (SqlError e) when (e.Messages[0].Number == 208)
                         {
-                            throw new SqlError(3701, 5, 11, $"Cannot drop the {kind} '{Written(o)}', because it does not exist or you do not have permission.");
+                            throw new SqlError(3701, 5, 11, $"Cannot drop the table '{Written(o)}', because it does not exist or you do not have permission.");
                         }
                     }
                     break;
-                case AlterViewStatement av:
-                    var ta = new Translator(this);
-                    NonQuery("DROP VIEW IF EXISTS " + ta.Sql(av.SchemaObjectName), ta.Vars);
-                    goto default;
                 default:
                     var td2 = new Translator(this);
                     var ddl = td2.Sql(s);
@@ -452,7 +370,7 @@ namespace SqlServerStandIn
                 foreach (var name in tr.Live)
                     Variable(name);
                 var sql = tr.Sql(sel);
-                RowCount = Sqlite(() =>
+                Count(Sqlite(() =>
                 {
                     using var c = Command(sql, tr.Vars);
                     using var r = c.ExecuteReader();
@@ -460,8 +378,7 @@ namespace SqlServerStandIn
                     while (r.Read())
                         n++;
                     return n;
-                });
-                Count(RowCount);
+                }));
                 return;
             }
             var text = tr.Sql(sel);
@@ -471,7 +388,6 @@ namespace SqlServerStandIn
                 using var r = c.ExecuteReader();
                 return Values.Read(r, Translator.ColumnNames(sel));
             });
-            RowCount = rs.Rows.Count;
             output.Add(rs);
         }
 
@@ -488,29 +404,23 @@ namespace SqlServerStandIn
             return name;
         }
 
-        /// <summary>Fills a temporary table with a catalog view's rows and returns its name.</summary>
-        internal string Catalog(string schema, string name)
+        /// <summary>Fills a temporary table with a sys catalog view's rows and returns its name.</summary>
+        internal string Catalog(string name)
         {
-            var key = (schema + "_" + name).ToLowerInvariant();
+            var key = "sys_" + name.ToLowerInvariant();
             switch (key)
             {
                 case "sys_databases":
-                    var dbs = eng.Databases.Concat(new (string Name, int Id)[] { ("tempdb", 2), ("model", 3), ("msdb", 4) }).OrderBy(d => d.Id)
-                        .Select(d => new object[] { d.Name, d.Id, "ONLINE" });
-                    return Temp(key, "name nvarchar COLLATE NOCASE, database_id int, state_desc nvarchar COLLATE NOCASE", dbs);
+                    return Temp(key, "name nvarchar COLLATE NOCASE, database_id int", eng.Databases.Select(d => new object[] { d.Name, d.Id }));
                 case "sys_dm_exec_sessions":
                     var others = eng.Sessions.Where(x => x.Id != ses.Id)
-                        .Select(x => new object[] { x.Id, eng.IdOf(x.Database), x.HostName, x.ProgramName, x.LoginName, 1 });
-                    return Temp(key, "session_id int, database_id int, host_name nvarchar COLLATE NOCASE, program_name nvarchar COLLATE NOCASE, login_name nvarchar COLLATE NOCASE, is_user_process bit", others);
+                        .Select(x => new object[] { x.Id, eng.IdOf(x.Database), x.HostName, x.ProgramName, x.LoginName });
+                    return Temp(key, "session_id int, database_id int, host_name nvarchar COLLATE NOCASE, program_name nvarchar COLLATE NOCASE, login_name nvarchar COLLATE NOCASE", others);
                 case "sys_master_files":
-                    var files = eng.Databases.SelectMany(d => new[]
-                    {
-                        new object[] { d.Id, 1, 0, "ROWS", d.Name, eng.FileOf(d.Name) },
-                        new object[] { d.Id, 2, 1, "LOG", d.Name + "_log", Path.ChangeExtension(eng.FileOf(d.Name), null) + "_log.ldf" },
-                    });
-                    return Temp(key, "database_id int, file_id int, type tinyint, type_desc nvarchar, name nvarchar COLLATE NOCASE, physical_name nvarchar COLLATE NOCASE", files);
+                    var files = eng.Databases.Select(d => new object[] { d.Id, d.Name, eng.FileOf(d.Name) });
+                    return Temp(key, "database_id int, name nvarchar COLLATE NOCASE, physical_name nvarchar COLLATE NOCASE", files);
             }
-            throw new SqlError(208, 1, 16, $"Invalid object name '{schema}.{name}'.");
+            throw new SqlError(208, 1, 16, $"Invalid object name 'sys.{name}'.");
         }
 
         string Temp(string name, string columns, IEnumerable<object[]> rows)
@@ -523,30 +433,19 @@ namespace SqlServerStandIn
         }
 
         /// <summary>OBJECT_ID: the id of a table, view or procedure of the current database, or null.</summary>
-        internal object ObjectId(string name, string type)
+        internal object ObjectId(string name)
         {
             if (name == null)
                 return null;
             var parts = name.Split('.').Select(p => p.Trim().Trim('[', ']', '"')).ToArray();
             var bare = parts.Last();
-            if (parts.Length >= 3 && parts[^3].Length > 0 && !Ci.Equals(parts[^3], ses.Database) && !bare.StartsWith("#"))
+            if (parts.Length >= 3 && parts[^3].Length > 0 && !Ci.Equals(parts[^3], ses.Database))
                 return null;
-            type = type?.Trim().ToUpperInvariant();
-            var master = bare.StartsWith("#") ? "sqlite_temp_master" : "sqlite_master";
-            var kinds = type == "U" ? "'table'" : type == "V" ? "'view'" : "'table','view'";
-            if (type != "P")
-            {
-                var id = Scalar($"SELECT rowid FROM {master} WHERE type IN ({kinds}) AND name = @n COLLATE NOCASE", null, ("@n", bare));
-                if (id != null)
-                    return Convert.ToInt64(id) + (master == "sqlite_master" ? 0 : 500000);
-            }
-            if (type == null || type == "P")
-            {
-                var pid = Scalar($"SELECT rowid FROM {Procs} WHERE name = @n", null, ("@n", bare));
-                if (pid != null)
-                    return Convert.ToInt64(pid) + 1000000;
-            }
-            return null;
+            var id = Scalar("SELECT rowid FROM sqlite_master WHERE type IN ('table', 'view') AND name = @n COLLATE NOCASE", null, ("@n", bare));
+            if (id != null)
+                return Convert.ToInt64(id);
+            var pid = Scalar($"SELECT rowid FROM {Procs} WHERE name = @n", null, ("@n", bare));
+            return pid == null ? null : Convert.ToInt64(pid) + 1000000;
         }
 
         // ---- procedures ----
@@ -577,109 +476,72 @@ namespace SqlServerStandIn
         {
             switch (spec.ExecutableEntity)
             {
-                case ExecutableProcedureReference pr:
-                    var name = pr.ProcedureReference.ProcedureReference?.Name;
-                    if (name == null)
-                        name = new TSql160Parser(true).ParseSchemaObjectName(new StringReader(Values.Str(Eval(pr.ProcedureReference.ProcedureVariable))), out _);
-                    var args = pr.Parameters.Select(a => (a.Variable?.Name, Eval(a.ParameterValue))).ToList();
-                    var result = Call(name, args);
-                    if (spec.Variable != null)
-                        Variable(spec.Variable.Name).Value = Values.Coerce((long)result, Variable(spec.Variable.Name).Type);
+                case ExecutableProcedureReference { ProcedureReference.ProcedureReference: { } proc } pr when spec.Variable == null:
+                    Call(proc.Name, pr.Parameters.Select(a => (a.Variable?.Name, Eval(a.ParameterValue))).ToList());
                     break;
                 case ExecutableStringList sl:
-                    Dynamic(string.Concat(sl.Strings.Select(x => Values.Str(Eval(x)))), new Dictionary<string, Var>(Ci));
+                    Dynamic(string.Concat(sl.Strings.Select(x => Values.Str(Eval(x)))));
                     break;
+                default:
+                    throw new SqlError(0, 1, 16, "EXEC with a variable is not supported by the stand-in.");
             }
         }
 
-        /// <summary>Runs a string as its own batch scope (EXEC of a string, sp_executesql).</summary>
-        void Dynamic(string sql, Dictionary<string, Var> frame)
+        /// <summary>Runs a string as its own batch scope (EXEC of a string).</summary>
+        void Dynamic(string sql)
         {
-            var (vars, db) = (Vars, ses.Database);
-            Vars = frame;
+            var vars = Vars;
+            Vars = new Dictionary<string, Var>(Ci);
             try
             {
                 Run(sql);
             }
-            catch (ReturnSignal)
-            {
-            }
             finally
             {
                 Vars = vars;
-                if (!Ci.Equals(ses.Database, db))
-                    Switch(eng.Find(db) ?? "master");
             }
         }
 
+        /// <summary>Runs a procedure of the current database; returns its RETURN value.</summary>
         int Call(SchemaObjectName n, List<(string Name, object Value)> args)
         {
-            var db = n.DatabaseIdentifier?.Value;
-            string back = null;
-            if (db != null && !Ci.Equals(db, ses.Database))
+            var name = n.BaseIdentifier.Value;
+            var text = n.DatabaseIdentifier != null || Scalar($"SELECT 1 FROM sqlite_master WHERE name = '{Procs}'") == null ? null
+                : Scalar($"SELECT body FROM {Procs} WHERE name = @n", null, ("@n", name)) as string;
+            if (text == null)
+                throw new SqlError(2812, 62, 16, $"Could not find stored procedure '{Written(n)}'.");
+            var proc = procCache.GetOrAdd(text, t => ((TSqlScript)Parse(t)).Batches[0].Statements.OfType<ProcedureStatementBody>().First());
+            var positional = args.Where(a => a.Name == null).ToList();
+            var vars = new Dictionary<string, Var>(Ci);
+            for (var i = 0; i < proc.Parameters.Count; i++)
             {
-                back = ses.Database;
-                Switch(eng.Find(db) ?? throw NoDatabase(db));
+                var p = proc.Parameters[i];
+                var pn = p.VariableName.Value;
+                var named = args.FindIndex(a => Ci.Equals(a.Name, pn));
+                object value;
+                if (named >= 0)
+                    value = args[named].Value;
+                else if (i < positional.Count)
+                    value = positional[i].Value;
+                else
+                    throw new SqlError(201, 4, 16, $"Procedure or function '{name}' expects parameter '{pn}', which was not supplied.");
+                vars[pn] = new Var(Values.TypeName(p.DataType), value);
             }
+            var (saved, nocount) = (Vars, state.NoCount);
+            Vars = vars;
             try
             {
-                var name = n.BaseIdentifier.Value;
-                if (Ci.Equals(name, "sp_executesql"))
-                {
-                    var frame = new Dictionary<string, Var>(Ci);
-                    foreach (var decl in (Values.Str(args.ElementAtOrDefault(1).Value) ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries))
-                    {
-                        var w = decl.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
-                        var given = args.Skip(2).Select((a, i) => (a, i)).FirstOrDefault(x => Ci.Equals(x.a.Name, w[0]) || (x.a.Name == null && x.i == frame.Count));
-                        frame[w[0]] = new Var(w.Length > 1 ? w[1].Split('(')[0].Trim().ToLowerInvariant() : "sql_variant", given.a.Value);
-                    }
-                    Dynamic(Values.Str(args[0].Value), frame);
-                    return 0;
-                }
-                var text = Scalar($"SELECT 1 FROM sqlite_master WHERE name = '{Procs}'") == null ? null
-                    : Scalar($"SELECT body FROM {Procs} WHERE name = @n", null, ("@n", name)) as string;
-                if (text == null)
-                    throw new SqlError(2812, 62, 16, $"Could not find stored procedure '{name}'.");
-                var proc = procCache.GetOrAdd(text, t => ((TSqlScript)Parse(t)).Batches[0].Statements.OfType<ProcedureStatementBody>().First());
-                var positional = args.Where(a => a.Name == null).ToList();
-                var vars = new Dictionary<string, Var>(Ci);
-                for (var i = 0; i < proc.Parameters.Count; i++)
-                {
-                    var p = proc.Parameters[i];
-                    var pn = p.VariableName.Value;
-                    var named = args.FindIndex(a => Ci.Equals(a.Name, pn));
-                    object value;
-                    if (named >= 0)
-                        value = args[named].Value;
-                    else if (i < positional.Count)
-                        value = positional[i].Value;
-                    else if (p.Value != null)
-                        value = Eval(p.Value);
-                    else
-                        throw new SqlError(201, 4, 16, $"Procedure or function '{name}' expects parameter '{pn}', which was not supplied.");
-                    vars[pn] = new Var(Values.TypeName(p.DataType), value);
-                }
-                var (saved, nocount) = (Vars, state.NoCount);
-                Vars = vars;
-                try
-                {
-                    Statements(proc.StatementList);
-                    return 0;
-                }
-                catch (ReturnSignal r)
-                {
-                    return r.Value ?? 0;
-                }
-                finally
-                {
-                    Vars = saved;
-                    state.NoCount = nocount;
-                }
+                Statements(proc.StatementList);
+                return 0;
+            }
+            catch (ReturnSignal r)
+            {
+                return r.Value ?? 0;
             }
             finally
             {
-                if (back != null)
-                    Switch(eng.Find(back) ?? "master");
+                Vars = saved;
+                state.NoCount = nocount;
             }
         }
 

@@ -12,9 +12,7 @@ namespace SqlServerStandIn
     {
         static readonly ConcurrentDictionary<Type, PropertyInfo[]> childProps = new ConcurrentDictionary<Type, PropertyInfo[]>();
         static readonly StringComparer Ci = StringComparer.OrdinalIgnoreCase;
-        static readonly HashSet<string> textTypes = new HashSet<string>(Ci) { "char", "varchar", "nchar", "nvarchar", "text", "ntext", "sysname", "uniqueidentifier" };
-        static readonly HashSet<string> floatTypes = new HashSet<string>(Ci) { "float", "real", "decimal", "numeric", "money" };
-        static readonly string[] precedence = { "datetime", "datetime2", "smalldatetime", "date", "float", "real", "decimal", "numeric", "money", "bigint", "int", "smallint", "tinyint", "bit" };
+        static readonly string[] precedence = { "datetime", "date", "float", "bigint", "int", "smallint", "bit" };
         readonly Runner run;
         readonly List<QuerySpecification> scopes = new List<QuerySpecification>();
         readonly HashSet<string> ctes = new HashSet<string>(Ci);
@@ -40,10 +38,7 @@ namespace SqlServerStandIn
         /// <summary>Result column names of a top-level SELECT as SQL Server gives them (null: SQLite's).</summary>
         public static List<string> ColumnNames(SelectStatement s)
         {
-            var q = s.QueryExpression;
-            while (q is BinaryQueryExpression || q is QueryParenthesisExpression)
-                q = q is BinaryQueryExpression b ? b.FirstQueryExpression : ((QueryParenthesisExpression)q).QueryExpression;
-            if (q is not QuerySpecification qs || qs.SelectElements.Any(e => e is not SelectScalarExpression))
+            if (s.QueryExpression is not QuerySpecification qs || qs.SelectElements.Any(e => e is not SelectScalarExpression))
                 return null;
             return qs.SelectElements.Cast<SelectScalarExpression>().Select(e => e.ColumnName?.Value
                 ?? (e.Expression is ColumnReferenceExpression c && c.MultiPartIdentifier != null ? c.MultiPartIdentifier.Identifiers.Last().Value : "")).ToList();
@@ -60,8 +55,7 @@ namespace SqlServerStandIn
                 case NamedTableReference t:
                     // SQLite would look a name missing from the current database up in the attached ones.
                     var so = t.SchemaObject;
-                    if (so.DatabaseIdentifier == null && !Ci.Equals(so.SchemaIdentifier?.Value, "sys") && !Ci.Equals(so.SchemaIdentifier?.Value, "INFORMATION_SCHEMA")
-                        && !so.BaseIdentifier.Value.StartsWith("#") && !ctes.Contains(so.BaseIdentifier.Value)
+                    if (so.DatabaseIdentifier == null && !Ci.Equals(so.SchemaIdentifier?.Value, "sys") && !ctes.Contains(so.BaseIdentifier.Value)
                         && run.Scalar("SELECT 1 FROM sqlite_master WHERE type IN ('table', 'view') AND name = @n COLLATE NOCASE", null, ("@n", so.BaseIdentifier.Value)) == null)
                         throw new SqlError(208, 1, 16, $"Invalid object name '{string.Join(".", so.Identifiers.Select(i => i.Value))}'.");
                     var alias = t.Alias?.Value ?? (t.SchemaObject.SchemaIdentifier != null ? t.SchemaObject.BaseIdentifier.Value : null);
@@ -80,26 +74,16 @@ namespace SqlServerStandIn
                     Vars.Add(v.Name);
                     return v.Name;
                 case GlobalVariableExpression g:
-                    return g.Name.ToUpperInvariant() switch
-                    {
-                        "@@ROWCOUNT" => run.RowCount.ToString(),
-                        "@@IDENTITY" => "last_insert_rowid()",
-                        "@@SPID" => run.SessionId.ToString(),
-                        "@@SERVERNAME" => "'localhost'",
-                        "@@DATEFIRST" => "7",
-                        "@@TRANCOUNT" => run.TranCount.ToString(),
-                        _ => "0",
-                    };
+                    // Sunday first, as DATEPART(weekday) counts.
+                    return Ci.Equals(g.Name, "@@DATEFIRST") ? "7"
+                        : throw new SqlError(137, 1, 15, $"Must declare the scalar variable \"{g.Name}\".");
                 case SelectScalarExpression s:
                     var x = E(s.Expression);
-                    if (s.Expression is not ColumnReferenceExpression && floatTypes.Contains(T(s.Expression, scopes) ?? ""))
+                    if (s.Expression is not ColumnReferenceExpression && T(s.Expression, scopes) == "float")
                         x = $"tsql_float({x})";
                     return x + (s.ColumnName != null ? " AS " + Q(s.ColumnName.Value) : "");
-                case SelectSetVariable sv:
-                    var value = E(sv.Expression);
-                    if (sv.AssignmentKind == AssignmentKind.AddEquals)
-                        value = $"tsql_add(tsql_get('{sv.Variable.Name}'), {value})";
-                    return $"tsql_set('{sv.Variable.Name}', {value})";
+                case SelectSetVariable sv when sv.AssignmentKind == AssignmentKind.Equals:
+                    return $"tsql_set('{sv.Variable.Name}', {E(sv.Expression)})";
                 case BinaryExpression b when b.BinaryExpressionType == BinaryExpressionType.Add:
                     return $"tsql_add({E(b.FirstExpression)}, {E(b.SecondExpression)})";
                 case FunctionCall fc:
@@ -109,17 +93,7 @@ namespace SqlServerStandIn
                 case RightFunctionCall r:
                     return $"tsql_right({string.Join(", ", r.Parameters.Select(E))})";
                 case CastCall cc:
-                    return Cast(E(cc.Parameter), cc.DataType, null);
-                case ConvertCall cv:
-                    return Cast(E(cv.Parameter), cv.DataType, cv.Style);
-                case TryCastCall tc:
-                    return Cast(E(tc.Parameter), tc.DataType, null);
-                case TryConvertCall tv:
-                    return Cast(E(tv.Parameter), tv.DataType, tv.Style);
-                case IIfCall iif:
-                    return $"(CASE WHEN {E(iif.Predicate)} THEN {E(iif.ThenExpression)} ELSE {E(iif.ElseExpression)} END)";
-                case ParameterlessCall p:
-                    return p.ParameterlessCallType == ParameterlessCallType.CurrentTimestamp ? "getdate()" : "'dbo'";
+                    return Cast(E(cc.Parameter), cc.DataType);
                 case WithCtesAndXmlNamespaces w:
                     ctes.UnionWith(w.CommonTableExpressions.Select(c => c.ExpressionName.Value));
                     return "WITH RECURSIVE " + string.Join(", ", w.CommonTableExpressions.Select(E));
@@ -137,33 +111,17 @@ namespace SqlServerStandIn
                     return "X'" + bl.Value[2..] + "'";
                 case InsertSpecification ins:
                     return Insert(ins);
-                case UpdateSpecification u when u.FromClause != null && u.Target is NamedTableReference ut
-                    && Sources(u.FromClause.TableReferences).Any(x => Ci.Equals(x.Alias, ut.SchemaObject.BaseIdentifier.Value)):
-                    var (table, rows) = Joined(u.Target, u.FromClause, u.WhereClause);
-                    var sets = u.SetClauses.Cast<AssignmentSetClause>().ToList();
-                    return $"UPDATE {table} SET {string.Join(", ", sets.Select((a, i) => Q(a.Column.MultiPartIdentifier.Identifiers.Last().Value) + " = __s.v" + i))}"
-                        + $" FROM (SELECT {rows} AS __rid{string.Concat(sets.Select((a, i) => $", {E(a.NewValue)} AS v{i}"))} {E(u.FromClause)} {E(u.WhereClause)}) AS __s WHERE {table}.rowid = __s.__rid";
-                case UpdateSpecification u:
+                case UpdateSpecification u when u.FromClause == null:
                     return "UPDATE " + E(u.Target) + " SET " + string.Join(", ", u.SetClauses.Select(E))
-                        + (u.FromClause != null ? " " + E(u.FromClause) : "") + (u.WhereClause != null ? " " + E(u.WhereClause) : "");
+                        + (u.WhereClause != null ? " " + E(u.WhereClause) : "");
                 case AssignmentSetClause a when a.Column != null:
                     return Q(a.Column.MultiPartIdentifier.Identifiers.Last().Value) + " = " + E(a.NewValue);
-                case DeleteSpecification d when d.FromClause != null:
-                    var (from, rowIds) = Joined(d.Target, d.FromClause, d.WhereClause);
-                    return $"DELETE FROM {from} WHERE rowid IN (SELECT {rowIds} {E(d.FromClause)} {E(d.WhereClause)})";
-                case DeleteSpecification d:
+                case DeleteSpecification d when d.FromClause == null:
                     return "DELETE FROM " + E(d.Target) + (d.WhereClause != null ? " " + E(d.WhereClause) : "");
                 case CreateTableStatement ct:
                     return CreateTable(ct);
-                case ViewStatementBody vs:
+                case CreateViewStatement vs:
                     return $"CREATE VIEW {E(vs.SchemaObjectName)}{(vs.Columns.Count > 0 ? " (" + string.Join(", ", vs.Columns.Select(E)) + ")" : "")} AS {E(vs.SelectStatement)}";
-                case CreateIndexStatement ci:
-                    return $"CREATE {(ci.Unique ? "UNIQUE " : "")}INDEX IF NOT EXISTS {Q(ci.OnName.BaseIdentifier.Value + "_" + ci.Name.Value)} ON {E(ci.OnName)} ({string.Join(", ", ci.Columns.Select(c => E(c.Column)))})";
-                case AlterTableAddTableElementStatement at:
-                    return string.Join("; ", at.Definition.ColumnDefinitions.Select(c => $"ALTER TABLE {E(at.SchemaObjectName)} ADD COLUMN {Column(c, null)}"));
-                case AlterTableConstraintModificationStatement:
-                case AlterTableTriggerModificationStatement:
-                    return null;
             }
             return Generic(f, null);
         }
@@ -232,9 +190,8 @@ namespace SqlServerStandIn
         /// <summary>A table or view name: the dbo schema dropped, other databases attached, catalog views filled.</summary>
         string Name(SchemaObjectName n)
         {
-            var schema = n.SchemaIdentifier?.Value;
-            if (Ci.Equals(schema, "sys") || Ci.Equals(schema, "INFORMATION_SCHEMA"))
-                return run.Catalog(schema, n.BaseIdentifier.Value);
+            if (Ci.Equals(n.SchemaIdentifier?.Value, "sys"))
+                return run.Catalog(n.BaseIdentifier.Value);
             var db = n.DatabaseIdentifier?.Value;
             var attached = db == null ? null : run.Attach(db);
             return (attached != null ? Q(attached) + "." : "") + Q(n.BaseIdentifier.Value);
@@ -249,26 +206,10 @@ namespace SqlServerStandIn
                 case "dateadd":
                 case "datediff":
                 case "datepart":
-                case "datename":
-                    var part = f.Parameters[0] switch
-                    {
-                        ColumnReferenceExpression c => c.MultiPartIdentifier.Identifiers.Last().Value,
-                        Literal l => l.Value,
-                        _ => args[0],
-                    };
-                    args[0] = "'" + part.ToLowerInvariant() + "'";
-                    break;
-                case "scope_identity":
-                    name = "last_insert_rowid";
-                    break;
-                case "substring":
-                    name = "substr";
+                    args[0] = "'" + ((Literal)f.Parameters[0]).Value.ToLowerInvariant() + "'";
                     break;
                 case "len":
                 case "isnull":
-                case "ceiling":
-                case "floor":
-                case "round":
                     name = "tsql_" + name;
                     break;
             }
@@ -276,72 +217,17 @@ namespace SqlServerStandIn
                 + (f.OverClause != null ? " " + E(f.OverClause) : "");
         }
 
-        static int? Length(DataTypeReference t) =>
-            t is SqlDataTypeReference s && s.Parameters.Count > 0 && int.TryParse(s.Parameters[0].Value, out var n) ? n : null;
-
-        string Cast(string x, DataTypeReference t, ScalarExpression style)
+        static string Cast(string x, DataTypeReference t) => Values.TypeName(t) switch
         {
-            switch (Values.TypeName(t))
-            {
-                case "int":
-                case "smallint":
-                case "tinyint":
-                case "bigint":
-                    return $"tsql_int({x})";
-                case "bit":
-                    return $"tsql_bit({x})";
-                case "float":
-                case "real":
-                case "money":
-                    return $"tsql_float({x})";
-                case "decimal":
-                case "numeric":
-                    var scale = t is SqlDataTypeReference s && s.Parameters.Count > 1 ? s.Parameters[1].Value : "0";
-                    return $"round(tsql_float({x}), {scale})";
-                case "date":
-                    return $"tsql_date({x})";
-                case "datetime":
-                case "datetime2":
-                case "smalldatetime":
-                    return $"tsql_datetime({x})";
-                case var text when textTypes.Contains(text):
-                    return $"tsql_str({x}, {(style != null ? E(style) : "NULL")}, {Length(t)?.ToString() ?? "NULL"})";
-            }
-            return x;
-        }
-
-        /// <summary>
-        /// For UPDATE/DELETE with a FROM clause: the table to change, and the expression giving its
-        /// rowid inside that FROM (the target names a table or an alias in it).
-        /// </summary>
-        (string Table, string RowId) Joined(TableReference target, FromClause from, WhereClause where)
-        {
-            var name = target is NamedTableReference t ? t.SchemaObject.BaseIdentifier.Value : null;
-            var src = Sources(from.TableReferences).FirstOrDefault(x => Ci.Equals(x.Alias, name));
-            var table = src.Table is NamedTableReference n ? n.SchemaObject : ((NamedTableReference)target).SchemaObject;
-            return (Name(table), Q(src.Alias ?? name) + ".rowid");
-        }
+            "date" => $"tsql_date({x})",
+            "datetime" => $"tsql_datetime({x})",
+            var other => throw new SqlError(0, 1, 16, $"CAST to {other} is not supported by the stand-in."),
+        };
 
         string Insert(InsertSpecification ins)
         {
-            var cols = ins.Columns.Select(c => Q(c.MultiPartIdentifier.Identifiers.Last().Value)).ToList();
-            var target = E(ins.Target);
-            if (cols.Count == 0 && ins.Target is NamedTableReference t && ins.InsertSource is not ValuesInsertSource { IsDefaultValues: true })
-            {
-                var db = t.SchemaObject.DatabaseIdentifier != null ? run.Attach(t.SchemaObject.DatabaseIdentifier.Value) : null;
-                var schema = db != null ? Q(db) + "." : "";
-                var table = t.SchemaObject.BaseIdentifier.Value;
-                var sql = run.Scalar($"SELECT sql FROM {schema}sqlite_master WHERE type = 'table' AND name = @n COLLATE NOCASE", null, ("@n", table)) as string;
-                if (sql != null && sql.Contains("AUTOINCREMENT"))
-                {
-                    using var c = run.Command($"SELECT name, pk FROM {schema}pragma_table_info(@n)", null, ("@n", table));
-                    using var r = c.ExecuteReader();
-                    while (r.Read())
-                        if (r.GetInt64(1) == 0)
-                            cols.Add(Q(r.GetString(0)));
-                }
-            }
-            return "INSERT INTO " + target + (cols.Count > 0 ? " (" + string.Join(", ", cols) + ")" : "") + " " + E(ins.InsertSource);
+            var cols = ins.Columns.Select(c => Q(c.MultiPartIdentifier.Identifiers.Last().Value));
+            return "INSERT INTO " + E(ins.Target) + " (" + string.Join(", ", cols) + ") " + E(ins.InsertSource);
         }
 
         /// <summary>The T-SQL type of an expression where the query shows it (so that a float stays a float).</summary>
@@ -361,27 +247,16 @@ namespace SqlServerStandIn
                     return null;
                 case IntegerLiteral:
                     return "int";
-                case NumericLiteral:
-                case RealLiteral:
-                    return "float";
                 case StringLiteral:
                     return "nvarchar";
                 case ParenthesisExpression p:
                     return T(p.Expression, sc);
-                case UnaryExpression u:
-                    return T(u.Expression, sc);
                 case BinaryExpression b:
                     return Max(new[] { T(b.FirstExpression, sc), T(b.SecondExpression, sc) });
                 case CastCall cc:
                     return Values.TypeName(cc.DataType);
-                case ConvertCall cv:
-                    return Values.TypeName(cv.DataType);
-                case CoalesceExpression co:
-                    return Max(co.Expressions.Select(x => T(x, sc)));
                 case SearchedCaseExpression sce:
                     return Max(sce.WhenClauses.Select(w => T(w.ThenExpression, sc)).Append(T(sce.ElseExpression, sc)));
-                case SimpleCaseExpression sie:
-                    return Max(sie.WhenClauses.Select(w => T(w.ThenExpression, sc)).Append(T(sie.ElseExpression, sc)));
                 case ScalarSubquery sq when sq.QueryExpression is QuerySpecification q && q.SelectElements.FirstOrDefault() is SelectScalarExpression se:
                     return T(se.Expression, sc.Prepend(q).ToList());
                 case FunctionCall f:
@@ -390,26 +265,14 @@ namespace SqlServerStandIn
                         case "sum":
                         case "min":
                         case "max":
-                        case "avg":
-                        case "abs":
-                        case "round":
-                        case "ceiling":
-                        case "floor":
                             return T(f.Parameters[0], sc);
                         case "isnull":
                             return T(f.Parameters[0], sc) ?? T(f.Parameters[1], sc);
                         case "count":
                         case "datediff":
                         case "datepart":
-                        case "year":
-                        case "month":
-                        case "day":
                         case "len":
-                        case "charindex":
                             return "int";
-                        case "getdate":
-                        case "dateadd":
-                            return "datetime";
                     }
                     return null;
             }
@@ -459,30 +322,14 @@ namespace SqlServerStandIn
             var def = c.Definition;
             var identity = def.ColumnDefinitions.FirstOrDefault(d => d.IdentityOptions != null)?.ColumnIdentifier.Value;
             var parts = def.ColumnDefinitions.Select(d => Column(d, identity)).ToList();
-            foreach (var tc in def.TableConstraints)
-            {
-                switch (tc)
-                {
-                    case UniqueConstraintDefinition u:
-                        var cols = u.Columns.Select(x => x.Column.MultiPartIdentifier.Identifiers.Last().Value).ToList();
-                        if (u.IsPrimaryKey && identity != null && cols.Count == 1 && Ci.Equals(cols[0], identity))
-                            break;
-                        parts.Add((u.IsPrimaryKey && identity == null ? "PRIMARY KEY" : "UNIQUE") + " (" + string.Join(", ", cols.Select(Q)) + ")");
-                        break;
-                    case CheckConstraintDefinition ch:
-                        parts.Add("CHECK (" + E(ch.CheckCondition) + ")");
-                        break;
-                }
-            }
-            var temp = c.SchemaObjectName.BaseIdentifier.Value.StartsWith("#");
-            return $"CREATE {(temp ? "TEMP " : "")}TABLE {E(c.SchemaObjectName)} ({string.Join(", ", parts)})";
+            foreach (var pk in def.TableConstraints.OfType<UniqueConstraintDefinition>().Where(u => u.IsPrimaryKey))
+                parts.Add("PRIMARY KEY (" + string.Join(", ", pk.Columns.Select(x => E(x.Column))) + ")");
+            return $"CREATE TABLE {E(c.SchemaObjectName)} ({string.Join(", ", parts)})";
         }
 
         string Column(ColumnDefinition d, string identity)
         {
             var name = d.ColumnIdentifier.Value;
-            if (d.ComputedColumnExpression != null)
-                return $"{Q(name)} GENERATED ALWAYS AS ({E(d.ComputedColumnExpression)}) VIRTUAL";
             var isIdentity = identity != null && Ci.Equals(name, identity);
             var type = Values.TypeName(d.DataType);
             var sb = new StringBuilder(Q(name)).Append(' ').Append(isIdentity ? "integer PRIMARY KEY AUTOINCREMENT" : type);
@@ -493,17 +340,14 @@ namespace SqlServerStandIn
                     case NullableConstraintDefinition n when !n.Nullable:
                         sb.Append(" NOT NULL");
                         break;
-                    case UniqueConstraintDefinition u when !isIdentity:
-                        sb.Append(u.IsPrimaryKey && identity == null ? " PRIMARY KEY" : " UNIQUE");
-                        break;
-                    case CheckConstraintDefinition ch:
-                        sb.Append(" CHECK (").Append(E(ch.CheckCondition)).Append(')');
+                    case UniqueConstraintDefinition { IsPrimaryKey: true } when !isIdentity:
+                        sb.Append(" PRIMARY KEY");
                         break;
                 }
             }
             if (d.DefaultConstraint != null)
                 sb.Append(" DEFAULT (").Append(E(d.DefaultConstraint.Expression)).Append(')');
-            if (textTypes.Contains(type))
+            if (type == "nvarchar")
                 sb.Append(" COLLATE NOCASE");
             return sb.ToString();
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows;
-using OPCUAViewModel;
 using ProEnergyWizardPlugin.ComponentService;
 using UFUAModel;
 
@@ -127,12 +126,13 @@ namespace ProEnergyWizardPlugin
                 foreach (string file in GetResourceFiles())
                 {
                     string target = Path.Combine(Step1.ProjectFilesRootFolder, file);
+                    bool exists = File.Exists(target);
                     WizardPreferences.FileUpgradeActionChoice action = WizardPreferences.FileUpgradeActionChoice.Upgrade;
-                    if (File.Exists(target))
+                    if (exists)
                         action = GetAction(file);
                     if (action == WizardPreferences.FileUpgradeActionChoice.Keep)
                         continue;
-                    if (File.Exists(target))
+                    if (exists)
                     {
                         foreach (string extension in Properties.Settings.Default.ExtensionsToDelete.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
                             File.Delete(target + extension);
@@ -147,23 +147,10 @@ namespace ProEnergyWizardPlugin
                 }
 
                 // Step1 and the engine read the database from the NRG_CnnString_NRG tag of the NRG
-                // folder; folder and tag are made as Step4 makes NRG_InstMeasuresEnable.
-                IODataServer server = Step1.Builder.IODataServer;
-                UFUAFolder folder = server.GetFolder("NRG");
-                if (folder == null)
-                    folder = server.AddFolder("NRG");
-                UFUATag tag = server.GetTag("NRG_CnnString_NRG", folder);
-                if (tag == null)
-                {
-                    tag = server.AddTag("NRG_CnnString_NRG", folder, DataType.Folder, false);
-                    tag.DataType = DataType.String;
-                    tag.ModelType = ModelType.Tag;
-                    tag.Description = "NRG_RESERVED";
-                }
-                // The value keeps its "XpoProvider=MSSqlServer;" prefix: Step1 reads the tag only
-                // when it starts with it, and the engine strips it.
-                tag.InitialValue = Step2.energyConnString;
-                server.Save();
+                // folder. The value keeps its "XpoProvider=MSSqlServer;" prefix: Step1 reads the tag
+                // only when it starts with it, and the engine strips it.
+                ReservedTag("NRG_CnnString_NRG", DataType.String).InitialValue = Step2.energyConnString;
+                Step1.Builder.IODataServer.Save();
 
                 ProEnergyWizardPluginComponent.ProjectUri = new Uri(Step1.sProjectFullName);
                 return false;

@@ -629,24 +629,8 @@ namespace ProEnergyWizardPlugin
 
 
                 /*************************CREATE FLAG EnableCalcIM************************/
-                if (Step1.Builder.IODataServer.GetFolder("NRG") == null)
-                {
-                    //Creation folder NRG
-                    UFUAFolder f = Step1.Builder.IODataServer.AddFolder("NRG");
-                }
-
-                // The instant-measure flag tag is created on first save inside the NRG folder,
-                // which the previous block makes sure exists.
-                if (Step1.Builder.IODataServer.GetTag("NRG_InstMeasuresEnable", Step1.Builder.IODataServer.GetFolder("NRG")) == null)
-                {
-                    //Creation NRG_InstMeasuresEnable tag
-                    UFUATag t = Step1.Builder.IODataServer.AddTag("NRG_InstMeasuresEnable", Step1.Builder.IODataServer.GetFolder("NRG"), DataType.Folder, false);
-                    t.DataType = DataType.Bool;
-                    t.ModelType = ModelType.Tag;
-                    t.Description = "NRG_RESERVED";
-                }
-
-                UFUATag tag = Step1.Builder.IODataServer.GetTag("NRG_InstMeasuresEnable", Step1.Builder.IODataServer.GetFolder("NRG"));
+                // The instant-measure flag tag is created on first save inside the NRG folder.
+                UFUATag tag = ReservedTag("NRG_InstMeasuresEnable", DataType.Bool);
                 // The checkbox state is stored as the tag's initial value in text, "True" or
                 // "False", which cbIM_Manage compares against.
                 tag.InitialValue = cbIM.IsChecked.ToString();

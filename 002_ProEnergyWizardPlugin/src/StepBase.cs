@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using UFUAModel;
 
 namespace ProEnergyWizardPlugin
 {
@@ -73,5 +74,24 @@ namespace ProEnergyWizardPlugin
         /// Method to save changed data (when the component is dirty)     
         /// </summary>
         public virtual bool SaveDirtyData() { return true; }
+
+        /// <summary>
+        /// The reserved tag of that name in the server's NRG folder; the folder and the tag are
+        /// created when missing.
+        /// </summary>
+        protected static UFUATag ReservedTag(string name, DataType dataType)
+        {
+            if (Step1.Builder.IODataServer.GetFolder("NRG") == null)
+                Step1.Builder.IODataServer.AddFolder("NRG");
+            UFUATag tag = Step1.Builder.IODataServer.GetTag(name, Step1.Builder.IODataServer.GetFolder("NRG"));
+            if (tag == null)
+            {
+                tag = Step1.Builder.IODataServer.AddTag(name, Step1.Builder.IODataServer.GetFolder("NRG"), DataType.Folder, false);
+                tag.DataType = dataType;
+                tag.ModelType = ModelType.Tag;
+                tag.Description = "NRG_RESERVED";
+            }
+            return tag;
+        }
     }
 }

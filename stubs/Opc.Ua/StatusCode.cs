@@ -8,7 +8,6 @@ namespace Opc.Ua
     public struct StatusCode
     {
         public const uint Good = 0x00000000;
-        public const uint Bad = 0x80000000;
         /// <summary>Bad_CommunicationError.</summary>
         public const uint BadCommunicationError = 0x80050000;
 
@@ -27,11 +26,6 @@ namespace Opc.Ua
         public static implicit operator StatusCode(uint code)
         {
             return new StatusCode(code);
-        }
-
-        public override string ToString()
-        {
-            return "0x" + Code.ToString("X8");
         }
     }
 }

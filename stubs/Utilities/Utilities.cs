@@ -23,20 +23,13 @@ namespace Utilities
     public static class ApplicationSettingsHelper
     {
         /// <summary>
-        /// Owner of an assembly's settings class, naming the configuration file beside the assembly
-        /// that the settings belong to.
+        /// Owner of an assembly's settings class.
         /// </summary>
         public class ConfigurationFileApplicationSettings : Component
         {
             public ConfigurationFileApplicationSettings(Assembly assembly, Type settingsType)
             {
-                ConfigurationFile = assembly.Location + ".config";
-                SettingsType = settingsType;
             }
-
-            public string ConfigurationFile { get; }
-
-            public Type SettingsType { get; }
         }
     }
 }

@@ -14,6 +14,7 @@ namespace SqlServerStandIn
         private const byte DoneToken = 0xFD, DoneProcToken = 0xFE, DoneInProcToken = 0xFF;
         private const int DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10;
         private const int SelectCommand = 0xC1;
+        private static readonly byte[] Version = { 11, 0, 2100 >> 8, 2100 & 0xFF };
 
         private readonly SqlServerHost host;
         private readonly TcpClient client;
@@ -124,7 +125,7 @@ namespace SqlServerStandIn
             {
                 loginName = Negotiate(data.AsSpan(sspiOffset, sspiLength).ToArray());
                 if (loginName == null)
-                    return FailLogin(new Message(18452, 1, 14,
+                    return SendError(new Message(18452, 1, 14,
                         "Login failed. The login is from an untrusted domain and cannot be used with Integrated authentication."));
             }
             else
@@ -132,24 +133,12 @@ namespace SqlServerStandIn
                 loginName = user;
                 var options = host.Options;
                 if (options.User == null || !string.Equals(user, options.User, StringComparison.OrdinalIgnoreCase) || password != options.Password)
-                    return FailLogin(new Message(18456, 1, 14, $"Login failed for user '{user}'."));
+                    return SendError(new Message(18456, 1, 14, $"Login failed for user '{user}'."));
             }
 
-            SqlErrorException refused = null;
-            host.Call(() =>
-            {
-                try
-                {
-                    session = host.Engine.OpenSession(loginName, hostName, appName, database);
-                }
-                catch (SqlErrorException e)
-                {
-                    refused = e;
-                }
-                return null;
-            });
+            var refused = host.Call(() => { session = host.Engine.OpenSession(loginName, hostName, appName, database); return null; });
             if (session == null)
-                return FailLogin(refused == null ? new Message(4060, 1, 11, "The login failed.") : new Message(refused.Number, refused.State, refused.Class, refused.Message));
+                return SendError((Message)refused[0]);
 
             var w = new TdsWriter();
             EnvChange(w, 1, session.Database, "master");
@@ -163,7 +152,7 @@ namespace SqlServerStandIn
             w.Byte(1);
             w.Bytes(new byte[] { 0x74, 0x00, 0x00, 0x04 });
             w.BVarChar("SQL Server stand-in");
-            w.Bytes(new byte[] { 11, 0, 2100 >> 8, 2100 & 0xFF });
+            w.Bytes(Version);
             w.EndToken(start);
             var newPacketSize = requestedPacketSize == 0 ? 4096 : Math.Clamp(requestedPacketSize, 512, 32767);
             EnvChange(w, 4, newPacketSize.ToString(), packetSize.ToString());
@@ -178,7 +167,7 @@ namespace SqlServerStandIn
             // VERSION 11.0.2100, ENCRYPTION not supported, INSTOPT ok, MARS off.
             var options = new (byte Token, byte[] Value)[]
             {
-                (0, new byte[] { 11, 0, 2100 >> 8, 2100 & 0xFF, 0, 0 }),
+                (0, Version.Concat(new byte[] { 0, 0 }).ToArray()),
                 (1, new byte[] { 2 }),
                 (2, new byte[] { 0 }),
                 (4, new byte[] { 0 }),
@@ -226,7 +215,8 @@ namespace SqlServerStandIn
             }
         }
 
-        private bool FailLogin(Message error)
+        /// <summary>Sends error as the whole reply; returns false, for a failed login.</summary>
+        private bool SendError(Message error)
         {
             var w = new TdsWriter();
             MessageToken(w, error);
@@ -253,9 +243,8 @@ namespace SqlServerStandIn
                 }
                 catch (Exception e) when (e is not IOException)
                 {
-                    w = new TdsWriter();
-                    MessageToken(w, new Message(50000, 1, 16, e.Message));
-                    Done(w, DoneToken, DoneError, 0);
+                    SendError(new Message(50000, 1, 16, e.Message));
+                    continue;
                 }
                 w.Send(stream, Reply, packetSize, Spid);
             }

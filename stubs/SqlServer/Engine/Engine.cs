@@ -16,14 +16,12 @@ namespace SqlServerStandIn
         {
             DataFolder = Path.GetFullPath(dataFolder);
             Directory.CreateDirectory(Path.Combine(DataFolder, "Backup"));
-            if (!File.Exists(FileOf("master")))
-                Runner.CreateFile(FileOf("master"));
+            Runner.CreateFile(FileOf("master"));
             dbs["master"] = ("master", 1);
             foreach (var f in Directory.GetFiles(DataFolder, "*.db").OrderBy(f => f, StringComparer.Ordinal))
             {
-                var name = Path.GetFileNameWithoutExtension(f);
-                if (!dbs.ContainsKey(name))
-                    dbs[name] = (name, nextDb++);
+                Runner.CreateFile(f);
+                Added(Path.GetFileNameWithoutExtension(f));
             }
         }
 
@@ -88,13 +86,13 @@ namespace SqlServerStandIn
         public List<ResultItem> ExecuteBatch(SessionInfo session, string sql, IReadOnlyList<Parameter> parameters)
         {
             lock (gate)
-                return new Runner(this, session).Batch(sql, parameters ?? Array.Empty<Parameter>());
+                return new Runner(this, session).Batch(sql, parameters);
         }
 
         public List<ResultItem> ExecuteProcedure(SessionInfo session, string name, IReadOnlyList<Parameter> parameters)
         {
             lock (gate)
-                return new Runner(this, session).Procedure(name, parameters ?? Array.Empty<Parameter>());
+                return new Runner(this, session).Procedure(name, parameters);
         }
 
         /// <summary>Splits a script into batches on lines that hold only GO.</summary>

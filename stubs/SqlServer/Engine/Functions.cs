@@ -32,10 +32,10 @@ namespace SqlServerStandIn
             }));
             c.CreateFunction("getdate", () => Values.Date(DateTime.Now));
             c.CreateFunction("dateadd", (string part, object n, object d) => F(() =>
-                N(d) == null || N(n) == null ? null : Values.Date(DateAdd(part, Convert.ToDouble(Values.Coerce(n, "float")), Date(d)))));
+                N(d) == null || N(n) == null ? null : Values.Date(DateAdd(part, Convert.ToDouble(Values.Coerce(n, "float")), Values.ToDate(d)))));
             c.CreateFunction("datediff", (string part, object a, object b) => F(() =>
-                N(a) == null || N(b) == null ? null : DateDiff(part, Date(a), Date(b))));
-            c.CreateFunction("datepart", (string part, object d) => F(() => N(d) == null ? null : DatePart(part, Date(d))));
+                N(a) == null || N(b) == null ? null : DateDiff(part, Values.ToDate(a), Values.ToDate(b))));
+            c.CreateFunction("datepart", (string part, object d) => F(() => N(d) == null ? null : DatePart(part, Values.ToDate(d))));
             c.CreateFunction("tsql_date", (object d) => F(() => Values.Coerce(d, "date")));
             c.CreateFunction("tsql_datetime", (object d) => F(() => Values.Coerce(d, "datetime")));
             c.CreateFunction("tsql_float", (object v) => F(() => Values.Coerce(v, "float")));
@@ -48,7 +48,7 @@ namespace SqlServerStandIn
             c.CreateFunction("db_name", () => run.Database);
             c.CreateFunction("db_id", (object[] a) => (object)run.Engine.IdOf(a.Length == 0 ? run.Database : Values.Str(N(a[0]))));
             c.CreateFunction("object_id", (object name) => F(() => run.ObjectId(Values.Str(N(name)))));
-            c.CreateFunction("hashbytes", (string alg, object v) => N(v) == null ? null : Hash(alg, N(v)));
+            c.CreateFunction("hashbytes", (string alg, object v) => F(() => N(v) == null ? null : Hash(alg, N(v))));
         }
 
         static byte[] Hash(string alg, object v)
@@ -58,9 +58,6 @@ namespace SqlServerStandIn
                 ? System.Security.Cryptography.SHA256.HashData(bytes)
                 : throw new SqlError(8116, 1, 16, "Argument data type is invalid for argument 1 of hashbytes function.");
         }
-
-        static DateTime Date(object v) =>
-            Values.ParseDate(Values.Norm(v)) ?? throw new SqlError(241, 1, 16, "Conversion failed when converting date and/or time from character string.");
 
         static DateTime DateAdd(string part, double n, DateTime d)
         {

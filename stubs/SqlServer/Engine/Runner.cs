@@ -49,13 +49,13 @@ namespace SqlServerStandIn
         readonly SessionInfo ses;
         readonly SessionState state;
         readonly List<ResultItem> output = new List<ResultItem>();
-        HashSet<string> attached = new HashSet<string>(Ci);
+        HashSet<string> attached;
 
         public Runner(Engine engine, SessionInfo session)
         {
             eng = engine;
             ses = session;
-            state = session.State as SessionState ?? (SessionState)(session.State = new SessionState());
+            state = (SessionState)session.State;
         }
 
         internal SqliteConnection Conn { get; private set; }
@@ -258,9 +258,7 @@ namespace SqlServerStandIn
                     break;
                 default:
                     var td2 = new Translator(this);
-                    var ddl = td2.Sql(s);
-                    if (ddl != null)
-                        NonQuery(ddl, td2.Vars);
+                    NonQuery(td2.Sql(s), td2.Vars);
                     break;
             }
         }
@@ -271,7 +269,7 @@ namespace SqlServerStandIn
                 output.Add(new RowsAffected(n));
         }
 
-        static string Written(SchemaObjectName n) => string.Join(".", n.Identifiers.Select(i => i.Value));
+        internal static string Written(SchemaObjectName n) => string.Join(".", n.Identifiers.Select(i => i.Value));
 
         static SqlError NoDatabase(string name) =>
             new SqlError(911, 1, 16, $"Database '{name}' does not exist. Make sure that the name is entered correctly.");
@@ -455,7 +453,6 @@ namespace SqlServerStandIn
             var name = p.ProcedureReference.Name.BaseIdentifier.Value;
             var tokens = p.ScriptTokenStream;
             var text = string.Concat(Enumerable.Range(p.FirstTokenIndex, p.LastTokenIndex - p.FirstTokenIndex + 1).Select(i => tokens[i].Text));
-            NonQuery($"CREATE TABLE IF NOT EXISTS {Procs}(name nvarchar PRIMARY KEY COLLATE NOCASE, body nvarchar)", null);
             if (p is CreateProcedureStatement && Scalar($"SELECT 1 FROM {Procs} WHERE name = @n", null, ("@n", name)) != null)
                 throw new SqlError(2714, 3, 16, $"There is already an object named '{name}' in the database.");
             NonQuery($"INSERT OR REPLACE INTO {Procs}(name, body) VALUES (@n, @b)", null, ("@n", name), ("@b", text));
@@ -465,9 +462,7 @@ namespace SqlServerStandIn
         {
             foreach (var o in d.Objects)
             {
-                var gone = Scalar($"SELECT 1 FROM sqlite_master WHERE name = '{Procs}'") != null
-                    && NonQuery($"DELETE FROM {Procs} WHERE name = @n", null, ("@n", o.BaseIdentifier.Value)) > 0;
-                if (!gone && !d.IsIfExists)
+                if (NonQuery($"DELETE FROM {Procs} WHERE name = @n", null, ("@n", o.BaseIdentifier.Value)) == 0 && !d.IsIfExists)
                     throw new SqlError(3701, 5, 11, $"Cannot drop the procedure '{Written(o)}', because it does not exist or you do not have permission.");
             }
         }
@@ -506,7 +501,7 @@ namespace SqlServerStandIn
         int Call(SchemaObjectName n, List<(string Name, object Value)> args)
         {
             var name = n.BaseIdentifier.Value;
-            var text = n.DatabaseIdentifier != null || Scalar($"SELECT 1 FROM sqlite_master WHERE name = '{Procs}'") == null ? null
+            var text = n.DatabaseIdentifier != null ? null
                 : Scalar($"SELECT body FROM {Procs} WHERE name = @n", null, ("@n", name)) as string;
             if (text == null)
                 throw new SqlError(2812, 62, 16, $"Could not find stored procedure '{Written(n)}'.");
@@ -624,6 +619,7 @@ namespace SqlServerStandIn
             if (current)
                 Conn.Dispose();
             File.Copy(path, eng.FileOf(db), true);
+            CreateFile(eng.FileOf(db));
             eng.Added(db);
             if (current)
                 Open();

@@ -40,9 +40,12 @@ namespace SqlServerStandIn
         {
             if (s.QueryExpression is not QuerySpecification qs || qs.SelectElements.Any(e => e is not SelectScalarExpression))
                 return null;
-            return qs.SelectElements.Cast<SelectScalarExpression>().Select(e => e.ColumnName?.Value
-                ?? (e.Expression is ColumnReferenceExpression c && c.MultiPartIdentifier != null ? c.MultiPartIdentifier.Identifiers.Last().Value : "")).ToList();
+            return qs.SelectElements.Cast<SelectScalarExpression>().Select(e => OutputName(e) ?? "").ToList();
         }
+
+        /// <summary>A select element's column name: its alias, else the column it reads, else null.</summary>
+        static string OutputName(SelectScalarExpression e) =>
+            e.ColumnName?.Value ?? (e.Expression as ColumnReferenceExpression)?.MultiPartIdentifier?.Identifiers.Last().Value;
 
         string E(TSqlFragment f)
         {
@@ -57,7 +60,7 @@ namespace SqlServerStandIn
                     var so = t.SchemaObject;
                     if (so.DatabaseIdentifier == null && !Ci.Equals(so.SchemaIdentifier?.Value, "sys") && !ctes.Contains(so.BaseIdentifier.Value)
                         && run.Scalar("SELECT 1 FROM sqlite_master WHERE type IN ('table', 'view') AND name = @n COLLATE NOCASE", null, ("@n", so.BaseIdentifier.Value)) == null)
-                        throw new SqlError(208, 1, 16, $"Invalid object name '{string.Join(".", so.Identifiers.Select(i => i.Value))}'.");
+                        throw new SqlError(208, 1, 16, $"Invalid object name '{Runner.Written(so)}'.");
                     var alias = t.Alias?.Value ?? (t.SchemaObject.SchemaIdentifier != null ? t.SchemaObject.BaseIdentifier.Value : null);
                     return Name(t.SchemaObject) + (alias != null ? " AS " + Q(alias) : "");
                 case ColumnReferenceExpression c:
@@ -303,8 +306,7 @@ namespace SqlServerStandIn
         {
             if (table is QueryDerivedTable d && d.QueryExpression is QuerySpecification q)
             {
-                var se = q.SelectElements.OfType<SelectScalarExpression>().FirstOrDefault(x => Ci.Equals(x.ColumnName?.Value
-                    ?? (x.Expression as ColumnReferenceExpression)?.MultiPartIdentifier?.Identifiers.Last().Value, column));
+                var se = q.SelectElements.OfType<SelectScalarExpression>().FirstOrDefault(x => Ci.Equals(OutputName(x), column));
                 return se == null ? null : T(se.Expression, outer.Prepend(q).ToList());
             }
             if (table is not NamedTableReference n || n.SchemaObject.SchemaIdentifier is { } s && !Ci.Equals(s.Value, "dbo"))

@@ -36,6 +36,10 @@ namespace SqlServerStandIn
         public static DateTime? ParseDate(object v) =>
             v is string s && DateTime.TryParseExact(s, Stored, Inv, DateTimeStyles.None, out var d) ? d : null;
 
+        /// <summary>A datetime value; error 241 if it isn't one.</summary>
+        public static DateTime ToDate(object v) =>
+            ParseDate(v) ?? throw new SqlError(241, 1, 16, "Conversion failed when converting date and/or time from character string.");
+
         public static string Str(object v) => v == null ? null : Convert.ToString(v, Inv);
 
         static object Number(object v, bool integral)
@@ -60,12 +64,13 @@ namespace SqlServerStandIn
             switch (type)
             {
                 case "int":
-                    return Convert.ToInt64(Number(v, true) is double d ? Math.Truncate(d) : Number(v, true));
+                    var n = Number(v, true);
+                    return Convert.ToInt64(n is double d ? Math.Truncate(d) : n);
                 case "float":
                     return Convert.ToDouble(Number(v, false));
                 case "datetime":
                 case "date":
-                    var dt = ParseDate(v) ?? throw new SqlError(241, 1, 16, "Conversion failed when converting date and/or time from character string.");
+                    var dt = ToDate(v);
                     return Date(type == "date" ? dt.Date : dt);
                 case "varchar":
                 case "nvarchar":

@@ -50,7 +50,7 @@ GO
 INSERT INTO dbo.tbUM (UmID, UmName, UmType) VALUES
     (1, N'kWh', 1), (2, N'kW', 2), (3, N'm3', 1), (4, N'm3/h', 2), (5, N'Nm3', 1), (6, N'Nm3/h', 2),
     (7, N'°C', 0), (8, N'm/s', 0), (9, N'lx', 0), (10, N'%RH', 0), (11, N'kg', 1), (12, N'kg/h', 2),
-    (13, N'kvarh', 1), (14, N'kvar', 2)
+    (13, N'kvarh', 1), (14, N'kvar', 2), (15, N'bar', 0)
 GO
 
 -- PhysMeasType: 1 = meters only, 2 = environmental measures only, 3 = both.
@@ -80,7 +80,7 @@ CREATE TABLE dbo.tbPhysicalMeasUM (
 GO
 INSERT INTO dbo.tbPhysicalMeasUM (PhysMeasID, UmID) VALUES
     (1, 1), (1, 2), (2, 3), (2, 4), (3, 5), (3, 6), (4, 5), (4, 6), (5, 7), (6, 8), (7, 9), (8, 10),
-    (9, 11), (9, 12), (10, 13), (10, 14)
+    (9, 11), (9, 12), (10, 13), (10, 14), (2, 15), (3, 15), (4, 15), (9, 15)
 GO
 CREATE TABLE dbo.tbCounterTypes (
     CounterTypeID int NOT NULL PRIMARY KEY,

@@ -239,6 +239,8 @@ public sealed class EngineRuleTests(EngineFixture f)
         Assert.Null(srv.GetTag(@"NRG\NRG_Meter_001\MeterId").Value);
         Assert.Equal("2", srv.GetTag(@"NRG\NRG_Meter_002\MeterId").Value);
         Assert.Equal("NULL", srv.GetTag(@"NRG\NRG_Group_001_001\InstantTag").Value);
+        Assert.True(engine.CommCheck());
+        Assert.Equal(1, srv.GetTag(@"NRG\NRG_Meter_002\CommError").Value);
     }
 
     [Fact]

@@ -48,8 +48,8 @@ namespace ProEnergyEngine
             // draws on the same pool.
             sharedConnString = Utility.GetCleanConnString(srv);
             sCurrencySymbol = Utility.getCurrencySymbol(srv);
-            // Only active meters with MeterID > 0 are listed, which is the same filter
-            // GetMeterConfig uses. Keeping the two filters equal makes DbExec address only the
+            // Only active meters with MeterID > 0 and a TagDetail are listed, which is the same
+            // filter GetMeterConfig uses. Keeping the two filters equal makes DbExec address only the
             // meter tags that the config step filled.
             meterIdList = Utility.getMeterIdList(srv);
             groupIdList = Utility.getGroupIdList(srv);
@@ -550,8 +550,8 @@ namespace ProEnergyEngine
                 foreach (var meterId in meterIdList)
                 {
                     // This reads the MeterTag that GetMeterConfig wrote, so the check only works
-                    // after the config pass. It is indexed by the active meter list, which
-                    // includes meters skipped for an empty TagDetail.
+                    // after the config pass. It is indexed by the active meter list, which, like
+                    // GetMeterConfig, leaves out meters with an empty TagDetail.
                     string sMeterTag = srv.GetTag(@"NRG\NRG_Meter_" + meterId.ToString("000") + @"\MeterTag").Value.ToString();
                     // Replace all occurencies of "Tags." with "" in the meter tagname
                     sMeterTag = sMeterTag.Replace("Tags.", "");

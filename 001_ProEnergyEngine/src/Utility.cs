@@ -47,7 +47,7 @@ namespace ProEnergyEngine
         }
 
         /// <summary>
-        /// Active meters with a positive id only, in the order the server returns them, since there
+        /// Active meters with a positive id and a TagDetail only, in the order the server returns them, since there
         /// is no ORDER BY. A duplicate id is kept.
         /// </summary>
         public static List<int> getMeterIdList(ServerScriptManager.ServerScriptManager srv)
@@ -56,7 +56,7 @@ namespace ProEnergyEngine
             using (SqlConnection cnn = new SqlConnection(Utility.GetCleanConnString(srv)))
             {
                 cnn.Open();
-                SqlCommand mCmd = new SqlCommand(@"SELECT [MeterID] FROM [tbMeters] where [MeterID] > 0 AND [IsActive] = 1", cnn);
+                SqlCommand mCmd = new SqlCommand(@"SELECT [MeterID] FROM [tbMeters] where [MeterID] > 0 AND [IsActive] = 1 AND [TagDetail] <> ''", cnn);
                 SqlDataReader mRdr = mCmd.ExecuteReader();
                 while (mRdr.Read())
                 {
@@ -140,7 +140,7 @@ namespace ProEnergyEngine
                 {
                     cnn.Open();
                     SqlCommand cmd = new SqlCommand(
-                        @"DECLARE @names VARCHAR(8000)" +
+                        @"DECLARE @names VARCHAR(8000);" +
                         @"With MeterCTE(" +
                             @"GroupID, " +
                             @"GroupName, " +

@@ -149,7 +149,29 @@ namespace SqlServerStandIn
                 var text = m.Success ? $"Incorrect syntax near '{m.Groups[1].Value.Trim('\'')}'." : errors[0].Message;
                 throw new SqlError(102, 1, 15, text);
             }
+            f.Accept(new CteAfterStatement());
             return f;
+        }
+
+        /// <summary>
+        /// As SQL Server: a statement that opens with WITH must have a ';' before it when another
+        /// statement comes first in its batch or block (error 319).
+        /// </summary>
+        sealed class CteAfterStatement : TSqlFragmentVisitor
+        {
+            public override void Visit(TSqlBatch node) => Check(node.Statements);
+
+            public override void Visit(StatementList node) => Check(node.Statements);
+
+            static void Check(IList<TSqlStatement> list)
+            {
+                for (int i = 1; i < list.Count; i++)
+                    if (list[i] is StatementWithCtesAndXmlNamespaces { WithCtesAndXmlNamespaces: not null } w &&
+                        !Enumerable.Range(list[i - 1].LastTokenIndex, w.FirstTokenIndex - list[i - 1].LastTokenIndex)
+                            .Any(t => w.ScriptTokenStream[t].TokenType == TSqlTokenType.Semicolon))
+                        throw new SqlError(319, 1, 15, "Incorrect syntax near the keyword 'with'. If this statement is a common table expression, " +
+                            "an xmlnamespaces clause or a change tracking context clause, the previous statement must be terminated with a semicolon.");
+            }
         }
 
         void Run(string sql)

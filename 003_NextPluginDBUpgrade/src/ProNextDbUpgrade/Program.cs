@@ -17,7 +17,8 @@ namespace ProNextDbUpgrade
 		/// <summary>
 		/// Exit codes: 0 means success or no upgrade needed, -1 means no BAK file, -2 means more
 		/// than one BAK file, -3 means the BAK name is unsupported, -4 means migration failed, -5
-		/// means prepare failed and -6 means start failed.
+		/// means prepare failed, -6 means start failed and -7 means the original could not be
+		/// restored.
 		/// </summary>
 		static int Main(string[] args)
 		{
@@ -111,7 +112,7 @@ namespace ProNextDbUpgrade
 			Console.WriteLine("\r\nExecuting step 1/3");
 			DotTimer.Change(1000, 1000);
 			(bool success1, string upgradingDatabaseName, int? originalDatabaseVersion) = UpgradeEngine.UpgradeDatabaseStart(upgradingDatabasePath);
-			DotTimer.Change(0, 0);
+			DotTimer.Change(Timeout.Infinite, Timeout.Infinite);
 			// STEP 2
 			if (success1)
 			{
@@ -119,7 +120,7 @@ namespace ProNextDbUpgrade
 				Console.WriteLine("\r\nExecuting step 2/3");
 				DotTimer.Change(1000, 1000);
 				(bool success2, int? targetDatabaseVersion) = UpgradeEngine.UpgradeDatabasePrepare(upgradingDatabaseName, dbBAKFilePath);
-				DotTimer.Change(0, 0);
+				DotTimer.Change(Timeout.Infinite, Timeout.Infinite);
 				// STEP 3
 				if (success2)
 				{
@@ -131,7 +132,7 @@ namespace ProNextDbUpgrade
 						Console.WriteLine("\r\n\r\nExecuting step 3/3 - Upgrading from version " + originalDatabaseVersion.ToString() + " to " + targetDatabaseVersion.ToString() + "\r\n\r\n");
 						DotTimer.Change(1000, 1000);
 						bool success3 = UpgradeEngine.UpgradeDatabaseMigrate(upgradingDatabasePath, targetDatabaseVersion);
-						DotTimer.Change(0, 0);
+						DotTimer.Change(Timeout.Infinite, Timeout.Infinite);
 						if (success3)
 						{
 							Console.WriteLine("\r\n\r\nStep 3/3 Done.\r\n\r\nDatabase upgrade completed successfully");
@@ -165,7 +166,7 @@ namespace ProNextDbUpgrade
 						Console.WriteLine("\r\n\r\nRemoving temporary database");
 						DotTimer.Change(1000, 1000);
 						UpgradeEngine.DeleteDatabase(upgradingDatabaseName);
-						DotTimer.Change(0, 0);
+						DotTimer.Change(Timeout.Infinite, Timeout.Infinite);
 						Console.WriteLine("\r\n\r\nTemporary database successfully removed." +
 							"\r\nDatabase upgrade has been aborted.");
 					}
@@ -182,7 +183,7 @@ namespace ProNextDbUpgrade
 					Console.WriteLine("\r\n\r\nRemoving temporary database");
 					DotTimer.Change(1000, 1000);
 					UpgradeEngine.DeleteDatabase(upgradingDatabaseName);
-					DotTimer.Change(0, 0);
+					DotTimer.Change(Timeout.Infinite, Timeout.Infinite);
 					Console.WriteLine("\r\n\r\nTemporary database successfully removed." +
 						"\r\nDatabase upgrade has been aborted.");
 				}
@@ -195,10 +196,14 @@ namespace ProNextDbUpgrade
 				// RestoreDatabase must run before DeleteDatabase; it reads "<name>.BAK", which SQL
 				// Server resolves on the server side. A relative name goes to the instance's
 				// default backup folder.
-				UpgradeEngine.RestoreDatabase(upgradingDatabasePath);
-				UpgradeEngine.DeleteDatabase(upgradingDatabaseName);
-				DotTimer.Change(0, 0);
-				Console.WriteLine("\r\n\r\nDatabase upgrade has been aborted, original database has been restored");
+				// The temporary database holds the original's rows, so it is kept when the restore
+				// fails.
+				bool restored = UpgradeEngine.RestoreDatabase(upgradingDatabasePath);
+				if (restored) UpgradeEngine.DeleteDatabase(upgradingDatabaseName);
+				else retVal = -7;
+				DotTimer.Change(Timeout.Infinite, Timeout.Infinite);
+				Console.WriteLine(restored ? "\r\n\r\nDatabase upgrade has been aborted, original database has been restored"
+					: "\r\n\r\nOriginal database could not be restored, its copy " + upgradingDatabaseName + " has been kept");
 			}
 			return retVal;
 		}

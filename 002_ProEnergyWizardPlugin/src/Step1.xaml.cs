@@ -45,8 +45,8 @@ namespace ProEnergyWizardPlugin
         public static ProjectBuilder Builder;
         /// <summary>
         /// One shared builder: the NRG tag branch replaces its whole connection string, while the
-        /// historian branch only sets DataSource and then InitialCatalog, so values from an earlier
-        /// browse can remain.
+        /// historian branch only sets DataSource and then InitialCatalog; it is cleared on each
+        /// new project.
         /// </summary>
         public static SqlConnectionStringBuilder bld = new SqlConnectionStringBuilder();
         private IODataServer server;
@@ -112,9 +112,13 @@ namespace ProEnergyWizardPlugin
                                     Builder.Init(fileprj, null);
                                     if (Builder.Project != null)
                                     {
-                                        // A new project resets saved preferences and tells steps
-                                        // 4, 4_5 and 5 to reload their data.
+                                        // A new project resets saved preferences and the database
+                                        // name and connection, and tells steps 4, 4_5 and 5 to
+                                        // reload their data.
                                         WizardPreferences.Current.Clear();
+                                        databaseName = "";
+                                        unBracketDatabaseName = "";
+                                        bld.Clear();
                                         Step4.projectChanged = true;
                                         Step4_5.projectChanged = true;
                                         Step5.projectChanged = true;
@@ -133,7 +137,7 @@ namespace ProEnergyWizardPlugin
                                                 {
                                                         // The value is used only when it begins with the XPO
                                                         // provider prefix (case-insensitive); otherwise
-                                                        // databaseName stays as it was, empty on first load.
+                                                        // databaseName stays empty.
                                                         if (connectionUfua.InitialValue.ToLowerInvariant().StartsWith(WizardPreferences.xpoProvider.ToLowerInvariant()))
                                                         {
                                                             // Strips the provider prefix so the rest parses as a
@@ -328,7 +332,7 @@ namespace ProEnergyWizardPlugin
                                     {
                                         // Example: tag "Line1/Meter" becomes "Tags.Line1.Meter";
                                         // folder data is filled only below the root.
-                                        lsTag.Add(new tagClass { tagFullName = $"Tags.{m.GetFullName().Replace("/", ".")}", oID = m.Oid, tagName = m.Name, folderName = folder != null ? m.FolderPath : "", prototypeName = t.PrototypeName, useShared = m.UseShared.Value, folder = folder != null ? m.UFUAFolder : null });
+                                        lsTag.Add(new tagClass { tagFullName = $"Tags.{m.GetFullName().Replace("/", ".")}", oID = m.Oid, tagName = m.Name, folderName = folder != null ? m.FolderPath : "", prototypeName = t.PrototypeName, useShared = m.UseShared == true, folder = folder != null ? m.UFUAFolder : null });
                                     }
                                 }
                             }

@@ -229,7 +229,7 @@ namespace ProEnergyWizardPlugin {
                     else if ((Int32.Parse(serverVer[0]) == Int32.Parse(SQLServerVersionMaj)) && (Int32.Parse(serverVer[1]) < Int32.Parse(SQLServerVersionMin))) {
                         Step1.wizShowErr(Properties.Resources.SQL_Server_version_below_minimum_required_specifications);
                     }
-                    else if ((databaseExists(Step1.unBracketDatabaseName) && Step1.wizShowYesNo(Properties.Resources.The_Database + Step1.databaseName + Properties.Resources.exists_Do_you_want_to_overwrite_it) == UIMsgBoxAlertService.ComponentService.CustomDialogResults.Yes) || !databaseExists(Step1.unBracketDatabaseName)) {
+                    else if ((databaseExists(Step1.unBracketDatabaseName, false) && Step1.wizShowYesNo(Properties.Resources.The_Database + Step1.databaseName + Properties.Resources.exists_Do_you_want_to_overwrite_it) == UIMsgBoxAlertService.ComponentService.CustomDialogResults.Yes) || !databaseExists(Step1.unBracketDatabaseName, false)) {
                         using (new WaitCursor()) {
                             sqlConn.Open();
                             // The restore script takes the database name as {0} and the bundled
@@ -260,8 +260,8 @@ namespace ProEnergyWizardPlugin {
                 }
                 catch (Exception ex) {
                     this.Cursor = Cursors.Arrow;
-                    // Only SqlException messages are shown; other exceptions just disable Next and
-                    // Clear silently.
+                    // SqlException messages are mapped to known causes; other exceptions show their
+                    // own message.
                     if (ex is SqlException) {
                         // Matching on message text assumes the server reports errors in English.
                         if (ex.Message.Contains("Timeout expired")) Step1.wizShowErr(Properties.Resources.Restore_Timeout_expired__The_database_is_not_restored);
@@ -271,6 +271,7 @@ namespace ProEnergyWizardPlugin {
                         else if (ex.Message.Contains("Login failed for user")) Step1.wizShowErr(Properties.Resources.Login_failed_for_user + tbxUser.Text);
                         else Step1.wizShowErr(Properties.Resources.Unable_to_restore_Database__Exception_ + ex.Message);
                     }
+                    else Step1.wizShowErr(Properties.Resources.Unable_to_restore_Database__Exception_ + ex.Message);
                     sqlConn.Close();
                     CanExecuteNext = false;
                     btClearData.IsEnabled = false;
@@ -279,10 +280,10 @@ namespace ProEnergyWizardPlugin {
         }
 
         /// <summary>
-        /// True only if the database exists and its tbContracts holds at least one row; also sets
-        /// Create and Clear enablement as a side effect.
+        /// True only if the database exists and, unless checkProduct is false, its tbContracts holds
+        /// at least one row; also sets Create and Clear enablement as a side effect.
         /// </summary>
-        private bool databaseExists(string databaseName) {
+        private bool databaseExists(string databaseName, bool checkProduct = true) {
             bool bRet = false;
             bool connWasOpend = false;
             string saveConnectionString = sqlConn.ConnectionString;
@@ -326,9 +327,9 @@ namespace ProEnergyWizardPlugin {
                     sqlConn.Close();
                 }
 
-                // An existing database that is not the product's raises an error dialog and is
-                // treated as absent.
-                if (bRet) {
+                // With checkProduct, an existing database that is not the product's raises an
+                // error dialog and is treated as absent.
+                if (bRet && checkProduct) {
                     bRet = isDatabaseProEnergy(databaseName);
                     if (!bRet) {
                         Step1.wizShowErr(Properties.Resources.Wrong_database);
@@ -414,6 +415,7 @@ namespace ProEnergyWizardPlugin {
             catch (Exception) {
                 // Any read failure, such as a missing tbInfo, is treated as needing no upgrade.
                 bRet = false;
+                sqlConn.Close();
             }
 
             if (!bRet) {
@@ -817,8 +819,9 @@ namespace ProEnergyWizardPlugin {
                     }
                 }
                 else {
-                    // The copy is probed by its plain name, as sys.databases stores it.
-                    if ((databaseExists(Step1.unBracketDatabaseName + "_Copy") && Step1.wizShowYesNo(Properties.Resources.The_Database + Step1.databaseName + "_Copy " + Properties.Resources.exists_Do_you_want_to_overwrite_it) == UIMsgBoxAlertService.ComponentService.CustomDialogResults.Yes) || !databaseExists(Step1.unBracketDatabaseName + "_Copy")) {
+                    // The copy is probed by its plain name, as sys.databases stores it, and without
+                    // the product check, so any existing copy asks before it is overwritten.
+                    if ((databaseExists(Step1.unBracketDatabaseName + "_Copy", false) && Step1.wizShowYesNo(Properties.Resources.The_Database + Step1.databaseName + "_Copy " + Properties.Resources.exists_Do_you_want_to_overwrite_it) == UIMsgBoxAlertService.ComponentService.CustomDialogResults.Yes) || !databaseExists(Step1.unBracketDatabaseName + "_Copy", false)) {
 
                         DataTable dtActSess = null;
                         try {
@@ -999,7 +1002,7 @@ namespace ProEnergyWizardPlugin {
 
                         }
                         catch (Exception ex) {
-                            bkg_Upgrade.ReportProgress((int)((currentStep / totalSteps) * 100), new WorkerStatus(Properties.Resources.Unable_to_upgrade_Database__Exception_ + ex.Message, WKSts.wk_OK));
+                            bkg_Upgrade.ReportProgress((int)((currentStep / totalSteps) * 100), new WorkerStatus(Properties.Resources.Unable_to_upgrade_Database__Exception_ + ex.Message, WKSts.wk_Err));
                         }
                     }
                 }
@@ -1058,7 +1061,7 @@ namespace ProEnergyWizardPlugin {
 
                         }
                         catch (Exception ex) {
-                            bkg_Upgrade.ReportProgress((int)((currentStep / totalSteps) * 100), new WorkerStatus(Properties.Resources.Unable_to_upgrade_Database__Exception_ + ex.Message, WKSts.wk_OK));
+                            bkg_Upgrade.ReportProgress((int)((currentStep / totalSteps) * 100), new WorkerStatus(Properties.Resources.Unable_to_upgrade_Database__Exception_ + ex.Message, WKSts.wk_Err));
                         }
                     }
                 }
@@ -1121,7 +1124,7 @@ namespace ProEnergyWizardPlugin {
             UpgradeProgressBar.Value = e.ProgressPercentage;
             if (e.UserState != null) {
                 // wk_OK re-enables the controls, wk_Err disables the actions, and a table name
-                // only updates the label.
+                // keeps the wait state of the running upgrade and updates the label.
                 if (((WorkerStatus)e.UserState).wS == WKSts.wk_OK) {
                     procArrow();
                     ProEnergyWizardPluginComponent.ShowInformation(((WorkerStatus)e.UserState).StatusMessage);
@@ -1131,7 +1134,7 @@ namespace ProEnergyWizardPlugin {
                     Step1.wizShowErr(((WorkerStatus)e.UserState).StatusMessage);
                 }
                 else {
-                    procError();
+                    procWait();
                     lbltabName.Content = ((WorkerStatus)e.UserState).StatusMessage;
                 }
             }

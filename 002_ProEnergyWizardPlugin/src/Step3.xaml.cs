@@ -82,7 +82,7 @@ namespace ProEnergyWizardPlugin
                     timeSlotList[e.NewStartingIndex].TimeSlotID = GetNewIdForTimeSlot();
 
                     //Load time slot umis with Metric from contract context           
-                    timeSlotList[e.NewStartingIndex].TimeSlotUMis = CultureInfo.CurrentCulture.NumberFormat.CurrencySymbol + " / " + tsUmis;
+                    timeSlotList[e.NewStartingIndex].TimeSlotUMis = (cbCurrency.SelectedValue is string code ? currenciesDictionary[code].CurrencySymbol : CultureInfo.CurrentCulture.NumberFormat.CurrencySymbol) + " / " + tsUmis;
 
                     //set time slot new cost not editable
                     timeSlotList[e.NewStartingIndex].NewCostEditable = false;
@@ -237,13 +237,14 @@ namespace ProEnergyWizardPlugin
                         SqlCommand cmd = new SqlCommand("insert into " + Step1.databaseName + ".dbo.tbContracts (ContractID,ContractName) values(" + newId.ToString() + ",@contractName)", sqlConnGlobal);
                         cmd.Parameters.AddWithValue("@contractName", tbxNewContract.Text);
                         cmd.ExecuteNonQuery();
+                        contractIDSelected = newId;
 
                         //Update contracts combo
                         cmd = new SqlCommand("select ContractName from " + Step1.databaseName + ".dbo.tbContracts", sqlConnGlobal);
                         if (sqlRdr != null) sqlRdr.Close();
                         sqlRdr = cmd.ExecuteReader();
-                        // The combo is rebuilt without selecting anything, so contractIDSelected
-                        // still holds the previous contract until the user picks one.
+                        // The combo is rebuilt without selecting anything; contractIDSelected
+                        // already holds the new contract, so slots added now are saved under it.
                         cbContracts.Items.Clear();
                         while (sqlRdr.Read())
                         {
@@ -324,7 +325,7 @@ namespace ProEnergyWizardPlugin
                             TimeSlotNewCost = sqlRdr.GetDouble(4),
                             TimeSlotNewCostStartDate = sqlRdr.GetString(5),
                             NewCostEditable = true,
-                            TimeSlotUMis = currenciesDictionary[(cbCurrency.SelectedValue as string)].CurrencySymbol + " / " + tsUmis
+                            TimeSlotUMis = (cbCurrency.SelectedValue is string code ? currenciesDictionary[code].CurrencySymbol : CultureInfo.CurrentCulture.NumberFormat.CurrencySymbol) + " / " + tsUmis
                         });
                     }
                     dgTimeSlots.ItemsSource = null;
@@ -342,6 +343,7 @@ namespace ProEnergyWizardPlugin
             catch (Exception exc)
             {
                 string msg = exc.Message;
+                Step1.wizShowErr(Properties.Resources.Error_in_managing_a_contract);
             }
             // Runs even after a failure, so isLoading never stays true and block the collection
             // handler.
@@ -761,8 +763,9 @@ namespace ProEnergyWizardPlugin
                             if (Step1.wizShowYesNo(string.Format(Properties.Resources.New_Cost_Start_Date_Past, timeSlot.TimeSlotName)) == UIMsgBoxAlertService.ComponentService.CustomDialogResults.No)
                             {
                                 // A No stops the whole save at this row: this row and all later
-                                // ones are not written, and earlier rows stay saved.
-                                break;
+                                // ones are not written, and earlier rows stay saved. The grid is
+                                // not reloaded, so the unsaved rows and edits stay to be corrected.
+                                return;
                             }
                         }
 
@@ -773,10 +776,11 @@ namespace ProEnergyWizardPlugin
                            TimeSlotCost = {3},
                            TimeSlotThreshold = {4},
                            TimeSlotNewCost = {5},
-                           TimeSlotNewCostStartDate = '{6}'
-                           where TimeSlotID = {7}", Step1.databaseName, timeSlot.TimeSlotName, contractIDSelected, timeSlot.TimeSlotCost.ToString("G", CultureInfo.InvariantCulture), timeSlot.TimeSlotThreshold.ToString("G", CultureInfo.InvariantCulture), timeSlot.TimeSlotNewCost.ToString("G", CultureInfo.InvariantCulture), DateTime.Parse(timeSlot.TimeSlotNewCostStartDate), timeSlot.TimeSlotID)
+                           TimeSlotNewCostStartDate = @newCostStartDate
+                           where TimeSlotID = {6}", Step1.databaseName, timeSlot.TimeSlotName, contractIDSelected, timeSlot.TimeSlotCost.ToString("G", CultureInfo.InvariantCulture), timeSlot.TimeSlotThreshold.ToString("G", CultureInfo.InvariantCulture), timeSlot.TimeSlotNewCost.ToString("G", CultureInfo.InvariantCulture), timeSlot.TimeSlotID)
                                                 , sqlConnGlobal);
                         cmd.Parameters.AddWithValue("@timeSlotName", timeSlot.TimeSlotName ?? string.Empty);
+                        cmd.Parameters.AddWithValue("@newCostStartDate", DateTime.Parse(timeSlot.TimeSlotNewCostStartDate));
                         cmd.ExecuteNonQuery();
                     }
                     else
@@ -787,9 +791,10 @@ namespace ProEnergyWizardPlugin
                         bool result = DateTime.TryParse(timeSlot.TimeSlotNewCostStartDate, out DateParsed);
                         cmd = new SqlCommand(string.Format(
                                                 @"insert into {0}.dbo.tbTimeSlots (TimeSlotID,TimeSlotName,ContractID,TimeSlotCost,TimeSlotThreshold,TimeSlotNewCost,TimeSlotNewCostStartDate) 
-                                                values({1}, @timeSlotName ,{3}, {4}, {5}, {6},'{7}')", Step1.databaseName, timeSlot.TimeSlotID, timeSlot.TimeSlotName, contractIDSelected, timeSlot.TimeSlotCost.ToString("G", CultureInfo.InvariantCulture),
-                                                                       timeSlot.TimeSlotThreshold.ToString("G", CultureInfo.InvariantCulture), timeSlot.TimeSlotNewCost.ToString("G", CultureInfo.InvariantCulture), (result ? DateParsed : DateTime.Parse("1900-01-01 00:00:00.000"))), sqlConnGlobal);
+                                                values({1}, @timeSlotName ,{3}, {4}, {5}, {6}, @newCostStartDate)", Step1.databaseName, timeSlot.TimeSlotID, timeSlot.TimeSlotName, contractIDSelected, timeSlot.TimeSlotCost.ToString("G", CultureInfo.InvariantCulture),
+                                                                       timeSlot.TimeSlotThreshold.ToString("G", CultureInfo.InvariantCulture), timeSlot.TimeSlotNewCost.ToString("G", CultureInfo.InvariantCulture)), sqlConnGlobal);
                         cmd.Parameters.AddWithValue("@timeSlotName", timeSlot.TimeSlotName ?? string.Empty);
+                        cmd.Parameters.AddWithValue("@newCostStartDate", result ? DateParsed : DateTime.Parse("1900-01-01 00:00:00.000"));
                         cmd.ExecuteNonQuery();
 
                         //if this is the first time slot, insert all week hours associated with.
@@ -829,15 +834,19 @@ namespace ProEnergyWizardPlugin
         {
             try
             {
+                // The row handle follows the grid's sort and filter, so it is turned into the
+                // index in timeSlotList.
+                int listIndex = dgTimeSlots.GetListIndexByRowHandle(dgTimeSlots.View.FocusedRowData.RowHandle.Value);
                 //Verify if this time slot could be deleted
-                if (IsTimeSlotUsed(timeSlotList[dgTimeSlots.View.FocusedRowData.RowHandle.Value].TimeSlotID))
+                if (IsTimeSlotUsed(timeSlotList[listIndex].TimeSlotID))
                     Step1.wizShowErr(Properties.Resources.The_selected_Time_Slot_can_not_be_deleted_because_is_used_in_Time_Slot_Calendar);
                 else if (Step1.wizShowYesNo(Properties.Resources.You_are_deleting_a_Time_Slot__Do_you_comfirm_) == UIMsgBoxAlertService.ComponentService.CustomDialogResults.Yes)
-                    timeSlotList.RemoveAt(dgTimeSlots.View.FocusedRowData.RowHandle.Value);
+                    timeSlotList.RemoveAt(listIndex);
             }
             catch (Exception exc)
             {
                 string msg = exc.Message;
+                Step1.wizShowErr(Properties.Resources.Error_in_deleting_a_time_slot);
             }
         }
 

@@ -119,7 +119,7 @@ namespace ProEnergyWizardPlugin
                 if ((f = Step1.Builder.IODataServer.GetFolder("NRG")) != null)
                 {
                     UFUATag t;
-                    if ((t = Step1.Builder.IODataServer.GetTag("NRG_" + MeterName, f)) != null)
+                    if ((t = Step1.Builder.IODataServer.GetTag("NRG_" + MeterName + MeterID.ToString("D3"), f)) != null)
                         Step1.Builder.IODataServer.DeleteTag(t.Name, f);
                 }
                 ScreenParametersDocument d;
@@ -333,7 +333,7 @@ namespace ProEnergyWizardPlugin
             UMList.Clear();
             try
             {
-                SqlConnection conn = new SqlConnection();
+                using SqlConnection conn = new SqlConnection();
                 conn.ConnectionString = Step2.connectionString;
                 if (conn.State == System.Data.ConnectionState.Closed) conn.Open();
                 var cmd = new SqlCommand("select pm.PhysMeasID, pmum.UmID, um.UmName " 
@@ -341,7 +341,7 @@ namespace ProEnergyWizardPlugin
                                                 +"join "+Step1.databaseName+".dbo.tbPhysicalMeasUM pmum on pm.PhysMeasID = pmum.PhysMeasID " 
                                                 +"join "+Step1.databaseName+".dbo.tbUM um on pmum.UmID = um.UmID " 
                                             +"where pm.PhysMeasID="+physMeasID.ToString()+" AND um.UmType=1", conn);
-                SqlDataReader sqlRdr = cmd.ExecuteReader();
+                using SqlDataReader sqlRdr = cmd.ExecuteReader();
                 while (sqlRdr.Read())
                 {                 
                     UMList.Add(sqlRdr.GetString(2));
@@ -365,7 +365,7 @@ namespace ProEnergyWizardPlugin
             UMList.Clear();
             try
             {
-                SqlConnection conn = new SqlConnection();
+                using SqlConnection conn = new SqlConnection();
                 conn.ConnectionString = Step2.connectionString;
                 if (conn.State == System.Data.ConnectionState.Closed) conn.Open();
                 var cmd = new SqlCommand("select pm.PhysMeasID, pmum.UmID, um.UmName "
@@ -373,7 +373,7 @@ namespace ProEnergyWizardPlugin
                                                 + "join " + Step1.databaseName + ".dbo.tbPhysicalMeasUM pmum on pm.PhysMeasID = pmum.PhysMeasID "
                                                 + "join " + Step1.databaseName + ".dbo.tbUM um on pmum.UmID = um.UmID "
                                             + "where pm.PhysMeasID=" + physMeasID.ToString() + " AND um.UmType=2", conn);
-                SqlDataReader sqlRdr = cmd.ExecuteReader();
+                using SqlDataReader sqlRdr = cmd.ExecuteReader();
                 while (sqlRdr.Read())
                 {
                     UMList.Add(sqlRdr.GetString(2));
@@ -538,9 +538,6 @@ namespace ProEnergyWizardPlugin
                         cmd.Parameters.AddWithValue("@InstantTagName", item.MeterInstantTag ?? "");
                         cmd.ExecuteNonQuery();
                         item.isDirty = false;
-                        // HasDirtyData is cleared per meter, so the refresh after the loop depends
-                        // on how this flag ends up when the loop finishes.
-                        HasDirtyData = false;
                         //se modificato il nome del meter, modifico la folder tag e il parameter
                         if (item.MeterName != item.MeterNameOld)
                         {
@@ -621,7 +618,6 @@ namespace ProEnergyWizardPlugin
                         cmd.Parameters.AddWithValue("@InstantTagName", item.MeterInstantTag ?? "");
                         cmd.ExecuteNonQuery();
                         item.isDirty = false;
-                        HasDirtyData = false;
                     } 
                     // The step can only move on when at least one meter exists.
                     CanExecuteNext = (meterList.Count > 0);
@@ -791,7 +787,7 @@ namespace ProEnergyWizardPlugin
             try
             {
                 if (Step1.wizShowYesNo(Properties.Resources.You_are_deleting_a_meter__Do_you_confirm_) == CustomDialogResults.Yes)
-                    meterList.RemoveAt(dgMeters.View.FocusedRowData.RowHandle.Value);
+                    meterList.RemoveAt(dgMeters.GetListIndexByRowHandle(dgMeters.View.FocusedRowData.RowHandle.Value));
                 CanExecuteNext = (meterList.Count > 0);
             }
             catch (Exception)

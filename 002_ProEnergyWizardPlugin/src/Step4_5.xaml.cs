@@ -106,6 +106,7 @@ namespace ProEnergyWizardPlugin
             catch (Exception ex)
             {
                 string s = ex.Message;
+                Step1.wizShowErr(ProEnergyWizardPlugin.Properties.Resources.Error_in_step_initialize__May_be_error_in_database_management);
             }
 
         }
@@ -165,6 +166,8 @@ namespace ProEnergyWizardPlugin
             catch (Exception ex)
             {
                 string s = ex.Message;
+                // Passed up to FillGroupsTree, which shows the error once.
+                throw;
             }
 
         }
@@ -418,22 +421,25 @@ namespace ProEnergyWizardPlugin
         }
 
         /// <summary>
-        /// Children are removed depth first, then the selected group itself. The meter list is then
-        /// reloaded.
+        /// Children are removed depth first, then the selected group itself, which stays when one
+        /// of its children could not be removed. The meter list is then reloaded.
         /// </summary>
         private void RemoveGroupButton_Click(object sender, RoutedEventArgs e)
         {
             if (Step1.wizShowYesNo(ProEnergyWizardPlugin.Properties.Resources.Are_you_sure_to_remove_a_group__Removing_a_group_will_remove_all_meters_assignement_to_it) == UIMsgBoxAlertService.ComponentService.CustomDialogResults.Yes)
             {
-                RemoveGroups((MenuItem)trvGroups.SelectedItem);
-                RemoveGroup((MenuItem)trvGroups.SelectedItem);
+                MenuItem mItem = (MenuItem)trvGroups.SelectedItem;
+                RemoveGroups(mItem);
+                if (mItem == null || mItem.Items.Count == 0)
+                    RemoveGroup(mItem);
                 FillMeters();
             }
         }
 
         /// <summary>
         /// Always takes Items[0], because each successful RemoveGroup takes that child out of
-        /// mI.Items and so shrinks the list. Grandchildren are removed before their parent.
+        /// mI.Items and so shrinks the list. Grandchildren are removed before their parent, and a
+        /// child whose removal failed stops the loop, leaving it and its parents in place.
         /// </summary>
         private void RemoveGroups(MenuItem mI)
         {
@@ -441,8 +447,14 @@ namespace ProEnergyWizardPlugin
             {
                 while (mI.Items.Count > 0)
                 {
-                    RemoveGroups(mI.Items[0]);
-                    RemoveGroup(mI.Items[0]);
+                    MenuItem child = mI.Items[0];
+                    RemoveGroups(child);
+                    if (child.Items.Count == 0)
+                        RemoveGroup(child);
+                    // A failed delete keeps the node (RemoveGroup has shown the error), so stop
+                    // rather than try the same child again forever.
+                    if (mI.Items.Contains(child))
+                        break;
                 }
             }
             catch
@@ -663,7 +675,7 @@ namespace ProEnergyWizardPlugin
                 // into the text boxes.
                 if (spModifyItem.Visibility != Visibility.Collapsed)
                 {
-                    txbxGroupName.Text = mItem.Title;
+                    txbxGroupName.Text = mItem.Name;
                     txbxGroupDescr.Text = mItem.Description;
                 }
             }

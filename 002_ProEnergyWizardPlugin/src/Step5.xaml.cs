@@ -296,14 +296,14 @@ namespace ProEnergyWizardPlugin
             localList.Clear();
             try
             {
-                SqlConnection conn = new SqlConnection();
+                using SqlConnection conn = new SqlConnection();
                 conn.ConnectionString = Step2.connectionString;
                 if (conn.State == ConnectionState.Closed)
                     conn.Open();
 
                 // creates the select command
                 SqlCommand cmd = new SqlCommand("select pm.PhysMeasID, pmum.UmID, um.UmName from "+Step1.databaseName+".dbo.tbPhysicalMeas pm join "+Step1.databaseName+".dbo.tbPhysicalMeasUM pmum on pm.PhysMeasID = pmum.PhysMeasID join "+Step1.databaseName+".dbo.tbUM um on pmum.UmID = um.UmID where pm.PhysMeasID="+physMeasID.ToString(), conn);
-                SqlDataReader reader = cmd.ExecuteReader();
+                using SqlDataReader reader = cmd.ExecuteReader();
                 while (reader.Read())
                 {
                     localList.Add(reader.GetString(2));
@@ -419,10 +419,6 @@ namespace ProEnergyWizardPlugin
                         cmd.Parameters.AddWithValue("@TagName", m.MeasureTag);
                         cmd.ExecuteNonQuery();
                         m.isDirty = false;
-                        // The dirty flag is cleared after each row, so a failure on a later row
-                        // still leaves HasDirtyData false.
-                        this.HasDirtyData = false;
-                        this.CanExecuteNext = true;
                     }
                     else
                     {
@@ -439,10 +435,12 @@ namespace ProEnergyWizardPlugin
                         cmd.Parameters.AddWithValue("@TagName", m.MeasureTag);
                         cmd.ExecuteNonQuery();
                         m.isDirty = false;
-                        this.HasDirtyData = false;
-                        this.CanExecuteNext = true;
                     }
                 }
+                // The dirty flag is cleared only once every row is written, so a failure on a
+                // later row keeps the unsaved-changes prompt.
+                this.HasDirtyData = false;
+                this.CanExecuteNext = true;
                 ((TableView)this.dgMeasures.View).NewItemRowPosition = NewItemRowPosition.Bottom;
                 return true;
             }
@@ -577,10 +575,11 @@ namespace ProEnergyWizardPlugin
         {
             try
             {
-                // The row handle is used as the list index. RemoveAt raises CollectionChanged,
-                // which deletes the measure from the database.
+                // The row handle is turned into the list index, as they differ once the grid is
+                // sorted or filtered. RemoveAt raises CollectionChanged, which deletes the measure
+                // from the database.
                 if (Step1.wizShowYesNo(Properties.Resources.You_are_deleting_a_measure__Do_you_confirm_) == CustomDialogResults.Yes)
-                    measureList.RemoveAt(dgMeasures.View.FocusedRowData.RowHandle.Value);
+                    measureList.RemoveAt(dgMeasures.GetListIndexByRowHandle(dgMeasures.View.FocusedRowData.RowHandle.Value));
             }
             catch (Exception ex)
             {

@@ -83,14 +83,16 @@ namespace ProEnergyWizardPlugin
             }
             catch (Exception ex)
             {
+                if (sqlConnGlobal.State != System.Data.ConnectionState.Closed)
+                    sqlConnGlobal.Close();
                 Step1.wizShowErr(ex.Message);
             }
         }
 
         /// <summary>
         /// Estimates storage per interval as records per day times meters times days kept times
-        /// bytes per record, divided by 1000 and shown as MB. A box whose text does not parse keeps
-        /// its previous label.
+        /// KB per record (the BytePerRecord settings, 0.07 and 0.35 by default), divided by 1000
+        /// and shown as MB. A box whose text does not parse keeps its previous label.
         /// </summary>
         private void refreshSizeEstimate()
         {
@@ -102,8 +104,8 @@ namespace ProEnergyWizardPlugin
             if (int.TryParse(this.txtHistorianSet.Text, out setValue))
             {
                 // The historian row holds 1440 records per meter per day, which is one per minute,
-                // and uses its own byte size setting. For example, 10 meters kept 30 days at 50
-                // bytes gives 1440*10*30*50/1000 = 21600 MB.
+                // and uses its own record size setting. For example, 10 meters kept 30 days at
+                // 0.35 KB gives 1440*10*30*0.35/1000 = 151.2 MB.
                 lblHistorianSize.Content = (1440 * this.meterCount * setValue * ProEnergyWizardPlugin.Properties.Settings.Default.HistorianBytePerRecord / 1000f).ToString() + " MB";
             }
             if (int.TryParse(this.txt15MinSet.Text, out setValue))
@@ -146,12 +148,14 @@ namespace ProEnergyWizardPlugin
                             sqlConnGlobal.Open();
                         SqlCommand cmd = new SqlCommand("", sqlConnGlobal);
                         cmd.CommandType = System.Data.CommandType.Text;
+                        // The six updates run in one transaction; on an error the catch closes the
+                        // connection, which rolls back the updates already executed.
+                        cmd.Transaction = sqlConnGlobal.BeginTransaction();
                         // One parameter is reused for all six updates; only the command text and
                         // value change between calls.
                         SqlParameter valueParam = cmd.Parameters.Add("@value", System.Data.SqlDbType.Int);
                         cmd.CommandText = "update tbInfo set IntValue = @value where InfoId = 3";
-                        // int.Parse throws on an empty box, and then the updates already executed
-                        // stay saved while the rest are skipped.
+                        // int.Parse throws on an empty box, and then no update is saved.
                         valueParam.Value = int.Parse(txtHistorianSet.Text);
                         cmd.ExecuteNonQuery();
                         cmd.CommandText = "update tbInfo set IntValue = @value where InfoId = 4";
@@ -169,6 +173,7 @@ namespace ProEnergyWizardPlugin
                         cmd.CommandText = "update tbInfo set IntValue = @value where InfoId = 8";
                         valueParam.Value = int.Parse(txt1YearSet.Text);
                         cmd.ExecuteNonQuery();
+                        cmd.Transaction.Commit();
                         if (sqlConnGlobal.State != System.Data.ConnectionState.Closed)
                             sqlConnGlobal.Close();
                         // Clearing the dirty flag and allowing Next happens only once all six
@@ -179,6 +184,8 @@ namespace ProEnergyWizardPlugin
                 }
                 catch (Exception ex)
                 {
+                    if (sqlConnGlobal.State != System.Data.ConnectionState.Closed)
+                        sqlConnGlobal.Close();
                     Step1.wizShowErr(ex.Message);
                 }
             }

@@ -112,7 +112,8 @@ namespace ProEnergyWizardPlugin
                 Step1.wizShowErr(Properties.Resources.Error_in_managing_a_contract);
             }
 
-            this.sqlRdr.Close();
+            if (this.sqlRdr != null)
+                this.sqlRdr.Close();
         }
 
         private void cbContracts_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -391,7 +392,8 @@ namespace ProEnergyWizardPlugin
             // The lookup uses its own connection, not sqlConnGlobal. While Save has a transaction
             // open on sqlConnGlobal, a command there would need that transaction. This lookup runs
             // outside it and sees only committed slot rows. The connection string is set only when
-            // the connection is closed, because it cannot be changed while open.
+            // the connection is closed, because it cannot be changed while open; UserControl_Loaded
+            // closes it so a changed database configuration is used.
             if (this.sqlConn6.State == ConnectionState.Closed)
             {
                 this.sqlConn6.ConnectionString = Step2.connectionString;
@@ -441,7 +443,9 @@ namespace ProEnergyWizardPlugin
                 {
                     // The connection is always reopened with the current connection string. Step2
                     // may have changed it since the last load, and ConnectionString can only be
-                    // set while the connection is closed.
+                    // set while the connection is closed. The slot lookup connection is closed so
+                    // it reopens with the current string too.
+                    this.sqlConn6.Close();
                     if (this.sqlConnGlobal.State == ConnectionState.Closed)
                     {
                         this.sqlConnGlobal.ConnectionString = Step2.connectionString;

@@ -239,6 +239,15 @@ namespace DevExpress.Xpf.Grid
             }
         }
 
+        /// <summary>
+        /// The index in ItemsSource of the row shown at rowHandle, which differs from the handle
+        /// once the rows are sorted; -1 for no row.
+        /// </summary>
+        public int GetListIndexByRowHandle(int rowHandle)
+        {
+            return rowHandle < 0 || rowHandle >= Table.Items.Count ? -1 : ((IList)ItemsSource).IndexOf(Table.Items[rowHandle]);
+        }
+
         internal void BuildColumns()
         {
             Table.Columns.Clear();

@@ -259,9 +259,12 @@ namespace ProEnergyWizardPlugin.ComponentService
                 string uniqueName = System.Reflection.Assembly.GetEntryAssembly().FullName;
 
                 // The named mutex comes from the entry assembly's full name, so all instances of
-                // the host share it. The handle is disposed at the end of the using block.
-                using (new Mutex(true, uniqueName))
+                // the host share it. Each call waits for it and releases it before the handle is
+                // disposed at the end of the using block.
+                using (Mutex mutex = new Mutex(false, uniqueName))
+                try
                 {
+                    mutex.WaitOne();
                     IsolatedStorageFile isoStore = GetStorage();
 
                     if (isoStore == null) return;
@@ -287,6 +290,7 @@ namespace ProEnergyWizardPlugin.ComponentService
                         }
                     }
                 }
+                finally { mutex.ReleaseMutex(); }
             }
             catch (Exception e)
             {
@@ -304,8 +308,10 @@ namespace ProEnergyWizardPlugin.ComponentService
             {
                 string uniqueName = System.Reflection.Assembly.GetEntryAssembly().FullName;
 
-                using (new Mutex(true, uniqueName))
+                using (Mutex mutex = new Mutex(false, uniqueName))
+                try
                 {
+                    mutex.WaitOne();
                     IsolatedStorageFile isoStore = GetStorage();
 
                     if (isoStore == null) return;
@@ -334,6 +340,7 @@ namespace ProEnergyWizardPlugin.ComponentService
                         }
                     }
                 }
+                finally { mutex.ReleaseMutex(); }
             }
             catch (Exception e)
             {

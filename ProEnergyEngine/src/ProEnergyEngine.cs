@@ -363,14 +363,14 @@ namespace ProEnergyEngine
                         cmd.Parameters.Clear();
                         cmd.Parameters.AddWithValue("@GroupId", item.Item1);
                         cmd.Parameters.AddWithValue("@PhysMeasId", item.Item2);
-                        string strGroupID = item.Item1.ToString("000") + "_" + item.Item2.ToString("000");
+                        string groupKeyId = item.Item1.ToString("000") + "_" + item.Item2.ToString("000");
                         SqlDataReader rdr = cmd.ExecuteReader();
                         if (rdr.Read())
                         {
-                            srv.GetTag(@"NRG\NRG_Group_" + strGroupID + @"\DailyCost").Value = rdr.GetDouble(rdr.GetOrdinal("ConsumCost"));
-                            srv.GetTag(@"NRG\NRG_Group_" + strGroupID + @"\DailyCost").Timestamp = DateTime.UtcNow;
-                            srv.GetTag(@"NRG\NRG_Group_" + strGroupID + @"\DailyTotal").Value = rdr.GetDouble(rdr.GetOrdinal("ConsumValue"));
-                            srv.GetTag(@"NRG\NRG_Group_" + strGroupID + @"\DailyTotal").Timestamp = DateTime.UtcNow;
+                            srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\DailyCost").Value = rdr.GetDouble(rdr.GetOrdinal("ConsumCost"));
+                            srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\DailyCost").Timestamp = DateTime.UtcNow;
+                            srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\DailyTotal").Value = rdr.GetDouble(rdr.GetOrdinal("ConsumValue"));
+                            srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\DailyTotal").Timestamp = DateTime.UtcNow;
                         }
                         rdr.Close();
                         cmd.CommandText =
@@ -384,29 +384,29 @@ namespace ProEnergyEngine
                             // group values.
                             DateTime dtData = rdr.GetDateTime(rdr.GetOrdinal("LastTime"));
                             DateTime dtNowCompare = dtData.AddMinutes(15);
-                            srv.GetTag(@"NRG\NRG_Group_" + strGroupID + @"\SampleCost").Value = 0;
-                            srv.GetTag(@"NRG\NRG_Group_" + strGroupID + @"\SampleCost").Timestamp = DateTime.UtcNow;
-                            srv.GetTag(@"NRG\NRG_Group_" + strGroupID + @"\SampleValue").Value =
+                            srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\SampleCost").Value = 0;
+                            srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\SampleCost").Timestamp = DateTime.UtcNow;
+                            srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\SampleValue").Value =
                                 (DateTime.Now > dtNowCompare) ? 0 : rdr.GetDouble(rdr.GetOrdinal("LastQuarterConsum"));
-                            srv.GetTag(@"NRG\NRG_Group_" + strGroupID + @"\SampleValue").Timestamp = DateTime.UtcNow;
-                            srv.GetTag(@"NRG\NRG_Group_" + strGroupID + @"\SampleValue1H").Value =
+                            srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\SampleValue").Timestamp = DateTime.UtcNow;
+                            srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\SampleValue1H").Value =
                                 (DateTime.Now > dtNowCompare) ? 0 : rdr.GetDouble(rdr.GetOrdinal("LastHourConsum"));
-                            srv.GetTag(@"NRG\NRG_Group_" + strGroupID + @"\SampleValue1H").Timestamp = DateTime.UtcNow;
-                            srv.GetTag(@"NRG\NRG_Group_" + strGroupID + @"\SampleValue3H").Value =
+                            srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\SampleValue1H").Timestamp = DateTime.UtcNow;
+                            srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\SampleValue3H").Value =
                                 (DateTime.Now > dtNowCompare) ? 0 : rdr.GetDouble(rdr.GetOrdinal("Last3HourConsum"));
-                            srv.GetTag(@"NRG\NRG_Group_" + strGroupID + @"\SampleValue3H").Timestamp = DateTime.UtcNow;
-                            srv.GetTag(@"NRG\NRG_Group_" + strGroupID + @"\SampleValue8H").Value =
+                            srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\SampleValue3H").Timestamp = DateTime.UtcNow;
+                            srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\SampleValue8H").Value =
                                 (DateTime.Now > dtNowCompare) ? 0 : rdr.GetDouble(rdr.GetOrdinal("Last8HourConsum"));
-                            srv.GetTag(@"NRG\NRG_Group_" + strGroupID + @"\SampleValue8H").Timestamp = DateTime.UtcNow;
-                            srv.GetTag(@"NRG\NRG_Group_" + strGroupID + @"\SampleValue12H").Value =
+                            srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\SampleValue8H").Timestamp = DateTime.UtcNow;
+                            srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\SampleValue12H").Value =
                                 (DateTime.Now > dtNowCompare) ? 0 : rdr.GetDouble(rdr.GetOrdinal("Last12HourConsum"));
-                            srv.GetTag(@"NRG\NRG_Group_" + strGroupID + @"\SampleValue12H").Timestamp = DateTime.UtcNow;
+                            srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\SampleValue12H").Timestamp = DateTime.UtcNow;
                         }
                         //-------------------------------------------------
                         // Instant Measures
                         //-------------------------------------------------
-                        srv.GetTag(@"NRG\NRG_Group_" + strGroupID + @"\InstantValue").Value = 0;
-                        string[] strCalcArray = srv.GetTag(@"NRG\NRG_Group_" + strGroupID + @"\InstantTag").Value.ToString().Split(';');
+                        srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\InstantValue").Value = 0;
+                        string[] strCalcArray = srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\InstantTag").Value.ToString().Split(';');
                         foreach (var strInstantTag in strCalcArray)
                         {
                             // A group whose InstantTag holds "NULL" has no instant tag: its value stays 0.
@@ -414,10 +414,10 @@ namespace ProEnergyEngine
                             {
                                 // Every value is parsed with double.Parse in the current culture.
                                 // A non-numeric value throws and ends the whole pass.
-                                srv.GetTag(@"NRG\NRG_Group_" + strGroupID + @"\InstantValue").Value =
-                                    (double.Parse(srv.GetTag(@"NRG\NRG_Group_" + strGroupID + @"\InstantValue").Value.ToString()) +
+                                srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\InstantValue").Value =
+                                    (double.Parse(srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\InstantValue").Value.ToString()) +
                                     double.Parse(srv.GetTag(strInstantTag).Value.ToString()));
-                                srv.GetTag(@"NRG\NRG_Group_" + strGroupID + @"\InstantValue").Timestamp = DateTime.UtcNow;
+                                srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\InstantValue").Timestamp = DateTime.UtcNow;
                             }
                         }
                         // The reader is closed only after the instant sums. Its query has already
@@ -448,26 +448,26 @@ namespace ProEnergyEngine
                     //-------------------------------------------------
                     // Contracts
                     //-------------------------------------------------
-                    foreach (var ContractId in contractIdList)
+                    foreach (var contractId in contractIdList)
                     {
-                        var iContractId = ContractId.ToString("000");
+                        var contractKeyId = contractId.ToString("000");
                         // PredictedHourlyConsum must not be null for the row to count. If it is
                         // null, the contract tags keep their last values.
                         cmd.CommandText = @"SELECT TOP 1 CurrentHourlyConsum,PredictedHourlyConsum,Threshold,CurrentHourlyCost FROM [VwContractForecast] WHERE [ContractId] = @ContractId and PredictedHourlyConsum is not null ORDER BY ContractId";
                         cmd.Parameters.Clear();
-                        cmd.Parameters.AddWithValue("@ContractId", ContractId);
+                        cmd.Parameters.AddWithValue("@ContractId", contractId);
                         cmd.CommandTimeout = 60;
                         SqlDataReader rdr = cmd.ExecuteReader();
                         if (rdr.Read())
                         {
-                            srv.GetTag(@"NRG\NRG_Contract_" + iContractId + @"\TotalConsumption").Value = rdr.GetDouble(rdr.GetOrdinal("CurrentHourlyConsum"));
-                            srv.GetTag(@"NRG\NRG_Contract_" + iContractId + @"\TotalConsumption").Timestamp = DateTime.UtcNow;
-                            srv.GetTag(@"NRG\NRG_Contract_" + iContractId + @"\PredictedConsumption").Value = rdr.GetDouble(rdr.GetOrdinal("PredictedHourlyConsum"));
-                            srv.GetTag(@"NRG\NRG_Contract_" + iContractId + @"\PredictedConsumption").Timestamp = DateTime.UtcNow;
-                            srv.GetTag(@"NRG\NRG_Contract_" + iContractId + @"\Threshold").Value = rdr.GetDouble(rdr.GetOrdinal("Threshold"));
-                            srv.GetTag(@"NRG\NRG_Contract_" + iContractId + @"\Threshold").Timestamp = DateTime.UtcNow;
-                            srv.GetTag(@"NRG\NRG_Contract_" + iContractId + @"\TotalCost").Value = rdr.GetDouble(rdr.GetOrdinal("CurrentHourlyCost"));
-                            srv.GetTag(@"NRG\NRG_Contract_" + iContractId + @"\TotalCost").Timestamp = DateTime.UtcNow;
+                            srv.GetTag(@"NRG\NRG_Contract_" + contractKeyId + @"\TotalConsumption").Value = rdr.GetDouble(rdr.GetOrdinal("CurrentHourlyConsum"));
+                            srv.GetTag(@"NRG\NRG_Contract_" + contractKeyId + @"\TotalConsumption").Timestamp = DateTime.UtcNow;
+                            srv.GetTag(@"NRG\NRG_Contract_" + contractKeyId + @"\PredictedConsumption").Value = rdr.GetDouble(rdr.GetOrdinal("PredictedHourlyConsum"));
+                            srv.GetTag(@"NRG\NRG_Contract_" + contractKeyId + @"\PredictedConsumption").Timestamp = DateTime.UtcNow;
+                            srv.GetTag(@"NRG\NRG_Contract_" + contractKeyId + @"\Threshold").Value = rdr.GetDouble(rdr.GetOrdinal("Threshold"));
+                            srv.GetTag(@"NRG\NRG_Contract_" + contractKeyId + @"\Threshold").Timestamp = DateTime.UtcNow;
+                            srv.GetTag(@"NRG\NRG_Contract_" + contractKeyId + @"\TotalCost").Value = rdr.GetDouble(rdr.GetOrdinal("CurrentHourlyCost"));
+                            srv.GetTag(@"NRG\NRG_Contract_" + contractKeyId + @"\TotalCost").Timestamp = DateTime.UtcNow;
                         }
                         rdr.Close();
                     }
@@ -497,12 +497,12 @@ namespace ProEnergyEngine
                     //-------------------------------------------------
                     foreach (var meterId in meterIdList)
                     {
-                        string sKeyId = meterId.ToString("000");
-                        if (srv.GetTag(@"NRG\NRG_Meter_" + sKeyId + @"\InstantTag").Value.ToString() != "NULL")
+                        string meterKeyId = meterId.ToString("000");
+                        if (srv.GetTag(@"NRG\NRG_Meter_" + meterKeyId + @"\InstantTag").Value.ToString() != "NULL")
                         {
-                            srv.GetTag(@"NRG\NRG_Meter_" + sKeyId + @"\InstantValue").Value =
-                                srv.GetTag(srv.GetTag(@"NRG\NRG_Meter_" + sKeyId + @"\InstantTag").Value.ToString()).Value;
-                            srv.GetTag(@"NRG\NRG_Meter_" + sKeyId + @"\InstantValue").Timestamp = DateTime.UtcNow;
+                            srv.GetTag(@"NRG\NRG_Meter_" + meterKeyId + @"\InstantValue").Value =
+                                srv.GetTag(srv.GetTag(@"NRG\NRG_Meter_" + meterKeyId + @"\InstantTag").Value.ToString()).Value;
+                            srv.GetTag(@"NRG\NRG_Meter_" + meterKeyId + @"\InstantValue").Timestamp = DateTime.UtcNow;
                         }
                     }
                     //-------------------------------------------------
@@ -511,19 +511,19 @@ namespace ProEnergyEngine
                     foreach (var groupId in groupIdList)
                     {
                         // As in DbExec, a group whose InstantTag holds "NULL" keeps the value 0.
-                        string strGroupId = groupId.Item1.ToString("000") + "_" + groupId.Item2.ToString("000");
-                        srv.GetTag(@"NRG\NRG_Group_" + strGroupId + @"\InstantValue").Value = 0;
-                        string[] strCalcArray = srv.GetTag(@"NRG\NRG_Group_" + strGroupId + @"\InstantTag").Value.ToString().Split(';');
+                        string groupKeyId = groupId.Item1.ToString("000") + "_" + groupId.Item2.ToString("000");
+                        srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\InstantValue").Value = 0;
+                        string[] strCalcArray = srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\InstantTag").Value.ToString().Split(';');
                         foreach (var strInstantTag in strCalcArray)
                         {
                             // The sum is built by reading back the tag's own value each step. This
                             // relies on the tag holding the value just written.
                             if (strInstantTag != "NULL")
                             {
-                                srv.GetTag(@"NRG\NRG_Group_" + strGroupId + @"\InstantValue").Value =
-                                    (double.Parse(srv.GetTag(@"NRG\NRG_Group_" + strGroupId + @"\InstantValue").Value.ToString()) +
+                                srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\InstantValue").Value =
+                                    (double.Parse(srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\InstantValue").Value.ToString()) +
                                     double.Parse(srv.GetTag(strInstantTag).Value.ToString()));
-                                srv.GetTag(@"NRG\NRG_Group_" + strGroupId + @"\InstantValue").Timestamp = DateTime.UtcNow;
+                                srv.GetTag(@"NRG\NRG_Group_" + groupKeyId + @"\InstantValue").Timestamp = DateTime.UtcNow;
                             }
                         }
                     }

@@ -24,8 +24,7 @@ namespace ProEnergyEngine
             // Drops the XPO provider token, which SqlClient rejects, and appends pooling and an
             // application name. If the stored string already sets these, the appended copies win,
             // since the last occurrence takes effect.
-            string newConnString = connString.Replace("XpoProvider=MSSqlServer;", "") + ";Pooling=True;Application Name=Pro Energy Engine";
-            return newConnString;
+            return connString.Replace("XpoProvider=MSSqlServer;", "") + ";Pooling=True;Application Name=Pro Energy Engine";
         }
 
         // Get Resources information from Database

@@ -99,7 +99,7 @@ namespace ProNextDbUpgrade
 
 			// UpgradeEngine connects with this builder's server and credentials.
 			UpgradeEngine.builder = initialBuilder;
-			string upgradingDatabasePath = args[1];
+			string databaseName = args[1];
 
 			if (Console.IsOutputRedirected == false)
 			{
@@ -111,7 +111,7 @@ namespace ProNextDbUpgrade
 			// STEP 1
 			Console.WriteLine("\r\nExecuting step 1/3");
 			DotTimer.Change(1000, 1000);
-			(bool success1, string upgradingDatabaseName, int? originalDatabaseVersion) = UpgradeEngine.UpgradeDatabaseStart(upgradingDatabasePath);
+			(bool success1, string temporaryDatabaseName, int? originalDatabaseVersion) = UpgradeEngine.UpgradeDatabaseStart(databaseName);
 			DotTimer.Change(Timeout.Infinite, Timeout.Infinite);
 			// STEP 2
 			if (success1)
@@ -119,7 +119,7 @@ namespace ProNextDbUpgrade
 				Console.WriteLine("\r\n\r\nStep 1/3 Done");
 				Console.WriteLine("\r\nExecuting step 2/3");
 				DotTimer.Change(1000, 1000);
-				(bool success2, int? targetDatabaseVersion) = UpgradeEngine.UpgradeDatabasePrepare(upgradingDatabaseName, dbBAKFilePath);
+				(bool success2, int? targetDatabaseVersion) = UpgradeEngine.UpgradeDatabasePrepare(temporaryDatabaseName, dbBAKFilePath);
 				DotTimer.Change(Timeout.Infinite, Timeout.Infinite);
 				// STEP 3
 				if (success2)
@@ -131,7 +131,7 @@ namespace ProNextDbUpgrade
 					{
 						Console.WriteLine("\r\n\r\nExecuting step 3/3 - Upgrading from version " + originalDatabaseVersion.ToString() + " to " + targetDatabaseVersion.ToString() + "\r\n\r\n");
 						DotTimer.Change(1000, 1000);
-						bool success3 = UpgradeEngine.UpgradeDatabaseMigrate(upgradingDatabasePath, targetDatabaseVersion);
+						bool success3 = UpgradeEngine.UpgradeDatabaseMigrate(databaseName, targetDatabaseVersion);
 						DotTimer.Change(Timeout.Infinite, Timeout.Infinite);
 						if (success3)
 						{
@@ -139,7 +139,7 @@ namespace ProNextDbUpgrade
 							retVal = 0;
 							// On success only the temporary database returned by step 1 is
 							// dropped. The upgraded original stays in place.
-							UpgradeEngine.DeleteDatabase(upgradingDatabaseName);
+							UpgradeEngine.DeleteDatabase(temporaryDatabaseName);
 						}
 						// VALORE DI RITORNO
 						else
@@ -161,11 +161,11 @@ namespace ProNextDbUpgrade
 				else
 				{
 					retVal = -5;
-					if (!string.IsNullOrEmpty(upgradingDatabaseName))
+					if (!string.IsNullOrEmpty(temporaryDatabaseName))
 					{
 						Console.WriteLine("\r\n\r\nRemoving temporary database");
 						DotTimer.Change(1000, 1000);
-						UpgradeEngine.DeleteDatabase(upgradingDatabaseName);
+						UpgradeEngine.DeleteDatabase(temporaryDatabaseName);
 						DotTimer.Change(Timeout.Infinite, Timeout.Infinite);
 						Console.WriteLine("\r\n\r\nTemporary database successfully removed." +
 							"\r\nDatabase upgrade has been aborted.");
@@ -178,11 +178,11 @@ namespace ProNextDbUpgrade
 				retVal = -6;
 				// Step 1 can fail after the temporary database was created, so a non-empty name
 				// means there is something to clean up.
-				if (!string.IsNullOrEmpty(upgradingDatabaseName))
+				if (!string.IsNullOrEmpty(temporaryDatabaseName))
 				{
 					Console.WriteLine("\r\n\r\nRemoving temporary database");
 					DotTimer.Change(1000, 1000);
-					UpgradeEngine.DeleteDatabase(upgradingDatabaseName);
+					UpgradeEngine.DeleteDatabase(temporaryDatabaseName);
 					DotTimer.Change(Timeout.Infinite, Timeout.Infinite);
 					Console.WriteLine("\r\n\r\nTemporary database successfully removed." +
 						"\r\nDatabase upgrade has been aborted.");
@@ -198,12 +198,12 @@ namespace ProNextDbUpgrade
 				// default backup folder.
 				// The temporary database holds the original's rows, so it is kept when the restore
 				// fails.
-				bool restored = UpgradeEngine.RestoreDatabase(upgradingDatabasePath);
-				if (restored) UpgradeEngine.DeleteDatabase(upgradingDatabaseName);
+				bool restored = UpgradeEngine.RestoreDatabase(databaseName);
+				if (restored) UpgradeEngine.DeleteDatabase(temporaryDatabaseName);
 				else retVal = -7;
 				DotTimer.Change(Timeout.Infinite, Timeout.Infinite);
 				Console.WriteLine(restored ? "\r\n\r\nDatabase upgrade has been aborted, original database has been restored"
-					: "\r\n\r\nOriginal database could not be restored, its copy " + upgradingDatabaseName + " has been kept");
+					: "\r\n\r\nOriginal database could not be restored, its copy " + temporaryDatabaseName + " has been kept");
 			}
 			return retVal;
 		}
@@ -318,7 +318,7 @@ namespace ProNextDbUpgrade
 		public static (bool, string, int?) UpgradeDatabaseStart(string databaseName)
 		{
 			int? originalDbVersion = default;
-			string upgradingDatabaseName = null;
+			string temporaryDatabaseName = null;
 			if (builder.DataSource == null)
 			{
 				Console.WriteLine("Engine uninitialized");
@@ -372,17 +372,15 @@ namespace ProNextDbUpgrade
 
 					// SqlClient does not understand GO, so each script is split into batches on GO
 					// lines delimited by CRLF. The final "\r\nGO" separator catches a GO at the
-					// very end of the script. The index is not used.
-					foreach ((string queryPart, int _) in NextPluginDBUpgrade.Properties.Resources
-							.Sys_UpgradeDatabaseStart.Split(new[] { "\r\nGO\r\n", "\r\nGo\r\n", "\r\ngO\r\n", "\r\ngo\r\n", "\r\nGO" }, StringSplitOptions.RemoveEmptyEntries)
-							.Select((queryPart, index) => ((string, int))(queryPart, index)))
+					// very end of the script.
+					foreach (string queryPart in NextPluginDBUpgrade.Properties.Resources
+							.Sys_UpgradeDatabaseStart.Split(new[] { "\r\nGO\r\n", "\r\nGo\r\n", "\r\ngO\r\n", "\r\ngo\r\n", "\r\nGO" }, StringSplitOptions.RemoveEmptyEntries))
 					{
 						initCommand.CommandText = queryPart;
 						initCommand.ExecuteNonQuery();
 					}
-					foreach ((string queryPart, int _) in NextPluginDBUpgrade.Properties.Resources
-							.Sys_UpgradeDatabasePrepare.Split(new[] { "\r\nGO\r\n", "\r\nGo\r\n", "\r\ngO\r\n", "\r\ngo\r\n", "\r\nGO" }, StringSplitOptions.RemoveEmptyEntries)
-							.Select((queryPart, index) => ((string, int))(queryPart, index)))
+					foreach (string queryPart in NextPluginDBUpgrade.Properties.Resources
+							.Sys_UpgradeDatabasePrepare.Split(new[] { "\r\nGO\r\n", "\r\nGo\r\n", "\r\ngO\r\n", "\r\ngo\r\n", "\r\nGO" }, StringSplitOptions.RemoveEmptyEntries))
 					{
 						initCommand.CommandText = queryPart;
 						initCommand.ExecuteNonQuery();
@@ -402,7 +400,7 @@ namespace ProNextDbUpgrade
 					commandBAK.CommandTimeout = 14400;
 					// The procedure returns the name of the temporary database. A null result
 					// throws here, the catch handles it, and step 1 reports failure.
-					upgradingDatabaseName = commandBAK.ExecuteScalar().ToString();
+					temporaryDatabaseName = commandBAK.ExecuteScalar().ToString();
 
 					// bring database offline, rolling back open transactions
 					initCommand.CommandText = $"use master; alter database {QuoteIdentifier(databaseName)} set offline with rollback immediate;";
@@ -420,7 +418,7 @@ namespace ProNextDbUpgrade
 				catch (Exception ex)
 				{
 					Console.WriteLine("\r\nException occurred: " + ex.Message);
-					return (false, upgradingDatabaseName, originalDbVersion);
+					return (false, temporaryDatabaseName, originalDbVersion);
 				}
 				finally
 				{
@@ -432,10 +430,10 @@ namespace ProNextDbUpgrade
 			}
 
 			// Step 1 counts as successful only if a temporary database name came back.
-			return (!string.IsNullOrEmpty(upgradingDatabaseName), upgradingDatabaseName, originalDbVersion);
+			return (!string.IsNullOrEmpty(temporaryDatabaseName), temporaryDatabaseName, originalDbVersion);
 		}
 
-		public static (bool, int?) UpgradeDatabasePrepare(string upgradingDatabaseName, string backupFilePath)
+		public static (bool, int?) UpgradeDatabasePrepare(string temporaryDatabaseName, string backupFilePath)
 		{
 			int? targetDbVersion = default;
 			using (SqlConnection connection = new SqlConnection(builder.ToString()))
@@ -447,7 +445,7 @@ namespace ProNextDbUpgrade
 				try
 				{
 					connection.Open();
-					command.CommandText = "use " + QuoteIdentifier(upgradingDatabaseName) + ";";
+					command.CommandText = "use " + QuoteIdentifier(temporaryDatabaseName) + ";";
 					command.ExecuteNonQuery();
 
 					Console.WriteLine("\r\nPreparing database for upgrade, step 2/3");
@@ -496,8 +494,8 @@ namespace ProNextDbUpgrade
 			{
 				SqlCommand command = new SqlCommand(string.Empty, connection);
 				command.CommandType = System.Data.CommandType.Text;
-				SqlCommand commandDrop = new SqlCommand(string.Empty, connection);
-				commandDrop.CommandType = System.Data.CommandType.Text;
+				SqlCommand scriptCommand = new SqlCommand(string.Empty, connection);
+				scriptCommand.CommandType = System.Data.CommandType.Text;
 				SqlCommand commandUPG = new SqlCommand(string.Empty, connection);
 				commandUPG.CommandType = System.Data.CommandType.StoredProcedure;
 				try
@@ -536,31 +534,29 @@ namespace ProNextDbUpgrade
 
 					if (newDatabaseVersion <= 160)
 					{
-						foreach ((string queryPart, int _) in NextPluginDBUpgrade.Properties.Resources
-							.Sys_UpgradeDatabaseMigrate_Max_Version_160.Split(new[] { "\r\nGO\r\n", "\r\nGo\r\n", "\r\ngO\r\n", "\r\ngo\r\n", "\r\nGO" }, StringSplitOptions.RemoveEmptyEntries)
-							.Select((queryPart, index) => ((string, int))(queryPart, index)))
+						foreach (string queryPart in NextPluginDBUpgrade.Properties.Resources
+							.Sys_UpgradeDatabaseMigrate_Max_Version_160.Split(new[] { "\r\nGO\r\n", "\r\nGo\r\n", "\r\ngO\r\n", "\r\ngo\r\n", "\r\nGO" }, StringSplitOptions.RemoveEmptyEntries))
 						{
-							commandDrop.CommandText = queryPart;
-							commandDrop.ExecuteNonQuery();
+							scriptCommand.CommandText = queryPart;
+							scriptCommand.ExecuteNonQuery();
 						}
 					}
 					else
 					{
-						foreach ((string queryPart, int _) in NextPluginDBUpgrade.Properties.Resources
-							.Sys_UpgradeDatabaseMigrate_Max_Version_180.Split(new[] { "\r\nGO\r\n", "\r\nGo\r\n", "\r\ngO\r\n", "\r\ngo\r\n", "\r\nGO" }, StringSplitOptions.RemoveEmptyEntries)
-							.Select((queryPart, index) => ((string, int))(queryPart, index)))
+						foreach (string queryPart in NextPluginDBUpgrade.Properties.Resources
+							.Sys_UpgradeDatabaseMigrate_Max_Version_180.Split(new[] { "\r\nGO\r\n", "\r\nGo\r\n", "\r\ngO\r\n", "\r\ngo\r\n", "\r\nGO" }, StringSplitOptions.RemoveEmptyEntries))
 						{
-							commandDrop.CommandText = queryPart;
-							commandDrop.ExecuteNonQuery();
+							scriptCommand.CommandText = queryPart;
+							scriptCommand.ExecuteNonQuery();
 						}
 					}
 
 					// The procedure called must be the one whose script was just created in the
 					// matching branch above.
 					if (newDatabaseVersion <= 160)
-						commandUPG.CommandText = $"{nameof(NextPluginDBUpgrade.Properties.Resources.Sys_UpgradeDatabaseMigrate_Max_Version_160)}";
+						commandUPG.CommandText = nameof(NextPluginDBUpgrade.Properties.Resources.Sys_UpgradeDatabaseMigrate_Max_Version_160);
 					else
-						commandUPG.CommandText = $"{nameof(NextPluginDBUpgrade.Properties.Resources.Sys_UpgradeDatabaseMigrate_Max_Version_180)}";
+						commandUPG.CommandText = nameof(NextPluginDBUpgrade.Properties.Resources.Sys_UpgradeDatabaseMigrate_Max_Version_180);
 					commandUPG.CommandTimeout = 14400;
 					commandUPG.ExecuteNonQuery();
 					commandUPG.Dispose(); commandUPG = null;

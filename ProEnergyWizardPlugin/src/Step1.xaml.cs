@@ -82,8 +82,7 @@ namespace ProEnergyWizardPlugin
             OpenFileDialog dlg = new OpenFileDialog();
             dlg.DefaultExt = ".txt";
             dlg.Filter = "Movicon.Next project (.UFProject)|*.UFProject";
-            var rb = dlg.ShowDialog();
-            if (rb == true)
+            if (dlg.ShowDialog() == true)
             {
                 try
                 {
@@ -153,8 +152,8 @@ namespace ProEnergyWizardPlugin
 
                                                     // Parses "key=value" pairs split on ';'; a value
                                                     // that itself holds '=' is cut at the first '='.
-                                                    var value = sUfua.HistorianDefaultConnection.Split(';');
-                                                    foreach (var c in value)
+                                                    var connectionParts = sUfua.HistorianDefaultConnection.Split(';');
+                                                    foreach (var c in connectionParts)
                                                     {
                                                         var lineValue = c.Split('=');
                                                         // The checks are substring matches, so any key
@@ -274,7 +273,7 @@ namespace ProEnergyWizardPlugin
             {
                 // Opens the server file as an XPO in-memory store only to see whether a view
                 // called "NRG" exists.
-                connStr = InMemoryDataStore.GetConnectionString(@sFileServer);
+                connStr = InMemoryDataStore.GetConnectionString(sFileServer);
                 using (var DataLayer = XpoDefault.GetDataLayer(connStr, AutoCreateOption.DatabaseAndSchema))
                 {
                     using (var uow = new UnitOfWork(DataLayer))
@@ -324,8 +323,8 @@ namespace ProEnergyWizardPlugin
                             // are taken, skipping shared members and nested prototypes.
                             if (t.SubPrototypeMembers.Count > 0)
                             {
-                                var iob = t.SubPrototypeMembers.First();
-                                members = iob.Members.Where(x => x.UseShared != true).ToList();
+                                var subPrototype = t.SubPrototypeMembers.First();
+                                members = subPrototype.Members.Where(x => x.UseShared != true).ToList();
                                 foreach (var m in members)
                                 {
                                     if (string.IsNullOrEmpty(m.PrototypeName))

@@ -220,7 +220,7 @@ namespace ProEnergyWizardPlugin {
 
                     // ServerVersion looks like "11.00.2100", so part 0 is the major and part 1 the
                     // minor version.
-                    string[] serverVer = sqlConn.ServerVersion.ToString().Split('.');
+                    string[] serverVer = sqlConn.ServerVersion.Split('.');
                     sqlConn.Close();
 
                     if (Int32.Parse(serverVer[0]) < Int32.Parse(SQLServerVersionMaj)) {
@@ -285,7 +285,7 @@ namespace ProEnergyWizardPlugin {
         /// </summary>
         private bool databaseExists(string databaseName, bool checkProduct = true) {
             bool bRet = false;
-            bool connWasOpend = false;
+            bool connWasOpened = false;
             string saveConnectionString = sqlConn.ConnectionString;
 
             // The probe runs against the server without a catalog; the saved string is restored
@@ -297,15 +297,15 @@ namespace ProEnergyWizardPlugin {
                 try {
                     if (sqlConn.State == ConnectionState.Closed) {
                         sqlConn.Open();
-                        connWasOpend = true;
+                        connWasOpened = true;
                     }
                 }
                 catch {
-                    // A failed open leaves connWasOpend false, so both Create and Clear end up
+                    // A failed open leaves connWasOpened false, so both Create and Clear end up
                     // disabled.
                     bRet = false;
                 }
-                if (connWasOpend) {
+                if (connWasOpened) {
                     String Query = "SELECT database_id FROM sys.databases WHERE name = @databaseName";
 
                     SqlCommand cmd = new SqlCommand(Query, sqlConn);
@@ -340,8 +340,8 @@ namespace ProEnergyWizardPlugin {
 
             // Create is enabled only when the server answered but no valid product database is
             // there.
-            btCreate.IsEnabled = connWasOpend && !bRet;
-            btClearData.IsEnabled = connWasOpend && bRet;
+            btCreate.IsEnabled = connWasOpened && !bRet;
+            btClearData.IsEnabled = connWasOpened && bRet;
 
             return bRet;
         }
@@ -853,10 +853,10 @@ namespace ProEnergyWizardPlugin {
         private void Bkg_Upgrade_DoWork(object sender, DoWorkEventArgs e) {
             List<string> tablesNamesWithID = new List<string>();        // Tables with IDENTITY field
             List<string> tablesNames = new List<string>();              // Tables w/o IDENTITY field
-            List<string> sourceColumnNames = new List<string>();        // source column info for migration
+            List<string> computedColumnNames = new List<string>();      // computed columns of the new table
             List<string> columnNames = new List<string>();              // Columns only in source Copy for migration/creation
 
-            string sqlCommand;
+            string sSql;
             SqlConnection sqlUpgConn = new SqlConnection(connectionString);
             SqlCommand sqlComm = new SqlCommand();
             currentStep = 0;
@@ -868,8 +868,8 @@ namespace ProEnergyWizardPlugin {
                 #region Database creation and backup
                 // The backup file name has no folder, so it is written to the server's default
                 // backup folder.
-                sqlCommand = string.Format(Properties.Resources.movicon_SQL_BackupDB, Step1.unBracketDatabaseName, Step1.unBracketDatabaseName + ".BAK");
-                sqlComm.CommandText = sqlCommand;
+                sSql = string.Format(Properties.Resources.movicon_SQL_BackupDB, Step1.unBracketDatabaseName, Step1.unBracketDatabaseName + ".BAK");
+                sqlComm.CommandText = sSql;
                 sqlComm.Connection = sqlUpgConn;
                 sqlComm.CommandType = CommandType.Text;
                 sqlComm.CommandTimeout = Settings.Default.DBTimeOut;
@@ -883,8 +883,8 @@ namespace ProEnergyWizardPlugin {
 
                 // The third argument goes to a {2} placeholder in the restore script, if it has
                 // one.
-                sqlCommand = string.Format(Properties.Resources.movicon_SQL_RestoreDB, Step1.unBracketDatabaseName + "_Copy", Step1.unBracketDatabaseName + ".BAK", "_NRG");
-                sqlComm.CommandText = sqlCommand;
+                sSql = string.Format(Properties.Resources.movicon_SQL_RestoreDB, Step1.unBracketDatabaseName + "_Copy", Step1.unBracketDatabaseName + ".BAK", "_NRG");
+                sqlComm.CommandText = sSql;
                 sqlComm.Connection = sqlUpgConn;
                 sqlComm.CommandType = CommandType.Text;
                 sqlComm.CommandTimeout = Settings.Default.DBTimeOut;
@@ -892,8 +892,8 @@ namespace ProEnergyWizardPlugin {
                 currentStep++;
 
                 bkg_Upgrade.ReportProgress((int)((currentStep / totalSteps) * 100));
-                sqlCommand = string.Format(Properties.Resources.movicon_SQL_RestoreDB, Step1.unBracketDatabaseName, System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, BackupFolder, BackupName));
-                sqlComm.CommandText = sqlCommand;
+                sSql = string.Format(Properties.Resources.movicon_SQL_RestoreDB, Step1.unBracketDatabaseName, System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, BackupFolder, BackupName));
+                sqlComm.CommandText = sSql;
                 sqlComm.Connection = sqlUpgConn;
                 sqlComm.CommandType = CommandType.Text;
                 sqlComm.CommandTimeout = Settings.Default.DBTimeOut;
@@ -901,8 +901,8 @@ namespace ProEnergyWizardPlugin {
                 currentStep++;
 
                 bkg_Upgrade.ReportProgress((int)((currentStep / totalSteps) * 100));
-                sqlCommand = string.Format(Properties.Resources.movicon_SQL_EnergyCreateHistorian, Step1.unBracketDatabaseName);
-                sqlComm.CommandText = sqlCommand;
+                sSql = string.Format(Properties.Resources.movicon_SQL_EnergyCreateHistorian, Step1.unBracketDatabaseName);
+                sqlComm.CommandText = sSql;
                 sqlComm.Connection = sqlUpgConn;
                 sqlComm.CommandType = CommandType.Text;
                 sqlComm.CommandTimeout = Settings.Default.DBTimeOut;
@@ -911,8 +911,8 @@ namespace ProEnergyWizardPlugin {
 
                 bkg_Upgrade.ReportProgress((int)((currentStep / totalSteps) * 100));
                 // Table lists come from _Copy, so only tables in the old database are migrated.
-                sqlCommand = "USE " + QuoteIdentifier(Step1.unBracketDatabaseName + "_Copy") + " SELECT DISTINCT TABLE_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE(TABLE_SCHEMA = 'dbo') AND (OBJECTPROPERTY(OBJECT_ID(TABLE_NAME), 'TableHasIdentity') = 1) ORDER BY TABLE_NAME";
-                sqlComm.CommandText = sqlCommand;
+                sSql = "USE " + QuoteIdentifier(Step1.unBracketDatabaseName + "_Copy") + " SELECT DISTINCT TABLE_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE(TABLE_SCHEMA = 'dbo') AND (OBJECTPROPERTY(OBJECT_ID(TABLE_NAME), 'TableHasIdentity') = 1) ORDER BY TABLE_NAME";
+                sqlComm.CommandText = sSql;
                 sqlComm.Connection = sqlUpgConn;
                 sqlComm.CommandType = CommandType.Text;
                 sqlComm.CommandTimeout = Settings.Default.DBTimeOut;
@@ -922,8 +922,8 @@ namespace ProEnergyWizardPlugin {
                     tablesNamesWithID.Add(dr0.GetString(0));        // Get tables with identity column
                 }
                 dr0.Close();
-                sqlCommand = "USE " + QuoteIdentifier(Step1.unBracketDatabaseName + "_Copy") + " SELECT DISTINCT TABLE_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE(TABLE_SCHEMA = 'dbo') AND (OBJECTPROPERTY(OBJECT_ID(TABLE_NAME), 'TableHasIdentity') = 0) ORDER BY TABLE_NAME";
-                sqlComm.CommandText = sqlCommand;
+                sSql = "USE " + QuoteIdentifier(Step1.unBracketDatabaseName + "_Copy") + " SELECT DISTINCT TABLE_NAME FROM INFORMATION_SCHEMA.COLUMNS WHERE(TABLE_SCHEMA = 'dbo') AND (OBJECTPROPERTY(OBJECT_ID(TABLE_NAME), 'TableHasIdentity') = 0) ORDER BY TABLE_NAME";
+                sqlComm.CommandText = sSql;
                 sqlComm.Connection = sqlUpgConn;
                 sqlComm.CommandType = CommandType.Text;
                 sqlComm.CommandTimeout = Settings.Default.DBTimeOut;
@@ -936,8 +936,8 @@ namespace ProEnergyWizardPlugin {
 
                 // Constraints are disabled so tables can be filled in any order without foreign
                 // key errors, and re-enabled at the end.
-                sqlCommand = "EXEC " + QuoteIdentifier(Step1.unBracketDatabaseName) + ".sys.sp_msforeachtable 'ALTER TABLE ? NOCHECK CONSTRAINT all'";
-                sqlComm.CommandText = sqlCommand;
+                sSql = "EXEC " + QuoteIdentifier(Step1.unBracketDatabaseName) + ".sys.sp_msforeachtable 'ALTER TABLE ? NOCHECK CONSTRAINT all'";
+                sqlComm.CommandText = sSql;
                 sqlComm.Connection = sqlUpgConn;
                 sqlComm.CommandType = CommandType.Text;
                 sqlComm.CommandTimeout = Settings.Default.DBTimeOut;
@@ -945,30 +945,30 @@ namespace ProEnergyWizardPlugin {
                 currentStep++;
 
                 bkg_Upgrade.ReportProgress((int)((currentStep / totalSteps) * 100));
-                foreach (string sTabWithOut in tablesNamesWithID) {
+                foreach (string sTabWithID in tablesNamesWithID) {
                     // These two identity tables keep the content from the bundled database.
-                    if ((sTabWithOut.ToUpper() == "tbOptimistic".ToUpper()) || (sTabWithOut.ToUpper() == "tbPeriod".ToUpper())) {
+                    if ((sTabWithID.ToUpper() == "tbOptimistic".ToUpper()) || (sTabWithID.ToUpper() == "tbPeriod".ToUpper())) {
                         // Nothing to do
                     }
                     else {
                         try {
                             // First get computed columns
-                            sqlCommand = "USE " + QuoteIdentifier(Step1.unBracketDatabaseName) + " SELECT name FROM sys.columns WHERE is_computed = 1 AND object_id = OBJECT_ID('dbo." + sTabWithOut.Replace("'", "''") + "')";
-                            sqlComm.CommandText = sqlCommand;
+                            sSql = "USE " + QuoteIdentifier(Step1.unBracketDatabaseName) + " SELECT name FROM sys.columns WHERE is_computed = 1 AND object_id = OBJECT_ID('dbo." + sTabWithID.Replace("'", "''") + "')";
+                            sqlComm.CommandText = sSql;
                             sqlComm.Connection = sqlUpgConn;
                             sqlComm.CommandType = CommandType.Text;
                             sqlComm.CommandTimeout = Settings.Default.DBTimeOut;
                             dr0 = sqlComm.ExecuteReader();
-                            sourceColumnNames.Clear();
+                            computedColumnNames.Clear();
                             while (dr0.Read()) {
-                                sourceColumnNames.Add(dr0.GetString(0));        // Get columns
+                                computedColumnNames.Add(dr0.GetString(0));        // Get columns
                             }
                             dr0.Close();
 
                             string sColumns = "";
                             // Get columns
-                            sqlCommand = "SELECT COLUMN_NAME FROM " + QuoteIdentifier(Step1.unBracketDatabaseName + "_Copy") + ".INFORMATION_SCHEMA.COLUMNS where TABLE_NAME = '" + sTabWithOut.Replace("'", "''") + "' ORDER BY ORDINAL_POSITION ASC";
-                            sqlComm.CommandText = sqlCommand;
+                            sSql = "SELECT COLUMN_NAME FROM " + QuoteIdentifier(Step1.unBracketDatabaseName + "_Copy") + ".INFORMATION_SCHEMA.COLUMNS where TABLE_NAME = '" + sTabWithID.Replace("'", "''") + "' ORDER BY ORDINAL_POSITION ASC";
+                            sqlComm.CommandText = sSql;
                             sqlComm.Connection = sqlUpgConn;
                             sqlComm.CommandType = CommandType.Text;
                             sqlComm.CommandTimeout = Settings.Default.DBTimeOut;
@@ -977,7 +977,7 @@ namespace ProEnergyWizardPlugin {
                             while (dr0.Read()) {
                                 // These audit columns are dropped rather than copied into the new
                                 // database.
-                                if (((sTabWithOut.ToUpper() == "UFUAAuditDataLog".ToUpper()) && ((dr0.GetString(0) == "CryptedData") || (dr0.GetString(0) == "IsProtected"))) || ((sTabWithOut.ToUpper() == "UFUAAuditDataItem".ToUpper()) && (dr0.GetString(0) == "CryptedData"))) {
+                                if (((sTabWithID.ToUpper() == "UFUAAuditDataLog".ToUpper()) && ((dr0.GetString(0) == "CryptedData") || (dr0.GetString(0) == "IsProtected"))) || ((sTabWithID.ToUpper() == "UFUAAuditDataItem".ToUpper()) && (dr0.GetString(0) == "CryptedData"))) {
                                     // Do nothing to drop the column
                                 }
                                 else {
@@ -985,19 +985,19 @@ namespace ProEnergyWizardPlugin {
                                     // Only columns not computed in the new table are copied; a
                                     // column missing from the new table makes the insert fail for
                                     // that table.
-                                    if (sourceColumnNames.IndexOf(dr0.GetString(0)) < 0) {
+                                    if (computedColumnNames.IndexOf(dr0.GetString(0)) < 0) {
                                         if (sColumns != "") sColumns += ",";
                                         sColumns += dr0.GetString(0);
                                     }
                                 }
                             }
                             dr0.Close();
-                            sqlCommand = string.Format(Properties.Resources.movicon_SQL_Migrate_Table, Step1.unBracketDatabaseName + ".dbo." + sTabWithOut, Step1.unBracketDatabaseName + "_Copy.dbo." + sTabWithOut, sColumns);
-                            sqlComm.CommandText = sqlCommand;
+                            sSql = string.Format(Properties.Resources.movicon_SQL_Migrate_Table, Step1.unBracketDatabaseName + ".dbo." + sTabWithID, Step1.unBracketDatabaseName + "_Copy.dbo." + sTabWithID, sColumns);
+                            sqlComm.CommandText = sSql;
                             sqlComm.Connection = sqlUpgConn;
                             sqlComm.CommandType = CommandType.Text;
                             sqlComm.CommandTimeout = Settings.Default.DBTimeOut;
-                            bkg_Upgrade.ReportProgress((int)((currentStep / totalSteps) * 100), new WorkerStatus(Step1.unBracketDatabaseName + ".dbo." + sTabWithOut, WKSts.wk_tabName));
+                            bkg_Upgrade.ReportProgress((int)((currentStep / totalSteps) * 100), new WorkerStatus(Step1.unBracketDatabaseName + ".dbo." + sTabWithID, WKSts.wk_tabName));
                             sqlComm.ExecuteNonQuery();
 
                         }
@@ -1022,22 +1022,22 @@ namespace ProEnergyWizardPlugin {
                     else {
                         try {
                             // First get computed columns
-                            sqlCommand = "USE " + QuoteIdentifier(Step1.unBracketDatabaseName) + " SELECT name FROM sys.columns WHERE is_computed = 1 AND object_id = OBJECT_ID('dbo." + sTabNoID.Replace("'", "''") + "')";
-                            sqlComm.CommandText = sqlCommand;
+                            sSql = "USE " + QuoteIdentifier(Step1.unBracketDatabaseName) + " SELECT name FROM sys.columns WHERE is_computed = 1 AND object_id = OBJECT_ID('dbo." + sTabNoID.Replace("'", "''") + "')";
+                            sqlComm.CommandText = sSql;
                             sqlComm.Connection = sqlUpgConn;
                             sqlComm.CommandType = CommandType.Text;
                             sqlComm.CommandTimeout = Settings.Default.DBTimeOut;
                             dr0 = sqlComm.ExecuteReader();
-                            sourceColumnNames.Clear();
+                            computedColumnNames.Clear();
                             while (dr0.Read()) {
-                                sourceColumnNames.Add(dr0.GetString(0));        // Get columns
+                                computedColumnNames.Add(dr0.GetString(0));        // Get columns
                             }
                             dr0.Close();
 
                             string sColumns = "";
                             // Get columns
-                            sqlCommand = "SELECT COLUMN_NAME FROM " + QuoteIdentifier(Step1.unBracketDatabaseName + "_Copy") + ".INFORMATION_SCHEMA.COLUMNS where TABLE_NAME = '" + sTabNoID.Replace("'", "''") + "' ORDER BY ORDINAL_POSITION ASC";
-                            sqlComm.CommandText = sqlCommand;
+                            sSql = "SELECT COLUMN_NAME FROM " + QuoteIdentifier(Step1.unBracketDatabaseName + "_Copy") + ".INFORMATION_SCHEMA.COLUMNS where TABLE_NAME = '" + sTabNoID.Replace("'", "''") + "' ORDER BY ORDINAL_POSITION ASC";
+                            sqlComm.CommandText = sSql;
                             sqlComm.Connection = sqlUpgConn;
                             sqlComm.CommandType = CommandType.Text;
                             sqlComm.CommandTimeout = Settings.Default.DBTimeOut;
@@ -1045,14 +1045,14 @@ namespace ProEnergyWizardPlugin {
                             columnNames.Clear();
                             while (dr0.Read()) {
                                 columnNames.Add(dr0.GetString(0));              // Get column ordered as in the table
-                                if (sourceColumnNames.IndexOf(dr0.GetString(0)) < 0) {
+                                if (computedColumnNames.IndexOf(dr0.GetString(0)) < 0) {
                                     if (sColumns != "") sColumns += ",";
                                     sColumns += dr0.GetString(0);
                                 }
                             }
                             dr0.Close();
-                            sqlCommand = string.Format(Properties.Resources.movicon_SQL_Migrate_Table_No_Identity, Step1.unBracketDatabaseName + ".dbo." + sTabNoID, Step1.unBracketDatabaseName + "_Copy.dbo." + sTabNoID, sColumns);
-                            sqlComm.CommandText = sqlCommand;
+                            sSql = string.Format(Properties.Resources.movicon_SQL_Migrate_Table_No_Identity, Step1.unBracketDatabaseName + ".dbo." + sTabNoID, Step1.unBracketDatabaseName + "_Copy.dbo." + sTabNoID, sColumns);
+                            sqlComm.CommandText = sSql;
                             sqlComm.Connection = sqlUpgConn;
                             sqlComm.CommandType = CommandType.Text;
                             sqlComm.CommandTimeout = Settings.Default.DBTimeOut;
@@ -1068,8 +1068,8 @@ namespace ProEnergyWizardPlugin {
                 currentStep++;
 
                 bkg_Upgrade.ReportProgress((int)((currentStep / totalSteps) * 100), new WorkerStatus("", WKSts.wk_tabName));
-                sqlCommand = "EXEC " + QuoteIdentifier(Step1.unBracketDatabaseName) + ".sys.sp_msforeachtable 'ALTER TABLE ? CHECK CONSTRAINT all'";
-                sqlComm.CommandText = sqlCommand;
+                sSql = "EXEC " + QuoteIdentifier(Step1.unBracketDatabaseName) + ".sys.sp_msforeachtable 'ALTER TABLE ? CHECK CONSTRAINT all'";
+                sqlComm.CommandText = sSql;
                 sqlComm.Connection = sqlUpgConn;
                 sqlComm.CommandType = CommandType.Text;
                 sqlComm.CommandTimeout = Settings.Default.DBTimeOut;
@@ -1097,8 +1097,8 @@ namespace ProEnergyWizardPlugin {
                     // Recovery runs only after the backup succeeded, since only then does the .BAK
                     // exist.
                     if (currentStep >= 1) {
-                        sqlCommand = string.Format(Properties.Resources.movicon_SQL_RcoveryOldDB, Step1.unBracketDatabaseName, Step1.unBracketDatabaseName + ".BAK");
-                        sqlComm.CommandText = sqlCommand;
+                        sSql = string.Format(Properties.Resources.movicon_SQL_RcoveryOldDB, Step1.unBracketDatabaseName, Step1.unBracketDatabaseName + ".BAK");
+                        sqlComm.CommandText = sSql;
                         sqlComm.Connection = sqlUpgConn;
                         sqlComm.CommandType = CommandType.Text;
                         sqlComm.CommandTimeout = Settings.Default.DBTimeOut;
@@ -1125,11 +1125,11 @@ namespace ProEnergyWizardPlugin {
             if (e.UserState != null) {
                 // wk_OK re-enables the controls, wk_Err disables the actions, and a table name
                 // keeps the wait state of the running upgrade and updates the label.
-                if (((WorkerStatus)e.UserState).wS == WKSts.wk_OK) {
+                if (((WorkerStatus)e.UserState).Status == WKSts.wk_OK) {
                     procArrow();
                     ProEnergyWizardPluginComponent.ShowInformation(((WorkerStatus)e.UserState).StatusMessage);
                 }
-                else if (((WorkerStatus)e.UserState).wS == WKSts.wk_Err) {
+                else if (((WorkerStatus)e.UserState).Status == WKSts.wk_Err) {
                     procError();
                     Step1.wizShowErr(((WorkerStatus)e.UserState).StatusMessage);
                 }

@@ -84,6 +84,6 @@ namespace ProEnergyWizardPlugin
         /// Connection string fragment "XpoProvider=MSSqlServer;", meant to be prepended to a SQL
         /// Server connection string.
         /// </summary>
-        public static string xpoProvider = "XpoProvider" + "=" + "MSSqlServer" + ";"; // single place to define this cause it's used around the wizard
+        public static string xpoProvider = "XpoProvider=MSSqlServer;"; // single place to define this cause it's used around the wizard
     }
 }

@@ -9,11 +9,11 @@ namespace ProEnergyWizardPlugin
     public class WorkerStatus
     {
         public string StatusMessage;
-        public WKSts wS;
-        public WorkerStatus(string nstsm, WKSts nws)
+        public WKSts Status;
+        public WorkerStatus(string statusMessage, WKSts status)
         {
-            this.StatusMessage = nstsm;
-            this.wS = nws;
+            this.StatusMessage = statusMessage;
+            this.Status = status;
         }
     }
 }  

@@ -8,11 +8,11 @@ namespace ProEnergyWizardPlugin
     public class WorkerStatusTag
     {
         public string StatusMessage;
-        public WKStsTg wS;
-        public WorkerStatusTag(string nstsm, WKStsTg nws)
+        public WKStsTg Status;
+        public WorkerStatusTag(string statusMessage, WKStsTg status)
         {
-            this.StatusMessage = nstsm;
-            this.wS = nws;
+            this.StatusMessage = statusMessage;
+            this.Status = status;
         }
     }
 }  

@@ -42,7 +42,7 @@ namespace ProEnergyWizardPlugin
             try
             {
                 // The ID is an int, so it only ever puts digits into the SQL text.
-                SqlCommand cmd = new SqlCommand("select PhysMeasName from " + Step1.databaseName + ".dbo.tbPhysicalMeas where PhysMeasID=" + int.Parse(ID.ToString()).ToString(), sqlConn);
+                SqlCommand cmd = new SqlCommand("select PhysMeasName from " + Step1.databaseName + ".dbo.tbPhysicalMeas where PhysMeasID=" + ID.ToString(), sqlConn);
                 // Only one reader may be open per connection, so any earlier reader is closed
                 // before executing.
                 if (sqlRdr != null) sqlRdr.Close();
@@ -127,30 +127,30 @@ namespace ProEnergyWizardPlugin
 
         public String GetUnitMeasName(int ID, int type)
         {
-            String UitMeasureName;
+            String UnitMeasureName;
             try
             {
                 // A name is found only when both ID and type match. Like the ID, type is an int,
                 // so only digits reach the SQL text.
-                SqlCommand cmd = new SqlCommand("select UMName from " + Step1.databaseName + ".dbo.tbUM where UmID=" + int.Parse(ID.ToString()).ToString() + " AND UmType=" + type.ToString(), sqlConn);
+                SqlCommand cmd = new SqlCommand("select UMName from " + Step1.databaseName + ".dbo.tbUM where UmID=" + ID.ToString() + " AND UmType=" + type.ToString(), sqlConn);
                 if (sqlRdr != null) sqlRdr.Close();
                 sqlRdr = cmd.ExecuteReader();
                 if (sqlRdr.HasRows)
                 {
                     sqlRdr.Read();
-                    UitMeasureName = sqlRdr.GetString(0);
+                    UnitMeasureName = sqlRdr.GetString(0);
                 }
                 else
                 {
-                    UitMeasureName = "";
+                    UnitMeasureName = "";
                 }
             }
             catch
             {
-                UitMeasureName = "";
+                UnitMeasureName = "";
             }
             if (sqlRdr != null) sqlRdr.Close();
-            return UitMeasureName;
+            return UnitMeasureName;
         }
 
         /// <summary>
@@ -159,7 +159,7 @@ namespace ProEnergyWizardPlugin
         /// </summary>
         public int GetUnitMeasID(String Name)
         {
-            int UitMeasureID;
+            int UnitMeasureID;
             try
             {
                 SqlCommand cmd = new SqlCommand("select UmID from " + Step1.databaseName + ".dbo.tbUM where UMName=@name", sqlConn);
@@ -169,19 +169,19 @@ namespace ProEnergyWizardPlugin
                 if (sqlRdr.HasRows)
                 {
                     sqlRdr.Read();
-                    UitMeasureID = sqlRdr.GetInt32(0);
+                    UnitMeasureID = sqlRdr.GetInt32(0);
                 }
                 else
                 {
-                    UitMeasureID = 0;
+                    UnitMeasureID = 0;
                 }
             }
             catch
             {
-                UitMeasureID = 0;
+                UnitMeasureID = 0;
             }
             if (sqlRdr != null) sqlRdr.Close();
-            return UitMeasureID;
+            return UnitMeasureID;
         }
     }
 

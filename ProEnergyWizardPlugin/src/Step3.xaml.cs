@@ -248,7 +248,6 @@ namespace ProEnergyWizardPlugin
                         cbContracts.Items.Clear();
                         while (sqlRdr.Read())
                         {
-                            string contractName = sqlRdr.GetString(0);
                             cbContracts.Items.Add(sqlRdr.GetString(0));
                         }
 
@@ -311,11 +310,8 @@ namespace ProEnergyWizardPlugin
                 {
                     while (sqlRdr.Read())
                     {
-                        // Unused locals; GetInt16 and GetDouble require TimeSlotID to be smallint
-                        // and the cost columns to be float, or the loop throws.
-                        int x = sqlRdr.GetInt16(0);
-                        string y = sqlRdr.GetString(1);
-                        double a = sqlRdr.GetDouble(2);
+                        // GetInt16 and GetDouble require TimeSlotID to be smallint and the cost
+                        // columns to be float, or the loop throws.
                         timeSlotList.Add(new TimeSlot
                         {
                             TimeSlotID = sqlRdr.GetInt16(0),
@@ -408,7 +404,7 @@ namespace ProEnergyWizardPlugin
             if (sqlConnGlobal.State == ConnectionState.Closed) sqlConnGlobal.Open();
             try
             {
-                SqlCommand cmd; ;
+                SqlCommand cmd;
                 //Verify if time slot is being used in tbTimeSlotsCalendar
                 cmd = new SqlCommand("select TimeSlotID from " + Step1.databaseName + ".dbo.tbTimeSlotsCalendar where ContractID=" + contractIDSelected.ToString() + " and TimeSlotID=" + timeSlotID.ToString(), sqlConnGlobal);
                 if (sqlRdr != null) sqlRdr.Close();
@@ -556,7 +552,6 @@ namespace ProEnergyWizardPlugin
 
                 while (sqlRdr.Read())
                 {
-                    string contractName = sqlRdr.GetString(0);
                     cbContracts.Items.Add(sqlRdr.GetString(0));
                 }
 

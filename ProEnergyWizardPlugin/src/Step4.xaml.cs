@@ -284,7 +284,6 @@ namespace ProEnergyWizardPlugin
                 contractList.Clear();
                 while (sqlRdr.Read())
                 {
-                    var a = sqlRdr.GetString(0);
                     contractList.Add(sqlRdr.GetString(0));
                 }
                 sqlRdr.Close();
@@ -299,7 +298,7 @@ namespace ProEnergyWizardPlugin
         /// <summary>
         /// Fill all Physic Measures in PhysicMeasureList
         /// </summary>
-        private void FillPhisicMeas()
+        private void FillPhysicMeas()
         {
             try
             {
@@ -310,7 +309,6 @@ namespace ProEnergyWizardPlugin
                 physMeasureList.Clear();
                 while (sqlRdr.Read())
                 {
-                    var a = sqlRdr.GetString(0);
                     physMeasureList.Add(sqlRdr.GetString(0));
                 }
                 sqlRdr.Close();
@@ -728,7 +726,7 @@ namespace ProEnergyWizardPlugin
                             }
                             instTagList.Sort();
                         }
-                        if (physMeasureList.Count == 0 || projectChanged) FillPhisicMeas();
+                        if (physMeasureList.Count == 0 || projectChanged) FillPhysicMeas();
                         // Contracts and the grid reload on every load, while physical measures are
                         // cached like the tag lists.
                         FillContracts();
@@ -811,7 +809,6 @@ namespace ProEnergyWizardPlugin
         {
             try
             {
-                string aa = e.Column.Header.ToString();
                 // The column is identified by its header text, so this must match the header
                 // resource used in the XAML.
                 if (e.Column.Header.ToString() == Properties.Resources.Physical_Measure)

@@ -129,7 +129,7 @@ namespace ProEnergyWizardPlugin
         /// The fixed English names stored in the database are mapped to localized text. Any other
         /// name is returned unchanged.
         /// </summary>
-        public static string GetPhysMeasrureTranslation(string PhysMeasureName)
+        public static string GetPhysMeasureTranslation(string PhysMeasureName)
         {
             if (PhysMeasureName=="Electric energy")
                 return Properties.Resources.Electric_energy; 
@@ -321,7 +321,7 @@ namespace ProEnergyWizardPlugin
         /// <summary>
         /// Lists the physical measures environmental measures may use, types 2 and 3.
         /// </summary>
-        private void FillPhisicMeas()
+        private void FillPhysicMeas()
         {
             if (this.sqlConnGlobal.State == ConnectionState.Closed)
                 this.sqlConnGlobal.Open();
@@ -414,7 +414,7 @@ namespace ProEnergyWizardPlugin
                                                                                                 " where MeasureID = " +m.MeasureID.ToString(),
                                                         this.sqlConnGlobal);
                         // A null description is stored as an empty string.
-                        cmd.Parameters.AddWithValue("@MeasureDescr", (object)m.MeasureDescription ?? string.Empty);
+                        cmd.Parameters.AddWithValue("@MeasureDescr", m.MeasureDescription ?? string.Empty);
                         cmd.Parameters.AddWithValue("@MeasureName", m.MeasureName);
                         cmd.Parameters.AddWithValue("@TagName", m.MeasureTag);
                         cmd.ExecuteNonQuery();
@@ -431,7 +431,7 @@ namespace ProEnergyWizardPlugin
                                                                 PhysMeasConv.GetPhysMeasID(m.MeasurePhysical).ToString() +
                                                             ")", this.sqlConnGlobal);
                         cmd.Parameters.AddWithValue("@MeasureName", m.MeasureName);
-                        cmd.Parameters.AddWithValue("@MeasureDescr", (object)m.MeasureDescription ?? string.Empty);
+                        cmd.Parameters.AddWithValue("@MeasureDescr", m.MeasureDescription ?? string.Empty);
                         cmd.Parameters.AddWithValue("@TagName", m.MeasureTag);
                         cmd.ExecuteNonQuery();
                         m.isDirty = false;
@@ -547,7 +547,7 @@ namespace ProEnergyWizardPlugin
                             }
                             this.tagList.Sort();
                         }
-                        if (this.physMeasureList.Count == 0 || projectChanged) this.FillPhisicMeas();
+                        if (this.physMeasureList.Count == 0 || projectChanged) this.FillPhysicMeas();
 
                         FillGrid();
                         ((TableView)this.dgMeasures.View).NewItemRowPosition = NewItemRowPosition.Bottom;
@@ -598,11 +598,11 @@ namespace ProEnergyWizardPlugin
 
                 // The column is recognised by its localized header text. A rename in Resources
                 // must match Physical_Measure.
-                if ((e.Column.Header).ToString() == Properties.Resources.Physical_Measure)
+                if (e.Column.Header.ToString() == Properties.Resources.Physical_Measure)
                 {
 
-                    ((Measure)e.Row).MeasureMU = UnitMeasConv.GetUnitMeasName(GetMUIdFromPhysMeasName((e.Value).ToString()), 0);
-                    ((Measure)e.Row).muList = FillUMis(GetPhysMeasIdFromPhysMeasName((e.Value).ToString()));
+                    ((Measure)e.Row).MeasureMU = UnitMeasConv.GetUnitMeasName(GetMUIdFromPhysMeasName(e.Value.ToString()), 0);
+                    ((Measure)e.Row).muList = FillUMis(GetPhysMeasIdFromPhysMeasName(e.Value.ToString()));
                 }
             }
             catch (Exception ex)

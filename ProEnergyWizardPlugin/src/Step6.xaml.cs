@@ -89,8 +89,6 @@ namespace ProEnergyWizardPlugin
 
                 while (this.sqlRdr.Read())
                 {
-                    string val = this.sqlRdr.GetString(0);
-
                     this.cbContracts.Items.Add(this.sqlRdr.GetString(0));
 
                 }
@@ -162,9 +160,7 @@ namespace ProEnergyWizardPlugin
 
                         while (this.sqlRdr.Read())
                         {
-                            string val = this.sqlRdr.GetString(0);
-
-                            this.TimeSlotsList.Add(val);
+                            this.TimeSlotsList.Add(this.sqlRdr.GetString(0));
                         }
 
 
@@ -387,7 +383,7 @@ namespace ProEnergyWizardPlugin
         /// <summary>
         /// Return Timeslot Id
         /// </summary>
-        private int DecodeTimeSlotName(string Name, int contract)
+        private int DecodeTimeSlotName(string Name, int contractID)
         {
             // The lookup uses its own connection, not sqlConnGlobal. While Save has a transaction
             // open on sqlConnGlobal, a command there would need that transaction. This lookup runs
@@ -402,7 +398,7 @@ namespace ProEnergyWizardPlugin
 
             int idTS;
 
-            SqlCommand dataComm = new SqlCommand("select ts.TimeSlotID from " + Step1.databaseName + ".dbo.tbTimeSlots ts where ts.ContractID=" + contract.ToString() + " and ts.TimeSlotName=@TimeSlotName", this.sqlConn6);
+            SqlCommand dataComm = new SqlCommand("select ts.TimeSlotID from " + Step1.databaseName + ".dbo.tbTimeSlots ts where ts.ContractID=" + contractID.ToString() + " and ts.TimeSlotName=@TimeSlotName", this.sqlConn6);
             dataComm.Parameters.AddWithValue("@TimeSlotName", Name ?? string.Empty);
 
             // The shared reader is closed first, including one left open on sqlConnGlobal.

@@ -12,7 +12,7 @@ namespace ProEnergyWizardPlugin
         public static String databaseName;
         private SqlConnection sqlConnGlobal;
         private int historianSet;
-        private int minuteSet;
+        private int fifteenMinuteSet;
         private int hourSet;
         private int daySet;
         private int monthSet;
@@ -61,8 +61,8 @@ namespace ProEnergyWizardPlugin
                 this.historianSet = (int)cmd.ExecuteScalar();
                 txtHistorianSet.Text = this.historianSet.ToString();
                 cmd.CommandText = "select IntValue from tbInfo where InfoID = 4";
-                this.minuteSet = (int)cmd.ExecuteScalar();
-                txt15MinSet.Text = this.minuteSet.ToString();
+                this.fifteenMinuteSet = (int)cmd.ExecuteScalar();
+                txt15MinSet.Text = this.fifteenMinuteSet.ToString();
                 cmd.CommandText = "select IntValue from tbInfo where InfoID = 5";
                 this.hourSet = (int)cmd.ExecuteScalar();
                 txt1HourSet.Text = this.hourSet.ToString();

@@ -352,7 +352,6 @@ namespace ProEnergyWizardPlugin.ComponentService
 
         private void NextPageCommandHandler(object sender, System.Windows.Input.CanExecuteRoutedEventArgs e)
         {
-            bool res = true;
             e.CanExecute = true;
         }
     }

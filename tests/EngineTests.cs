@@ -105,7 +105,7 @@ public sealed class EngineJobTests(EngineFixture f)
     }
 
     [Fact]
-    public void E1_Start_ReadsConnectionCurrencyAndIds()
+    public void Start_ReadsConnectionCurrencyAndIds()
     {
         new Engine(srv);
         Assert.Equal(f.Jobs + ";Pooling=True;Application Name=Pro Energy Engine", Utility.GetCleanConnString(srv));
@@ -116,7 +116,7 @@ public sealed class EngineJobTests(EngineFixture f)
     }
 
     [Fact]
-    public void E2_CalcNrg_PublishesMinus2WhileUnlicensed_AndChangesNothing()
+    public void CalcNrg_PublishesMinus2WhileUnlicensed_AndChangesNothing()
     {
         var engine = new Engine(srv);
         Assert.True(engine.CalcNrg());
@@ -129,7 +129,7 @@ public sealed class EngineJobTests(EngineFixture f)
     }
 
     [Fact]
-    public void E3_ManageLicense_StartsToolFromInfoRow2_WhichRefuses()
+    public void ManageLicense_StartsToolFromInfoRow2_WhichRefuses()
     {
         var engine = new Engine(srv);
         Assert.False(engine.ManageLicense());
@@ -151,7 +151,7 @@ public sealed class EngineJobTests(EngineFixture f)
     }
 
     [Fact]
-    public void E4_GetMeterConfig_WritesMeterTags()
+    public void GetMeterConfig_WritesMeterTags()
     {
         Assert.True(new Engine(srv).GetMeterConfig());
         string[] names = ["MeterId", "Currency", "UnitOfMeasure", "MeterTag", "Measure", "MeasureDescription", "PhysicalMeasure", "InstantTag", "InstantUnitOfMeasure"];
@@ -161,7 +161,7 @@ public sealed class EngineJobTests(EngineFixture f)
     }
 
     [Fact]
-    public void E5_GetGroupConfig_WritesGroupTags_ParentCollectsChildInstantTags()
+    public void GetGroupConfig_WritesGroupTags_ParentCollectsChildInstantTags()
     {
         Configured();
         string[] names = ["Currency", "UnitOfMeasure", "Measure", "MeasureDescription", "PhysicalMeasure", "InstantUnitOfMeasure"];
@@ -172,7 +172,7 @@ public sealed class EngineJobTests(EngineFixture f)
     }
 
     [Fact]
-    public void E6_DbExec_WritesDailyLastHoursAndInstantValues_StaleValuesAsZero()
+    public void DbExec_WritesDailyLastHoursAndInstantValues_StaleValuesAsZero()
     {
         Assert.True(Configured().DbExec());
         string[] last = ["SampleValue", "SampleValue1H", "SampleValue3H", "SampleValue8H", "SampleValue12H"];
@@ -188,7 +188,7 @@ public sealed class EngineJobTests(EngineFixture f)
     }
 
     [Fact]
-    public void E7_OverviewExec_WritesContractForecast()
+    public void OverviewExec_WritesContractForecast()
     {
         var engine = new Engine(srv);
         var now = DateTime.Now;
@@ -200,7 +200,7 @@ public sealed class EngineJobTests(EngineFixture f)
     }
 
     [Fact]
-    public void E8_InstExec_SumsInstantTags_NonNumericValueFails()
+    public void InstExec_SumsInstantTags_NonNumericValueFails()
     {
         var engine = Configured();
         Assert.True(engine.InstExec());
@@ -210,7 +210,7 @@ public sealed class EngineJobTests(EngineFixture f)
     }
 
     [Fact]
-    public void E9_CommCheck_BadFieldStatusGivesCommError1()
+    public void CommCheck_BadFieldStatusGivesCommError1()
     {
         var engine = Configured();
         Assert.True(engine.CommCheck());
@@ -218,7 +218,7 @@ public sealed class EngineJobTests(EngineFixture f)
     }
 
     [Fact]
-    public void E10_GetDtResources_ListsActiveResources()
+    public void GetDtResources_ListsActiveResources()
     {
         var table = Utility.GetDtResources(f.Jobs);
         Assert.Equal(["ResourceId", "ResourceName", "ResourceDescr"], table.Columns.Cast<System.Data.DataColumn>().Select(c => c.ColumnName));

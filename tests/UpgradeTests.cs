@@ -6,7 +6,7 @@ using Xunit;
 using static TestDatabase;
 
 /// <summary>
-/// Jobs U1-U6: the upgrade tool run as a process, with the wizard's arguments, against a stand-in
+/// The upgrade tool run as a process, with the wizard's arguments, against a stand-in
 /// holding Plant, an old-version database with the user's rows, and BAK folders made from
 /// new-version databases.
 /// </summary>
@@ -92,7 +92,7 @@ public sealed class UpgradeTests : IDisposable
     }
 
     [Fact]
-    public void U1_UsageWhenArgumentsAreMissing()
+    public void UsageWhenArgumentsAreMissing()
     {
         var (code, output) = Tool("127.0.0.1");
         Assert.Equal(0, code);
@@ -103,7 +103,7 @@ public sealed class UpgradeTests : IDisposable
     [InlineData(-1)]
     [InlineData(-2, "NEXT_NRG.BAK", "NEXT_OEE.BAK")]
     [InlineData(-3, "next_nrg.BAK")]
-    public void U2_BakFolderChecks(int expected, params string[] files)
+    public void BakFolderChecks(int expected, params string[] files)
     {
         foreach (var file in files)
             File.WriteAllText(Path.Combine(folder, file), "");
@@ -113,7 +113,7 @@ public sealed class UpgradeTests : IDisposable
     [Theory]
     [InlineData(160)]
     [InlineData(180)]
-    public void U3_UpgradeMigratesTheRows(int target)
+    public void UpgradeMigratesTheRows(int target)
     {
         OldPlant();
         var (code, output) = Upgrade(Bak(target));
@@ -124,7 +124,7 @@ public sealed class UpgradeTests : IDisposable
     }
 
     [Fact]
-    public void U4_SameVersionRestoresTheOriginal()
+    public void SameVersionRestoresTheOriginal()
     {
         OldPlant(180);
         var (code, output) = Upgrade(Bak(180));
@@ -134,7 +134,7 @@ public sealed class UpgradeTests : IDisposable
     }
 
     [Fact]
-    public void U5_FailuresLeaveTheOriginal()
+    public void FailuresLeaveTheOriginal()
     {
         OldPlant();
         using (var session = new SqlConnection(Cs("Plant")))
@@ -154,7 +154,7 @@ public sealed class UpgradeTests : IDisposable
     }
 
     [Fact]
-    public void U6_WindowsAndSqlAuthentication()
+    public void WindowsAndSqlAuthentication()
     {
         OldPlant();
         Assert.Equal(-6, Upgrade(Bak(180), "wrong").Code);
